@@ -1,0 +1,11 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum ExchangeAccountType
+	{
+		User,
+		Impersonation,
+		Group,
+		Shared,
+		Unknown
+	}
+}

@@ -1,0 +1,8 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum FileSizeFilterAction
+	{
+		ExcludeFilesWhoseSizeIs,
+		OnlyIncludeFilesWhoseSizeIs
+	}
+}

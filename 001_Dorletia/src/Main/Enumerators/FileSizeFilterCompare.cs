@@ -1,0 +1,11 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum FileSizeFilterCompare
+	{
+		Less,
+		LessOrEqual,
+		Equal,
+		GreaterOrEqual,
+		Greater
+	}
+}

@@ -1,0 +1,12 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum LogType
+	{
+		INFO,
+		WARNING,
+		ERROR,
+		ABORT,
+		STEP,
+		CLOUDSTORAGE
+	}
+}

@@ -1,0 +1,9 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum Outcome
+	{
+		Positive = 1,
+		Negative = 0,
+		Error = -1
+	}
+}

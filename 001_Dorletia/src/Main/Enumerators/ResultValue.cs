@@ -1,0 +1,15 @@
+using System;
+
+namespace Dorletia.OnedriveModule
+{
+    [Serializable()]
+    public enum ResultValue
+    {
+        Error,
+        OK,
+        SomeWarnings,
+        Running,
+        Aborted,
+        NeverExecuted=99
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dorletia.OnedriveModule
+{
+	public enum StatusValue
+	{
+		C,
+		P,
+		F
+	}
+}
