@@ -103,7 +103,7 @@ namespace Dorletia.OnedriveModule
                 .Build();
         }
 
-        public OneDriveManager GetOneDriveManager(int nTask, string clientName, User user, string driveID, string token)
+        public OneDriveManager GetOneDriveManager(int nTask, string clientName, User user, string driveID, string token = null)
         {
             for (int attempt = 1; attempt <= varglobal.maxAttempts; attempt++)
             {
@@ -147,7 +147,7 @@ namespace Dorletia.OnedriveModule
             return null;
         }
 
-        public OneDrive GetNewOneDrive(User user, string driveID, string token)
+        public OneDrive GetNewOneDrive(User user, string driveID, string token = null)
         {
             for (int attempt = 1; attempt <= varglobal.maxAttempts; attempt++)
             {
@@ -255,7 +255,7 @@ namespace Dorletia.OnedriveModule
             return null;
         }
 
-        public SharePoint GetNewSharePoint(string userID, string token)
+        public SharePoint GetNewSharePoint(string userID = null, string token = null)
         {
             for (int attempt = 1; attempt <= varglobal.maxAttempts; attempt++)
             {

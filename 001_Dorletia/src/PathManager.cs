@@ -202,7 +202,7 @@ namespace Dorletia.OnedriveModule
             }
             if (!Directory.Exists(Check(folder)) && PathManager.IsNetworkPath(folder))
             {
-                new NetworkManager("Network - Destination client").CreateFolder(folder, FileFolderEntityType.FN_Folder);
+                new NetworkManager("Network - Destination client").CreateFolder(folder, FileFolderEntityType.FN_Folder, null);
             }
             else if (!Directory.Exists(Check(folder)) && !PathManager.IsNetworkPath(folder))
             {
@@ -274,6 +274,8 @@ namespace Dorletia.OnedriveModule
 
         public static string GetShortPath(string longPath)
         {
+            if (!OperatingSystem.IsWindows())
+                return longPath;
             var shortPath = new StringBuilder(longPath.Length + 1);
             var result = GetShortPathName(longPath, shortPath, shortPath.Capacity);
 

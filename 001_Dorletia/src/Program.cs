@@ -1,23 +1,7 @@
-using Aspose.Email.Live.Demos.UI.Data;
-using Delta_CallerLib;
-using Dorletia;
-using Dorletia.EMclass;
-using Dorletia.ExchangeAPI;
-using Dorletia.Google;
-using Dorletia.Google.GmailMailClass;
-using Dorletia.Google.Mapi;
-using Dorletia.Helpers;
-using Dorletia.OnedriveAPI.Model;
 using Dorletia.OnedriveModule;
-using Dorletia.OnedriveModule.Model;
-using Dorletia.RetentionPolicy;
-using Dorletia.RetryPolicy.Model;
-using Dorletia.WmiMailClass;
+using Dorletia.OnedriveModule.Managers;
 using System;
 using System.Collections.Generic;
-using VcardConvert;
-using WorkerClass;
-using winFormsProgressbarClass;
 
 
 namespace Dorletia

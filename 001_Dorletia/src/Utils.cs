@@ -10,7 +10,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Dorletia.OnedriveModule.Managers.FileFolderManagers;
 using System.Globalization;
 
 namespace Dorletia.OnedriveModule
@@ -68,7 +67,7 @@ namespace Dorletia.OnedriveModule
         }
 
 
-        public static bool Exists(string path, FileFolderEntityType type, bool searchExatly, bool searchChildren)
+        public static bool Exists(string path, FileFolderEntityType type, bool searchExatly = true, bool searchChildren = false)
         {
             path = path.TrimEnd('/').TrimEnd('\\');
             if (!resources.Any())
@@ -128,7 +127,7 @@ namespace Dorletia.OnedriveModule
             return res_iv;
         }
 
-        public static void Remove(string path, FileFolderEntityType type, bool removeExatly, bool removeAllChildren)
+        public static void Remove(string path, FileFolderEntityType type, bool removeExatly, bool removeAllChildren = false)
         {
             var separator = PathManager.GetSeparator(path);
             var resources_ = resources.Values;

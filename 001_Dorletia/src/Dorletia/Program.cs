@@ -1,6 +1,4 @@
-using CommandLineArguments;
 using Dorletia.OnedriveModule;
-using Dorletia.OnedriveModule.LogUtility;
 using Dorletia.OnedriveModule.Model;
 using System;
 using System.Threading.Tasks;
@@ -234,7 +232,7 @@ namespace Dorletia
 
         private static void configureServicePointManager()
         {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= (OperatingSystem.IsWindows() ? SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 : 0) | SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
             {
                 return sslPolicyErrors == SslPolicyErrors.None;

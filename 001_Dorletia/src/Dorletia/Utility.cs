@@ -1,8 +1,5 @@
-using Aspose.Email.Mapi;
 using Dorletia.OnedriveModule;
 using Dorletia.OnedriveModule.Model;
-using Dorletia.OnedriveModule.LogUtility;
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using System;
@@ -31,7 +28,7 @@ namespace Dorletia
          * > 	Greater than 
          * | 	Vertical bar or pipe  
          */
-        internal static string RemoveSpecialCharacters(string filename, string replacementChar, bool isFolderName)
+        internal static string RemoveSpecialCharacters(string filename, string replacementChar = "_", bool isFolderName = false)
         {
             if (filename.IsNullOrEmpty()) return "";
             IEnumerable<char> invalidPathChars = System.IO.Path.GetInvalidPathChars();
@@ -147,36 +144,6 @@ namespace Dorletia
             }
         }
 
-        internal static string GetExchangeFolderName(Microsoft.Exchange.WebServices.Data.WellKnownFolderName _wellknownfoldername)
-        {
-            string resvalue = "";
-            switch (_wellknownfoldername)
-            {
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Calendar:
-                    resvalue = "Calendar";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Contacts:
-                    resvalue = "Contacts";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Inbox:
-                    resvalue = "Inbox";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Drafts:
-                    resvalue = "Drafts";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.SentItems:
-                    resvalue = "SentItems";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.DeletedItems:
-                    resvalue = "DeletedItems";
-                    break;
-                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Notes:
-                    resvalue = "Notes";
-                    break;
-            }
-            return resvalue;
-        }
-
         internal static IEnumerable<List<T>> splitList<T>(List<T> locations, int nSize = 30)
         {
             for (int i = 0; i < locations.Count; i += nSize)
@@ -206,6 +173,8 @@ namespace Dorletia
 
             return partitionList.ToArray();
         }
+
+        internal static void log(string msg) => SingleTaskManager.WriteLog(nameof(Utility), LogType.INFO, msg);
 
         internal static void CustomLog(string msg, string logfilename)
         {

@@ -3,13 +3,8 @@ using Aspose.Email.Clients.Exchange;
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using System;
 using System.Linq;
-using Aspose.Email.Clients.Exchange.WebService.Messaging;
 using System.IO;
 using System.Threading;
-using Dorletia.OnedriveModule.BackupCM;
-using Dorletia.OnedriveModule.Model.Entities;
-using vcard;
-using File = Dorletia.OnedriveModule.Managers.PlatformManagers.File;
 using Aspose.Email.Clients;
 
 
@@ -39,7 +34,7 @@ namespace Dorletia.OnedriveModule.Model
 
             for (var attempt = 1; attempt <= varglobal.maxAttempts; attempt++)
             {
-                string accessToken = Managers.varglobal.loginManager.GetTokenWithCertificate(false);
+                string accessToken = varglobal.loginManager.GetTokenWithCertificate(false);
                 if (accessToken.IsNullOrEmpty()) return null;
                 var tokenCredential = new Aspose.Email.Clients.OAuthNetworkCredential(emailForImpersonate, accessToken);
                 string urlImpersonate = Utility.GetServiceUrlFromMicrosoftAuthentication();

@@ -90,7 +90,7 @@ namespace Dorletia
         /// Next will perform a LogWriter task, actually, a Timer object, as it will be instantiated calling 
         /// WriteLog() without parameters
         /// </summary>
-        public static void WriteLog(string clientName, LogType type, string message)
+        public static void WriteLog(string clientName, LogType type, string message = null)
         {
             if (ClassExtender.IsNullOrEmpty(logFilePath))
                 return;
@@ -430,8 +430,8 @@ namespace Dorletia
                     StatusIniFile.status_section_key_value.Enqueue(new string[] { 
                         "STUCK_OPERATIONS", 
                         operation.Key, 
-                        String.Format(format:"{0} - ferma da {1} min: {2} - {3}", 
-                        arg0: now.ToString("dd-MM-yyyy HH:mm:ss"), arg1: (int)elapsed.TotalMinutes, arg2: operation.Value.origin, arg3: operation.Value.message) });
+                        String.Format("{0} - ferma da {1} min: {2} - {3}", 
+                        now.ToString("dd-MM-yyyy HH:mm:ss"), (int)elapsed.TotalMinutes, operation.Value.origin, operation.Value.message) });
 
                     _WriteMiniDump(operation.Key, operation.Value);
                     dumpedStuck.TryAdd(operation.Key, true);
@@ -457,9 +457,9 @@ namespace Dorletia
                 StatusIniFile.status_section_key_value.Enqueue(new string[] {
                     "STUCK_OPERATIONS",
                     clientName + " [cancel]",
-                    string.Format(format: "{0} - ferma da {1} min: forzata la chiusura del client per sbloccarla ({2} - {3})",
-                    arg0: DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), arg1: (int)elapsed.TotalMinutes,
-                    arg2: op.origin, arg3: op.message)
+                    string.Format("{0} - ferma da {1} min: forzata la chiusura del client per sbloccarla ({2} - {3})",
+                    DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), (int)elapsed.TotalMinutes,
+                    op.origin, op.message)
                 });
             }
             catch (Exception ex)

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using Dorletia.OnedriveModule;
 using Dorletia.OnedriveModule.Registers;
-using Dorletia.OnedriveModule.Models;
 using Microsoft.Kiota.Abstractions;
 
 namespace Dorletia

@@ -54,13 +54,13 @@ namespace Dorletia.OnedriveModule
             return string.Join(" ", builder);
         }
 
-        public static string Step_CreateFile(string path, bool result, DateTime? beforeStart, DateTime? afterStart, int? attempt = null, string exceptionMessage = null)
+        public static string Step_CreateFile(string path, bool result, DateTime? beforeStart = null, DateTime? afterStart = null, int? attempt = null, string exceptionMessage = null)
         {
             var finalResult = result ? ResultValue.OK : ResultValue.Error;
             return buildMessage("Creating file " + path + ".", finalResult, attempt, exceptionMessage, beforeStart, afterStart);
         }
 
-        public static string Step_CreateFile(string path, ResultValue? result, DateTime? beforeStart, DateTime? afterStart, int? attempt = null, string exceptionMessage = null)
+        public static string Step_CreateFile(string path, ResultValue? result = ResultValue.Running, DateTime? beforeStart = null, DateTime? afterStart = null, int? attempt = null, string exceptionMessage = null)
         {
             return buildMessage("Creating file " + path + ".", result, attempt, exceptionMessage, beforeStart, afterStart);
         }
@@ -113,7 +113,7 @@ namespace Dorletia.OnedriveModule
             return buildMessage("Search folder " + path + ".", result, attempt, exceptionMessage);
         }
 
-        public static string Step_Download(string path, ResultValue? result, DateTime? beforeStart, DateTime? afterStart, int? attempt = null, string exceptionMessage = null)
+        public static string Step_Download(string path, ResultValue? result = ResultValue.Running, DateTime? beforeStart = null, DateTime? afterStart = null, int? attempt = null, string exceptionMessage = null)
         {
             return buildMessage("Downloading file " + path + ".", result, attempt, exceptionMessage, beforeStart, afterStart);
         }

@@ -1,15 +1,13 @@
+using Dorletia.OnedriveModule;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Sites.Item.Pages.Item.GraphSitePage.WebParts.Item;
-using Microsoft.PowerShell.Commands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management.Automation;
-using static ExchangeConnectionManager;
 
 namespace Dorletia
 {

@@ -69,7 +69,7 @@ namespace Dorletia.OnedriveModule
                     string resultPathTrack = _CreateFile(path, type, bytes, parent);
                     if (resultPathTrack != null)
                     {
-                        if (type == FileFolderEntityType.FL_File)
+                        if (type == FileFolderEntityType.FN_File)
                             Utils.Add(FileFolderEntity.GetLocalFile(path, bytes.Length, DateTime.Now));
                         return true;
                     }
@@ -89,7 +89,7 @@ namespace Dorletia.OnedriveModule
             return false;
         }
 
-        public (bool, FileFolderEntity) CreateFolder(string path, FileFolderEntityType type, FileFolderEntity closestRelative)
+        public (bool, FileFolderEntity fileFolderEntity) CreateFolder(string path, FileFolderEntityType type, FileFolderEntity closestRelative)
         {
             bool created = false;
             FileFolderEntity createdFolder = null;
@@ -544,7 +544,7 @@ namespace Dorletia.OnedriveModule
                 return;
             if (path == "" && Utils.GetChildren("", FileFolderEntityType.FN_Folder).Count > 0)       //The root was already retrieved
                 return;
-            if (path != "" && Utils.Exists(path, type, checkInServerReturnedList: false)) //The folder has been retrieved
+            if (path != "" && Utils.Exists(path, type)) //The folder has been retrieved
                 return;
 
             FileFolderEntity res = Utils.Get(path, type);
@@ -703,7 +703,7 @@ namespace Dorletia.OnedriveModule
 
                 if (this is GraphManager)
                 {
-                    var newToken = varglobal.loginManager.GetTokenWithCertificate(createHttpClient: true);
+                    var newToken = varglobal.loginManager.GetTokenWithCertificate(forGraph: true);
                     var newHttpClient = new System.Net.Http.HttpClient();
                     newHttpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + newToken);
                     (this as GraphManager).graph = new Microsoft.Graph.GraphServiceClient(newHttpClient);

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using nsoftware.CloudStorage;
-using static Dorletia.IxlebexMessageInformer;
-using static Dorletia.OnedriveModule.ExceptionsManager;
 using static Dorletia.OnedriveModule.ExceptionMessages;
 using static Dorletia.OnedriveModule.PathManager;
 using static Dorletia.OnedriveModule.StatusIniFile;
 using static Dorletia.OnedriveModule.Utils;
-using static Dorletia.OnedriveModule.Utility;
+using static Dorletia.Utility;
 using Dorletia.OnedriveModule.Model;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -129,7 +127,7 @@ namespace Dorletia.OnedriveModule
             }
         }
 
-        protected override (bool created,FileFolderEntity entity) _CreateFolder(string path, FileFolderEntityType type, FileFolderEntity parent)
+        protected override (bool, FileFolderEntity) _CreateFolder(string path, FileFolderEntityType type, FileFolderEntity parent)
         {
             //crea folder in path
             if (parent != null)
@@ -337,7 +335,7 @@ namespace Dorletia.OnedriveModule
                         if (i == varglobal.maxAttempts * 2)
                         {
                             SingleTaskManager.WriteLog(clientName, LogType.WARNING, $"Impossible to retrieve children of \"{parent.path}\" ({parent.type})");
-                            return listFilesAndFolders.Distinct(item => item.path).ToList();
+                            return listFilesAndFolders.DistinctBy(item => item.path).ToList();
                         }
                         Utils.Wait(2000);
                         continue;
@@ -364,7 +362,7 @@ namespace Dorletia.OnedriveModule
                 }
             } while (sp.ResourceMarker != "");
 
-            return listFilesAndFolders.Distinct(item => item.path).ToList();
+            return listFilesAndFolders.DistinctBy(item => item.path).ToList();
         }
 
         private List<FileFolderEntity> _ListLibraries(FileFolderEntity res)
@@ -396,7 +394,7 @@ namespace Dorletia.OnedriveModule
                 }
                 catch (Exception e)
                 {
-                    CatchError(e, ref i, MethodName.ListSites);
+                    CatchError(e, ref i, MethodName.ListSites, "");
                     continue;
                 }
             }

@@ -1,6 +1,5 @@
 using Dorletia.OnedriveModule.Registers;
 using Dorletia.OnedriveModule.Model;
-using Dorletia.OnedriveModule.Model.Extension;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using Dorletia.OnedriveModule.Model;
-using Dorletia.OnedriveModule.Model.Extension;
 using Dorletia.OnedriveModule.Registers;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
@@ -149,7 +148,7 @@ namespace Dorletia.OnedriveModule
             return result;
         }
 
-        protected List<User> _GetUsers(PlatformType platformType, List<string> emails)
+        protected List<User> _GetUsers(PlatformType platformType, List<string> emails = null)
         {
             List<User> users;
 
@@ -254,7 +253,7 @@ namespace Dorletia.OnedriveModule
             }
         }
 
-        private List<string> _GetAccountsFromCommandlineForExchange(string mailboxToBackup)
+        protected List<string> _GetAccountsFromCommandlineForExchange(string mailboxToBackup)
         {
             if (mailboxToBackup == "")
             {

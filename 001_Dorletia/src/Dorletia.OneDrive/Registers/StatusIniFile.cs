@@ -7,8 +7,7 @@ using System.Management.Automation.Runspaces;
 using Microsoft.Graph.Drives.Item.Items.Item.Invite;
 using Microsoft.Identity.Client;
 
-using Dorletia.Debug;
-using Dorletia.OnedriveModule.Debug;
+using Dorletia.OnedriveModule.Model;
 using Dorletia.OnedriveModule.Registers;
 
 using Microsoft.Graph;
@@ -16,11 +15,31 @@ using Microsoft.Graph.Models;
 using Microsoft.Graph.Models.TermStore;
 using Microsoft.IdentityModel.Tokens;
 
-namespace Dorletia.OnedriveModule.Registers
+namespace Dorletia.OnedriveModule
 {
     internal class StatusIniFile
     {
         protected static readonly object resourceLock = new object();
+
+        /// <summary>The status file (/statusfilename:).</summary>
+        public static IniFile_wMap status;
+        /// <summary>Status writes that the log task applies to the status file.</summary>
+        public static ConcurrentUniqueQueue status_section_key_value = new ConcurrentUniqueQueue();
+        public static List<SharePointTriplet> LIST_tripletes = new List<SharePointTriplet>();
+
+        /// <summary>Writes triplets of section, key and value on the status file at once (a null value deletes).</summary>
+        public static void WriteStatus(params string[] section_key_value)
+        {
+            status?.WriteValues(section_key_value);
+        }
+
+        /// <summary>Drops the status writes still waiting for the log task.</summary>
+        public static void Stop()
+        {
+            status_section_key_value.TakeAll();
+        }
+
+        public static void AddFailedFile(string path, string exceptionMessage) => AddFileError(path, exceptionMessage);
         public static string LISTDETAILS_Separator = "|";
         public static List<Microsoft.Graph.Models.User> LIST_accounts = new List<Microsoft.Graph.Models.User>();
         public static List<Microsoft.Graph.Models.Site> LIST_site = new List<Microsoft.Graph.Models.Site>();
@@ -519,6 +538,13 @@ namespace Dorletia.OnedriveModule.Registers
             }
         }
 
+        public static void Exchange_EndProgress(string email, long processedItems, long totalItems, long pstSize = -1, string path = null)
+        {
+            varglobal.ini.IniWriteValue("ACCOUNT_ITEMS_COUNTER", email, processedItems.ToString());
+            varglobal.ini.IniWriteValue("TOTAL_ITEMS", email, totalItems.ToString());
+            Exchange_EndProgress(email, pstSize);
+        }
+
         public static void Exchange_AddNewItem(int nThread, string email)
         {
             Exchange_WriteProgress(nThread, email, true, false, false, -1, null, null, null, null);
@@ -532,6 +558,11 @@ namespace Dorletia.OnedriveModule.Registers
         public static void Exchange_AddFailedItem(string email, FileFolderEntity res, string reasonToFailed, string when)
         {
             Exchange_WriteProgress(-1, email, false, false, false, -1, res.path, res, reasonToFailed, when);
+        }
+
+        public static void Exchange_AddFailedItem(string email, string item, string reasonToFailed, string when)
+        {
+            Exchange_WriteProgress(-1, email, false, false, false, -1, item, null, reasonToFailed, when);
         }
 
         public static void Exchange_WriteProgress(int nThread, string email, bool isNew, bool isEmail, bool isDone, long pstSize, string currentFolderName, FileFolderEntity res, string reasonToFailed, string when)
@@ -577,7 +608,7 @@ namespace Dorletia.OnedriveModule.Registers
                 }
                 else if (!isDone)
                 {
-                    string errorResult = string.Format("{0} (TYPE = {1}) (URI = {2})", res.path, res.type, res.ids[0]);
+                    string errorResult = res == null ? currentFolderName : string.Format("{0} (TYPE = {1}) (URI = {2})", res.path, res.type, res.ids[0]);
 
                     if (!MAILBOXES_ERRORS.ContainsKey(email))
                     {

@@ -33,6 +33,8 @@ namespace Dorletia.OnedriveModule
 		/// </summary>
 		NotSpecified = -1,
 
+		UNDEFINED = NotSpecified,
+
 		/// <summary>
 		/// PST file format.
 		/// </summary>

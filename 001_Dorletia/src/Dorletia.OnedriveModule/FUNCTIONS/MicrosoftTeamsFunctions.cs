@@ -16,7 +16,7 @@ namespace Dorletia.OnedriveModule
     {
         public ResultValue ListTeams()
         {
-            (graphToken, graph) = _GetGraph(OPERATION_IS_ONLY_READ: true);
+            (graphToken, graph) = _GetGraph(withCertificate: true);
             if (graph == null || graphToken == null)
             {
                 return ResultValue.Error;
@@ -84,7 +84,7 @@ namespace Dorletia.OnedriveModule
                     SingleTaskManager.WaitAllTasks();
                     return settings.HEADER_iterationResult;
                 }
-                SingleTaskManager.Write_Lists(accountsList: userAccounts);
+                SingleTaskManager.Write_Lists(null, userAccounts, null);
 
                 //Start the thread "backup" for each account
                 foreach (User account in userAccounts)
@@ -93,7 +93,7 @@ namespace Dorletia.OnedriveModule
                     StatusIniFile.PROGRESS_CurrentDrive = account.Drive;
                     StatusIniFile.PROGRESS_CurrentTeam = null;
                     StatusIniFile.PROGRESS_CurrentChannel = null;
-                    var manager = JobManagers.MicrosoftTeamsBackupManager.GetInstanceForUserBackup(graph, account, account.Drive, settings);
+                    var manager = Managers.JobManagers.MicrosoftTeamsBackupManager.GetInstanceForUserBackup(graph, account, account.Drive, settings);
                     allResults.Add(manager.StartJob());
                 }
             }
@@ -115,7 +115,7 @@ namespace Dorletia.OnedriveModule
             }
 
             _SetTeamsAndChannel(graph, null, CommandLine.Parameters.Teams);
-            SingleTaskManager.Write_Lists(teamsList: StatusIniFile.LIST_teams);
+            SingleTaskManager.Write_Lists(null, null, StatusIniFile.LIST_teams);
 
             //Get all sharePoint sites recognized by application graphApi GUIDS
             SharePointManager spManager = varglobal.loginManager.GetSharePointManager(0, "SharePoint - Main client", null, graphToken);
@@ -148,7 +148,7 @@ namespace Dorletia.OnedriveModule
                         continue;
                     }
 
-                    var manager = JobManagers.MicrosoftTeamsBackupManager.GetInstanceForTeamAndChannelBackup(graph, team, channel, triplet, settings);
+                    var manager = Managers.JobManagers.MicrosoftTeamsBackupManager.GetInstanceForTeamAndChannelBackup(graph, team, channel, triplet, settings);
                     StatusIniFile.PROGRESS_CurrentAccount = null;
                     StatusIniFile.PROGRESS_CurrentDrive = null;
                     StatusIniFile.PROGRESS_CurrentTeam = team;
@@ -183,13 +183,13 @@ namespace Dorletia.OnedriveModule
                     return ResultValue.Error;
                 }
 
-                (graphToken, graph) = _GetGraph(OPERATION_IS_ONLY_READ: true);
+                (graphToken, graph) = _GetGraph(withCertificate: true);
                 if (graph == null || graphToken == null)
                 {
                     return ResultValue.Error;
                 }
 
-                (string delegateGraphToken, GraphManager delegateGraph) = _GetGraph(OPERATION_IS_ONLY_READ: false);
+                (string delegateGraphToken, GraphManager delegateGraph) = _GetGraph(withCertificate: false);
                 if (delegateGraphToken == null || delegateGraph == null)
                 {
                     return ResultValue.Error;
@@ -220,7 +220,7 @@ namespace Dorletia.OnedriveModule
                             continue;
                         }
 
-                        var manager = new JobManagers.MicrosoftTeamsRestoreManager(graph, null, null, StatusIniFile.PROGRESS_CurrentAccount, null, null, timeStamp, settings);
+                        var manager = new Managers.JobManagers.MicrosoftTeamsRestoreManager(graph, null, null, StatusIniFile.PROGRESS_CurrentAccount, null, null, timeStamp, settings);
                         allResults.Add(manager.StartJob());
                     }
                 }
@@ -263,7 +263,7 @@ namespace Dorletia.OnedriveModule
 
                         StatusIniFile.PROGRESS_CurrentTeam = team;
                         StatusIniFile.PROGRESS_CurrentChannel = channel;
-                        var manager = new JobManagers.MicrosoftTeamsRestoreManager(graph, team, channel, triplet.user, triplet.site, triplet.sectionFilePath, timeStamp, settings);
+                        var manager = new Managers.JobManagers.MicrosoftTeamsRestoreManager(graph, team, channel, triplet.user, triplet.site, triplet.sectionFilePath, timeStamp, settings);
                         allResults.Add(manager.StartJob());
                     }
                 }

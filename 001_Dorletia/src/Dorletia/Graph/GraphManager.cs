@@ -73,7 +73,7 @@ namespace Dorletia
             for (int i = 0; i < groups.Count; i++)
             {
                 Group g = groups[i];
-                Exchange365Pair pair = varglobal.m365HelperDB.GetPair(g.Mail);
+                Exchange365Pair pair = varglobal.m365HelperDB.GetPair(g.Mail, this);
                 if (pair != null && !pair.emailToImpersonate.StartsWith("NOMEMBER"))
                 {
                     groupmembers[g.Id] = new List<User> { varglobal.m365HelperDB.GetUser(pair.emailToImpersonate) };

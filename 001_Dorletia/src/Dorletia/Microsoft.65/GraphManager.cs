@@ -13,7 +13,6 @@ using Dorletia.OnedriveModule;
 using Dorletia.OnedriveModule.Model;
 using System.Linq;
 using System.Diagnostics;
-using static Dorletia.OnedriveModule.LogManager;
 
 using Microsoft.Graph.Models;
 using System.Security.Cryptography;
@@ -21,7 +20,6 @@ using Microsoft.Graph.Models.ODataErrors;
 using System.Linq.Expressions;
 
 using Directory = System.IO.Directory;
-using LogManager = Dorletia.OnedriveModule.LogManager;
 
 namespace Dorletia
 {

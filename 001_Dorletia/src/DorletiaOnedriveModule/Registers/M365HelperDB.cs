@@ -6,11 +6,7 @@ using System.Linq;
 using System.Security;
 using System.Data.SQLite;
 using Microsoft.Graph.Models;
-using Dorletia.API;
-using Dorletia.Support;
 using Dorletia.OnedriveModule.Model;
-using static Dorletia.API.GraphManager;
-using Microsoft.Exchange.WebServices.Data;
 
 namespace Dorletia.OnedriveModule.Registers
 {

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Threading;
 
 namespace Dorletia.OnedriveModule.Model
@@ -290,7 +289,7 @@ namespace Dorletia.OnedriveModule.Model
                         exceptionMessage = ex.singleLineMessage();
                         failReason = ex.logMessage();
                         pstID = null;
-                        SingleTaskManager.WriteLog(clientName, LogType.ERROR, Messages.Step_CreateFile(pst_innerPath,false, exception_default: failReason, numberOfAttempt: i));
+                        SingleTaskManager.WriteLog(clientName, LogType.ERROR, Messages.Step_CreateFile(pst_innerPath,false, exceptionMessage: failReason, attempt: i));
                         if (MemoryGuard.IsOutOfMemory(ex))
                         {
                             exceptionMessage = "System.OutOfMemoryException : This item is too large."; //pst has limit 2GB, allora anche Message!
@@ -360,7 +359,7 @@ namespace Dorletia.OnedriveModule.Model
 
                 if (pstID == null)
                 {
-                    SingleTaskManager.WriteLog(clientName, LogType.ERROR, Messages.Step_CreateFile(log, false, exception_default: failReason));
+                    SingleTaskManager.WriteLog(clientName, LogType.ERROR, Messages.Step_CreateFile(log, false, exceptionMessage: failReason));
 
                     StatusIniFile.Exchange_AddFailedItem(email, readyToWrite_item.ToStringForFailedItems(), exceptionMessage, "WRITING");
                 }

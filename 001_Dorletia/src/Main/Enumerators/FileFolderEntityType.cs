@@ -18,6 +18,16 @@ namespace Dorletia.OnedriveModule
 		EX_Appointment,
 		EX_Contact,
 		EX_Task,
-		EX_OtherItem
+		EX_OtherItem,
+		SP_List,
+		SP_Page,
+		Not_Specified,
+		O365_Attachment,
+		MT_Attachment,
+		MT_ChatAttachment,
+		EX_Mailbox,
+		Chat,
+		Channel,
+		EX_Folder
 	}
 }

@@ -7,6 +7,10 @@ namespace Dorletia.OnedriveModule
 		ERROR,
 		ABORT,
 		STEP,
-		CLOUDSTORAGE
+		CLOUDSTORAGE,
+		IMPORTANT,
+		PROGRESS,
+		UNHANDLED,
+		OK
 	}
 }

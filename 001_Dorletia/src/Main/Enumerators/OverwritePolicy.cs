@@ -2,7 +2,10 @@ namespace Dorletia.OnedriveModule
 {
 	public enum OverwritePolicy
 	{
+		NotSpecified = -1,
 		AlwaysOverwrite,
-		KeepMostRecentCopy
+		KeepMostRecentCopy,
+		OVERWRITE,
+		NO_OVERWRITE
 	}
 }

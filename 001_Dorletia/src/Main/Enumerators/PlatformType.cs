@@ -7,6 +7,9 @@ namespace Dorletia.OnedriveModule
 		Onedrive = 13,
 		SharePoint = 130,
 		MicrosoftTeams = 131,
-		Exchange365 = 52
+		Exchange365 = 52,
+		ExchangeCloud = Exchange365,
+		ExchangeOnPremisesEWS = 53,
+		ExchangeOnline = ExchangeOnPremisesEWS
 	}
 }

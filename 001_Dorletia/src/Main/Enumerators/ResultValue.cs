@@ -10,6 +10,9 @@ namespace Dorletia.OnedriveModule
         SomeWarnings,
         Running,
         Aborted,
-        NeverExecuted=99
+        NeverExecuted=99,
+        Success = OK,
+        Failed = Error,
+        NotStarted = NeverExecuted
     }
 }

@@ -4,7 +4,6 @@ using Microsoft.Graph.Models;
 using Microsoft.Graph.Sites.Item.Lists;
 using Microsoft.Graph.Sites.Item.Lists.Item.Columns;
 using Microsoft.Identity.Client;
-using nsoftware.async.CloudStorage;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -20,11 +19,6 @@ namespace Dorletia
 {
     public partial class GraphManager : APlatformManager
     {
-        public GraphServiceClient graph;
-        public string token;
-        public IAccount account;
-
-        private List<User> allUsers;
         private List<Microsoft.Graph.Models.Group> allGroups;
 
 

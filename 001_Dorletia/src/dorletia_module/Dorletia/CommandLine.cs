@@ -1,6 +1,4 @@
 using Dorletia.OnedriveModule;
-using mapi;
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
 using System;
@@ -229,9 +227,9 @@ namespace Dorletia
                 FileSize = ParseLong(fileSize, 0L),
                 ExcludedPaths = Parse(excludedFolderPaths, "", '|'),
                 BackupType = (string.IsNullOrEmpty(backupType) ||
-                              backupType.ToUpper() == "F") ? BackupType.FULL :
-                                (backupType.ToUpper() == "U" ? BackupType.FULL_UNSORTED :
-                                  (backupType.ToUpper() == "D" ? BackupType.FULL_DELTA : BackupType.INCREMENTAL)),
+                              backupType.ToUpper() == "F") ? BackupType.F :
+                                (backupType.ToUpper() == "U" ? BackupType.U :
+                                  (backupType.ToUpper() == "D" ? BackupType.D : BackupType.I)),
                 NCopies = Parse(numCopies, 1),
                 Overwrite = Parse(overwrite, true) ? OverwritePolicy.OVERWRITE : OverwritePolicy.NO_OVERWRITE,
                 NCopy = Parse(nCopy, 0),

@@ -484,7 +484,8 @@ namespace Dorletia
             var lastError = 0;
             for (int i = 1; i <= 40; i++)
             {
-                if (MoveFileEx(tmp, filePath, MOVEFILE_REPLACE_EXISTING | MOVEFILE_WRITE_THROUGH))
+                if (OperatingSystem.IsWindows() ? MoveFileEx(tmp, filePath, MOVEFILE_REPLACE_EXISTING | MOVEFILE_WRITE_THROUGH)
+                                                : _Move(tmp, filePath))
                 {
                     return true;
                 }
@@ -496,6 +497,12 @@ namespace Dorletia
 
             _Log(string.Format("Rename respinto 40 volte, ultimo errore Win32 {0}", lastError));
             return false;
+        }
+
+        private static bool _Move(string tmp, string filePath)
+        {
+            try { File.Move(tmp, filePath, true); return true; }
+            catch (IOException) { return false; }
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

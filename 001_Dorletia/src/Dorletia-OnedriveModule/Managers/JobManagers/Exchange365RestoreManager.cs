@@ -389,7 +389,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 
                             if (!success)
                             {
-                                SingleTaskManager.WriteLog(this.clientName, LogType.ERROR, Messages.Step_CreateFile(res.path, ResultValue.Error, message: message));
+                                SingleTaskManager.WriteLog(this.clientName, LogType.ERROR, Messages.Step_CreateFile(res.path, ResultValue.Error, exceptionMessage: message));
                                 continue;
                             }
                             else

@@ -62,7 +62,7 @@ namespace Dorletia.OnedriveModule.Managers.PlatformManagers
         /// <param name="contact"> contatto da caricare (null se non è un contatto) </param>
         /// <param name="calendar"> calendario da caricare (null se non è un calendario)</param>
         /// <param name="task"> task da caricare (null se non è un task) </param>
-        public abstract (bool, string) Upload(string parentURI, string itemURI, MapiMessage message, MapiContact contact, MapiCalendar calendar,MapiTask task);
+        public abstract (bool, string) Upload(string parentURI, string itemURI, MapiMessage mailMessage = null, MapiContact mailContact = null, MapiCalendar mailCalendar = null, MapiTask mailTask = null);
        
 
 

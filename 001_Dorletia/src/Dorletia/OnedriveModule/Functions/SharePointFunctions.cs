@@ -1,6 +1,5 @@
 namespace Dorletia.OnedriveModule
 {
-    using Dorletia.OnedriveModule.Constants;
     using Dorletia.OnedriveModule.Managers;
     using Dorletia.OnedriveModule.Managers.JobManagers;
     using Dorletia.OnedriveModule.Model;

@@ -289,7 +289,7 @@ namespace Dorletia.OnedriveModule.Managers.PlatformManagers
         /// <param name="res">Exchange365DBItem object parameter to be downloaded.</param>
         /// <param name="type">type of item</param>
         /// <returns>result and an eventual error.</returns>
-        public override (ResultValue result, string error) Download(int nDownloadTask, ref Exchange365DBItem res, FileFolderEntityType type, bool isDeletedItem)
+        public override (ResultValue, string) Download(int nDownloadTask, ref Exchange365DBItem res, FileFolderEntityType type, bool isDeletedItem)
         {
             (bool success, string error) = _DownloadBool(nDownloadTask, ref res, type, isDeletedItem);
             return (success ? ResultValue.Success : ResultValue.Failed, error);
@@ -528,7 +528,7 @@ namespace Dorletia.OnedriveModule.Managers.PlatformManagers
         /// <param name="calendar">MapiCalendar object parameter to be uploaded.</param>
         /// <param name="task">MapiTask object parameter to be uploaded.</param>
         /// <returns>bool (success) and string (any error).</returns>
-        public override (bool success, string error) Upload(string parentURI, string itemURI, MapiMessage message, MapiContact contact, MapiCalendar calendar, MapiTask task)
+        public override (bool, string) Upload(string parentURI, string itemURI, MapiMessage message, MapiContact contact, MapiCalendar calendar, MapiTask task)
         {
             ews.Timeout = shortTimeout;
             

@@ -10,9 +10,9 @@ namespace Dorletia.OnedriveModule.Model
         private string label;
         private bool consumeWholeQueue;
 
-        public M365Timer(Func<bool> timerFunction, string label)
+        public M365Timer(Func<bool> action, string label)
         {
-            this.timerFunction = timerFunction;
+            this.timerFunction = action;
             this.label = label;
             Start();
         }

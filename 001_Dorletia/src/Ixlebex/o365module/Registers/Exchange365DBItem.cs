@@ -7,8 +7,6 @@ using System.Linq;
 using Aspose.Email.Clients.Exchange;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using IxlebexLite;
-using static Dorletia.Inner.Logger;
 namespace Dorletia.OnedriveModule.Registers
 {
     public class Exchange365DBItem

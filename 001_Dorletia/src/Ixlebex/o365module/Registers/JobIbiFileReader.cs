@@ -1,15 +1,10 @@
-using Aspose.Email.Clients.Exchange.WebService.Request;
 using Dorletia;
-using IxlebexLite;
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management.Automation;
 using System.Security.Cryptography;
-using static Dorletia.Inner.Logger;
 
 namespace Dorletia.OnedriveModule.Registers
 {
@@ -71,7 +66,7 @@ namespace Dorletia.OnedriveModule.Registers
             {
                 path = ibiFile.IniReadValue(nIteration.ToString(), "Path", ""),
                 dateTime = Utils.ParseDate(ibiFile, nIteration.ToString(), "DateTime"),
-                backupType = (Dorletia.BackupType)Enum.Parse(typeof(Dorletia.BackupType), ibiFile.IniReadValue("BACKUP", "BackupType", "")),
+                backupType = (Dorletia.OnedriveModule.BackupType)Enum.Parse(typeof(Dorletia.OnedriveModule.BackupType), ibiFile.IniReadValue("BACKUP", "BackupType", "")),
 
                 nFiles_Done_iteration = long.Parse(ibiFile.IniReadValue(nIteration.ToString(), "LastBackupItems", "0")),
                 nBytes_Done_iteration = long.Parse(ibiFile.IniReadValue(nIteration.ToString(), "LastBackupSize", "0")),

@@ -209,7 +209,7 @@ namespace Dorletia.OnedriveModule.Registers
         /// <param name="postID">The ID of the message if is a reply</param>
         /// <param name="isChatMessage">True if is a chat message, false if is a post or a reply</param>
         /// <returns>Normalized message object</returns>
-        public static ChatMessage Message_To_NormalizedMessage(ChatMessage inputMessage, string postID, bool isChatMessage)
+        public static ChatMessage Message_To_NormalizedMessage(ChatMessage inputMessage, string postID = null, bool isChatMessage = false)
         {
             var message = new ChatMessage();
 

@@ -1,7 +1,5 @@
 using Aspose.Email.Clients.Exchange;
 using Aspose.Email.Mapi;
-using CommandLine;
-using Dorletia.OnedriveModule.Connectors;
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using Dorletia.OnedriveModule.Model;
 using Dorletia.OnedriveModule.Registers;
@@ -20,7 +18,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
         public Exchange365RestoreManager_Graph(string userID, string source_email, string destination_email, ExchangeAccountType destination_accountType, string destinationPath, JobIbiFile settings) : base(source_email, destination_email, destination_accountType, destinationPath, settings, "Exchange365RestoreManager_Graph")
         {
             this.userID = userID;
-            Parameters.DownloadThreads = Math.Min(3, Parameters.DownloadThreads);
+            CommandLine.Parameters.DownloadThreads = Math.Min(3, CommandLine.Parameters.DownloadThreads);
         }
 
         protected override ExchangeManager _CreateClient(string clientName)
@@ -28,7 +26,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             return Exchange365Manager_Graph.GetInstance(userID, destination_email, clientName);
         }
 
-        protected override int _NUploadTasks => Parameters.DownloadThreads;
+        protected override int _NUploadTasks => CommandLine.Parameters.DownloadThreads;
 
         protected override void _BuildRootFolderFilter(ExchangeManager destinationClient)
         {
@@ -66,7 +64,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             return res;
         }
 
-        protected override (string parentUri, string destination_unpackedMsg_fullName, FileFolderEntityType type) _GetDestinationInfos(ExchangeManager destinationClient, string subPath, string destination_path)
+        protected override (string, string, FileFolderEntityType) _GetDestinationInfos(ExchangeManager destinationClient, string subPath, string destination_path)
         {
             if (destination_accountType == ExchangeAccountType.Group)
                 subPath = source_email;

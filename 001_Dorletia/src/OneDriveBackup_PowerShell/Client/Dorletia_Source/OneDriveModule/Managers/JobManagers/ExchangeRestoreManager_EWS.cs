@@ -1,6 +1,5 @@
 using Aspose.Email.Clients.Exchange;
 using Aspose.Email.Mapi;
-using CommandLine;
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using Dorletia.OnedriveModule.Model;
 using Dorletia.OnedriveModule.Registers;

@@ -1,4 +1,3 @@
-using Dorletia.OnedriveModule.Connectors;
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using Dorletia.OnedriveModule.Model;
 using Dorletia.OnedriveModule.Registers;
@@ -73,7 +72,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                 destination = new NetworkManager("Destination - Main client");
             else
                 destination = new LocalDeviceManager("Destination - Main client");
-            (bool flag, string _) = destination.CreateFolder(userChatPath, FileFolderEntityType.FN_Folder, null);
+            (bool flag, _) = destination.CreateFolder(userChatPath, FileFolderEntityType.FN_Folder, null);
             if (!flag)
                 return ResultValue.Error;
             StatusIniFile.InitProgress(userChatPath);
@@ -120,7 +119,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                         destination = new NetworkManager("Destination - Main client");
                     else
                         destination = new LocalDeviceManager("Destination - Main client");
-                    (bool flag, string _) = destination.CreateFolder(this.channelPath, FileFolderEntityType.FN_Folder, null);
+                    (bool flag, _) = destination.CreateFolder(this.channelPath, FileFolderEntityType.FN_Folder, null);
                     if (!flag)
                         return ResultValue.Error;
 
