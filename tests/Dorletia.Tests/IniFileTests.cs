@@ -24,7 +24,7 @@ namespace Dorletia.Tests
                 Assert.Equal("none", ini.IniReadValue("STATUS", "Error", "none"));
                 Assert.False(ini.ContainsSection("LIST"));
             }
-            using (var ini = new IniFile(path, overwrite: true))
+            using (var ini = new IniFile(path, loadFromPath: false))
                 Assert.Equal("", ini.IniReadValue("STATUS", "Result", ""));
         }
     }

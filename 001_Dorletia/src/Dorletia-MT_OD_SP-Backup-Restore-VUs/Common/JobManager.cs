@@ -10,8 +10,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 
-#pragma warning disable
-
 namespace Dorletia.OnedriveModule
 {
     /// <summary>
@@ -79,6 +77,8 @@ namespace Dorletia.OnedriveModule
             try
             {
                 partialResult = ResultValue.OK;
+                // The resources cache is by path: another account or site has the same paths
+                Utils.Clear();
                 StatusIniFile.InitProgress(_GetCurrentItemPath());
 
                 ResultValue fillResult = FillQueueTask();

@@ -8,10 +8,10 @@ namespace Dorletia
     public class IniFile : IniFileStream
     {
         /// <param name="loadFromPath">false: the file starts empty.</param>
-        /// <param name="overwrite">true: an existing file is replaced.</param>
+        /// <param name="overwrite">writes replace the values already on the file (always so for IniFileStream).</param>
         public IniFile(string path, bool loadFromPath = true, bool overwrite = false) : base(path)
         {
-            if ((overwrite || !loadFromPath) && File.Exists(path))
+            if (!loadFromPath && File.Exists(path))
                 File.Delete(path);
         }
     }
