@@ -20,7 +20,7 @@ namespace Dorletia.OnedriveModule
 
         public static string GetIterationNameFromIterationPath(string path)
         {
-            var parts = path.Split('\\');
+            var parts = path.Split('\\', '/');
             return parts.Last();
         }
 
@@ -145,9 +145,11 @@ namespace Dorletia.OnedriveModule
         public static List<string> GetAllPaths(string path, PlatformType platformType)
         {
             var folders = GetFoldersNames(path);
+            // A rooted local path (Linux) keeps its leading "/"
+            var root = platformType == PlatformType.FileFolder && path.StartsWith("/") ? "/" : "";
             if (folders.Count() == 1)
             {
-                return folders;
+                return folders.Select(f => root + f).ToList();
             }
             var results = new List<string>();
 
@@ -157,7 +159,7 @@ namespace Dorletia.OnedriveModule
             {
                 if (results.Count() == 0)
                 {
-                    next = folder;
+                    next = root + folder;
                 }
                 else
                 {

@@ -100,6 +100,7 @@ namespace Dorletia.OnedriveModule
 
             if (CommandLine.Parameters.Teams.IsNullOrEmpty())
             { //Before termination, write the success result of the program to IBI
+                varglobal.dbManager.Wait(); // the rows of the last items are still being written
                 SingleTaskManager.WriteIbi(
                     "" + settings.ITERATION_currentIndex, "LastBackupItems", varglobal.dbManager.GetNFiles(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
                     "" + settings.ITERATION_currentIndex, "LastBackupSize", varglobal.dbManager.GetNBytes(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
@@ -122,6 +123,7 @@ namespace Dorletia.OnedriveModule
             if (spManager == null)
             { //can't find any sharePoint site
                 allResults.Add(ResultValue.SomeWarnings);
+                varglobal.dbManager.Wait(); // the rows of the last items are still being written
                 SingleTaskManager.WriteIbi(
                     "" + settings.ITERATION_currentIndex, "LastBackupItems", varglobal.dbManager.GetNFiles(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
                     "" + settings.ITERATION_currentIndex, "LastBackupSize", varglobal.dbManager.GetNBytes(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
@@ -158,6 +160,7 @@ namespace Dorletia.OnedriveModule
             }
 
             //Before termination, write the success result of the program to IBI
+            varglobal.dbManager.Wait(); // the rows of the last items are still being written
             SingleTaskManager.WriteIbi(
                 "" + settings.ITERATION_currentIndex, "LastBackupItems", varglobal.dbManager.GetNFiles(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
                 "" + settings.ITERATION_currentIndex, "LastBackupSize", varglobal.dbManager.GetNBytes(settings.ITERATION_currentIndex, settings.HEADER_lastStart).ToString(),
@@ -213,7 +216,7 @@ namespace Dorletia.OnedriveModule
                         StatusIniFile.PROGRESS_CurrentDrive = account.Drive;
 
                         //Shortcut that allows you to quickly skip the restore of the account that doesn't exist at the starting backup path
-                        string accountPath = settings.RESTORE_iterationPath + "\\Users\\" + StatusIniFile.PROGRESS_CurrentAccount.Mail;
+                        string accountPath = PathManager.Combine(settings.RESTORE_iterationPath, "Users", StatusIniFile.PROGRESS_CurrentAccount.Mail);
                         if (!settings.RESTORE_rebuildFullCopy && !Directory.Exists(accountPath))
                         {
                             SingleTaskManager.WriteLog(clientName, LogType.WARNING, "Path \"" + accountPath + "\" not found.");
@@ -244,7 +247,7 @@ namespace Dorletia.OnedriveModule
                     //restore a single team
                     Team team = teamObjectInList.Key;
 
-                    string teamPath = settings.RESTORE_iterationPath + "\\Teams\\" + team.DisplayName;
+                    string teamPath = PathManager.Combine(settings.RESTORE_iterationPath, "Teams", team.DisplayName);
                     if (!settings.RESTORE_rebuildFullCopy && !Directory.Exists(teamPath))
                     {
                         SingleTaskManager.WriteLog(clientName, LogType.WARNING, "Path \"" + teamPath + "\" not found.");
@@ -354,13 +357,18 @@ namespace Dorletia.OnedriveModule
                         }
                     }
                 }
+                if (team == null)
+                {
+                    SingleTaskManager.WriteLog(clientName, LogType.WARNING, "The team '" + splittedTeamAndChannel[0] + "' was not found.");
+                }
             }
         }
 
         private static Team _CreateDeletedTeam(GraphManager delegateGraph, string teamName)
         {
             string[] filePaths = Directory.GetFiles(CommandLine.Parameters.OrgPath, "*.ini", SearchOption.AllDirectories);
-            filePaths = filePaths.Where(p => { Console.WriteLine(p); Console.WriteLine(p.Contains("\\Teams\\" + teamName + "\\")); Console.WriteLine(p.Contains("\\Posts.ini")); return p.Contains("\\Teams\\" + teamName + "\\") && p.Contains("\\Posts.ini"); }).ToArray();
+            string s = PathManager.GetSeparator(CommandLine.Parameters.OrgPath);
+            filePaths = filePaths.Where(p => { Console.WriteLine(p); Console.WriteLine(p.Contains(s + "Teams" + s + teamName + s)); Console.WriteLine(p.Contains(s + "Posts.ini")); return p.Contains(s + "Teams" + s + teamName + s) && p.Contains(s + "Posts.ini"); }).ToArray();
             string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).First();
             IniFile iniFile = new IniFile(lastWrittenPath, loadFromPath: true);
 
@@ -384,7 +392,8 @@ namespace Dorletia.OnedriveModule
         private static Channel _CreateDeletedChannel(GraphManager delegateGraph, Team team, string channelName)
         {
             string[] filePaths = Directory.GetFiles(CommandLine.Parameters.OrgPath, "*.ini", SearchOption.AllDirectories);
-            filePaths = filePaths.Where(path => path.Contains("\\Teams\\" + team.DisplayName + "\\" + channelName + "\\Posts.ini")).ToArray();
+            string s = PathManager.GetSeparator(CommandLine.Parameters.OrgPath);
+            filePaths = filePaths.Where(path => path.Contains(s + "Teams" + s + team.DisplayName + s + channelName + s + "Posts.ini")).ToArray();
             string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).First();
             IniFile iniFile = new IniFile(lastWrittenPath, loadFromPath: true);
 

@@ -84,7 +84,7 @@ namespace Dorletia.OnedriveModule
         }
         internal List<DBItem> GetAllFromIteration(string iterationPath)
         {
-            string query = $"SELECT * FROM FileFolder WHERE destinationPath LIKE '{iterationPath}\\%' ORDER BY dateTime DESC;";
+            string query = $"SELECT * FROM FileFolder WHERE destinationPath LIKE '{PathManager.Combine(iterationPath, "%")}' ORDER BY dateTime DESC;";
             return ExecuteQuery(query, new List<DBItem>(), _MapDBItems);
         }
         internal void DeleteInTable(string path)

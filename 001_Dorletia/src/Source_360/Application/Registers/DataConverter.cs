@@ -21,7 +21,7 @@ namespace Dorletia.OnedriveModule.Registers
         /// <returns> The HTML page </returns>
         public static string ChannelMessages_To_HTML(Dictionary<ChatMessage, List<ChatMessage>> message_replies)
         {
-            var doc_template = File.ReadAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\utilityfiles\\PostsSectionTemplate.html", Encoding.Unicode);
+            var doc_template = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "utilityfiles", "PostsSectionTemplate.html"), Encoding.Unicode);
             string doc_cnt = "";
 
             foreach (var message_reply in message_replies)
@@ -117,7 +117,7 @@ namespace Dorletia.OnedriveModule.Registers
         /// <returns>The HTML page</returns>
         public static string ChatMessages_To_HTML(List<ChatMessage> messages, string receiverDisplayName)
         {
-            var doc_template = File.ReadAllText(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\utilityfiles\\ChatTemplate.html", Encoding.Unicode);
+            var doc_template = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "utilityfiles", "ChatTemplate.html"), Encoding.Unicode);
             string doc_body = "";
 
             foreach (var message in messages)
@@ -319,7 +319,7 @@ namespace Dorletia.OnedriveModule.Registers
 
         private static string _WriteAttachments(ChatMessageAttachment attachment)
         {
-            var iconImgBytes = File.ReadAllBytes(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\utilityfiles\\attachments_icon.jpg");
+            var iconImgBytes = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "utilityfiles", "attachments_icon.jpg"));
             string iconImg = Convert.ToBase64String(iconImgBytes);
             string img = "<img src=\"data:image/png;base64," + iconImg + "\" class=\"attIcon\">";
             var attachmentOnDrive = Utils.Get(attachment.Name, StatusIniFile.PROGRESS_CurrentTeam == null ? FileFolderEntityType.Chat : FileFolderEntityType.Channel);

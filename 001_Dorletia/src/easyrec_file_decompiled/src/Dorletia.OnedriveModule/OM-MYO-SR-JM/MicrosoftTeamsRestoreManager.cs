@@ -21,16 +21,17 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 
 		protected override ResultValue FillQueueTask()
 		{
+			string s = PathManager.GetSeparator(settings.RESTORE_iterationPath);
 			List<DBItem> items = settings.RESTORE_rebuildFullCopy ? varglobal.dbManager.GetAll((team != null) ? (string.Concat(new string[]
 			{
 				"_",
 				settings.BACKUP_idBackup,
-				"\\Teams\\",
+				s + "Teams" + s,
 				team.DisplayName,
-				"\\",
+				s,
 				channel.DisplayName,
-				"\\"
-			})) : ("_" + settings.BACKUP_idBackup + "\\Users\\" + user.Mail + "\\")) : varglobal.dbManager.GetAllFromIteration(settings.RESTORE_iterationPath);
+				s
+			})) : ("_" + settings.BACKUP_idBackup + s + "Users" + s + user.Mail + s)) : varglobal.dbManager.GetAllFromIteration((team != null) ? PathManager.Combine(settings.RESTORE_iterationPath, "Teams", team.DisplayName, channel.DisplayName) : PathManager.Combine(settings.RESTORE_iterationPath, "Users", user.Mail));
 			if (!items.Any<DBItem>())
 			{
 				return ResultValue.OK;
@@ -126,9 +127,10 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 
 		private string _GetDestinationPathForSPResource(string localPath)
 		{
+			string s = PathManager.GetSeparator(localPath);
 			string relativeSPpath = localPath.Split(new string[]
 			{
-				StatusIniFile.PROGRESS_CurrentTeam.DisplayName + "\\" + StatusIniFile.PROGRESS_CurrentChannel.DisplayName + "\\Files\\"
+				StatusIniFile.PROGRESS_CurrentTeam.DisplayName + s + StatusIniFile.PROGRESS_CurrentChannel.DisplayName + s + "Files" + s
 			}, StringSplitOptions.None)[1];
 			return PathManager.Combine(new string[]
 			{
@@ -250,9 +252,9 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 		{
 			if (this.team != null)
 			{
-				return this.settings.ITERATION_iterationFolderPath + "\\Teams\\" + this.team.DisplayName + "\\" + this.channel.DisplayName;
+				return PathManager.Combine(this.settings.ITERATION_iterationFolderPath, "Teams", this.team.DisplayName, this.channel.DisplayName);
 			}
-			return this.settings.ITERATION_iterationFolderPath + "\\Users\\" + this.user.Mail;
+			return PathManager.Combine(this.settings.ITERATION_iterationFolderPath, "Users", this.user.Mail);
 		}
 
 		private Team team;

@@ -53,7 +53,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             else
             {
                 this.teamPath = PathManager.Combine(settings.ITERATION_iterationFolderPath, "Teams", team.DisplayName);
-                this.channelPath = teamPath + $@"\{channel.DisplayName}";
+                this.channelPath = PathManager.Combine(teamPath, channel.DisplayName);
             }
         }
 
@@ -212,7 +212,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                 }
                 else
                 {
-                    bool found = !_JustDownloaded(FileFolderEntity.GetLocalFile(userChatPath + @"\" + chat_and_members.Key.Topic + ".ini", 0, DateTime.Now));
+                    bool found = !_JustDownloaded(FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, chat_and_members.Key.Topic + ".ini"), 0, DateTime.Now));
                     if (found)
                     {
                         FileFolderEntity res2 = FileFolderEntity.GetUserChat(user.Id, user.DisplayName, chat_and_members.Key, messages, chat_and_members.Value, chat_and_members.Key.LastUpdatedDateTime.Value.DateTime);
@@ -261,12 +261,12 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             {
                 case FileFolderEntityType.MT_PostSection:
                     {
-                        FileFolderEntity res_local_post = FileFolderEntity.GetLocalFile(channelPath + @"\Posts.ini", 0, DateTime.Now);
+                        FileFolderEntity res_local_post = FileFolderEntity.GetLocalFile(PathManager.Combine(channelPath, "Posts.ini"), 0, DateTime.Now);
                         return new FileFolderPair(sourceRes, res_local_post);
                     }
                 case FileFolderEntityType.MT_UserChat:
                     {
-                        FileFolderEntity res_local_chat = FileFolderEntity.GetLocalFile(userChatPath + @"\" + sourceRes.chat.Topic + ".ini", 0, DateTime.Now);
+                        FileFolderEntity res_local_chat = FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, sourceRes.chat.Topic + ".ini"), 0, DateTime.Now);
                         return new FileFolderPair(sourceRes, res_local_chat);
                     }
                 case FileFolderEntityType.SP_File:
@@ -359,9 +359,9 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
         protected override string _GetCurrentItemPath()
         {
             if (team != null)
-                return $@"{settings.ITERATION_iterationFolderPath}\Teams\{team.DisplayName}\{channel.DisplayName}";
+                return PathManager.Combine(settings.ITERATION_iterationFolderPath, "Teams", team.DisplayName, channel.DisplayName);
             else
-                return $@"{settings.ITERATION_iterationFolderPath}\Users\{user.Mail}";
+                return PathManager.Combine(settings.ITERATION_iterationFolderPath, "Users", user.Mail);
         }
     }
 }
