@@ -8,10 +8,10 @@ namespace Dorletia.OnedriveModule
 {
     public class OneDriveHelper
     {
-        Onedrive onedrive;
+        OneDrive onedrive;
         private Dictionary<string, string> path_id = new Dictionary<string, string>();
 
-        public OneDriveHelper(Onedrive onedrive)
+        public OneDriveHelper(OneDrive onedrive)
         {
 
             this.onedrive = onedrive;
@@ -77,7 +77,9 @@ namespace Dorletia.OnedriveModule
         {
            var datestring= res.Type == OneDriveResourceTypes.otFile ? res.ModifiedTime : res.CreatedTime ;
             var datetime = DateTime.Parse(datestring, null, DateTimeStyles.RoundtripKind);
-            return new FileFolderEntity(res.Id, res.Path.Remove(0, 1), res.Type == OneDriveResourceTypes.otFile,new byte[0], res.Size, datetime);
+            return res.Type == OneDriveResourceTypes.otFile
+                ? FileFolderEntity.GetOneDriveFile(res.Id, res.Path.Remove(0, 1), res.WebURL, res.Size, datetime)
+                : FileFolderEntity.GetOneDriveFolder(res.Id, res.Path.Remove(0, 1), res.WebURL, datetime);
          
         }
 

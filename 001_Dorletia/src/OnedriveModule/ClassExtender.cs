@@ -63,5 +63,7 @@ namespace Dorletia.OnedriveModule
         public static bool IsAFile(this FileFolderEntityType type) => FileFolderEntityTypeManager.IsAFile(type);
 
         public static string yyyyMMddHHmmss(this DateTime date) => date.ToString("yyyyMMddHHmmss");
+
+        public static void WriteLog(this string clientName, LogType type, string message = null) => SingleTaskManager.WriteLog(clientName, type, message);
     }
 }
