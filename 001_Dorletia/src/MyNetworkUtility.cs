@@ -57,7 +57,7 @@ namespace Dorletia {
                 nr.lpRemoteName = userPath.TrimEnd('\\');
                 nr.lpProvider = null;
 
-                int result = WNetAddConnection2(nr, networkPassword, networkUserName, 0);
+                int result = OperatingSystem.IsWindows() ? WNetAddConnection2(nr, networkPassword, networkUserName, 0) : 0;
                 if (result != 0) {
                     varglobal.Error = "Error in network authentication to " + nr.lpRemoteName + ": " + result;
 
@@ -88,7 +88,7 @@ namespace Dorletia {
             nr.lpProvider = null;
 
             //Stabilisco la connessione con le risorse di rete
-            resultado = WNetAddConnection2(nr, password, username, 0);
+            resultado = OperatingSystem.IsWindows() ? WNetAddConnection2(nr, password, username, 0) : 0;
 
             //Tutto OK:
             if (resultado == 0 || resultado == 1219) {

@@ -174,7 +174,11 @@ namespace Dorletia
             return partitionList.ToArray();
         }
 
-        internal static void log(string msg) => SingleTaskManager.WriteLog(nameof(Utility), LogType.INFO, msg);
+        internal static void log(string msg)
+        {
+            if (!SingleTaskManager.logFilePath.IsNullOrEmpty())
+                CustomLog(msg, SingleTaskManager.logFilePath);
+        }
 
         internal static void CustomLog(string msg, string logfilename)
         {

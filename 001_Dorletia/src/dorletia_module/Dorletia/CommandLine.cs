@@ -17,7 +17,7 @@ namespace Dorletia
 
         private static string _commandLine_lowercase = null;
 
-        private static string FindParameter(string parameterName)
+        internal static string FindParameter(string parameterName)
         {
             if (_commandLine_lowercase == null)
                 _commandLine_lowercase = Environment.CommandLine.ToLower();

@@ -6,7 +6,6 @@ namespace FenteVio
     using System.Linq;
     using System.Management;
     using System.Reflection;
-    using System.Runtime.Remoting.Messaging;
     using System.Runtime.InteropServices;
     using System.Text.RegularExpressions;
     using System.Threading;
@@ -184,7 +183,7 @@ namespace FenteVio
                 int maxset = 2;
 
                 destinationPath = destinationPath.TrimEnd(@"\".ToCharArray());
-                mainBackupFolder = destinationPath + @"\" + vmName;
+                mainBackupFolder = Path.Combine(destinationPath, vmName);
                 if (!Directory.Exists(mainBackupFolder))
                 {
                     Utility.log("Creating backup directory...");
@@ -557,16 +556,16 @@ namespace FenteVio
                     // Need to remove "\\"+"?\Volume{" from the path and then build JunctionPath for virtual hard disk file
                     var cleanPath = volSet[cnt].SnapshotProperties.OriginalVolumeName.Replace("\\\\?\\Volume{", "").TrimEnd('\\').TrimEnd('}');
 
-                    varglobal.mklinkPathList.Add(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath);
+                    varglobal.mklinkPathList.Add(Path.Combine(varglobal.tempFolder, cleanPath));
 
-                    if (Directory.Exists(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath))
+                    if (Directory.Exists(Path.Combine(varglobal.tempFolder, cleanPath)))
                     {
-                        Directory.Delete(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, true);
+                        Directory.Delete(Path.Combine(varglobal.tempFolder, cleanPath), true);
                     }
 
                     Utility.log(string.Format("Creating link for: {0} - {1}", varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, vol.SnapshotProperties.SnapshotDeviceObject));
-                    Utility.MKLink(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, volSet[cnt].SnapshotProperties.SnapshotDeviceObject, Utility.SYMBOLIC_LINK_FLAG.Directory);
-                    varglobal.VolumeVss.Add(volSet[cnt].Path, varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath);
+                    Utility.MKLink(Path.Combine(varglobal.tempFolder, cleanPath), volSet[cnt].SnapshotProperties.SnapshotDeviceObject, Utility.SYMBOLIC_LINK_FLAG.Directory);
+                    varglobal.VolumeVss.Add(volSet[cnt].Path, Path.Combine(varglobal.tempFolder, cleanPath));
                     cnt++;
                 }
 
@@ -574,14 +573,14 @@ namespace FenteVio
                 {
                     // For configuration it would be better to use overwrite copy. Because anyway the expected result is to keep and overwrite both in differential and incremental
                     var vol = Path.GetPathRoot(cfg);
-                    varglobal.vmConfig_vssPaths.Add(cfg.Replace(vol.TrimEnd(@"\".ToCharArray()), varglobal.VolumeVss[vol.ToUpper()]));
+                    varglobal.vmConfig_vssPaths.Add(Path.Join(varglobal.VolumeVss[vol.ToUpper()], cfg.Substring(vol.TrimEnd(@"\".ToCharArray()).Length)));
                 }
 
                 if (backupType != "F")
                 {
                     #region Snapshot
                     // CONFIG INI - First of all copy initialization file (is small)
-                    var vhdCfgMainBackupFolder = bkpFolder + @"\Virtual Machines";
+                    var vhdCfgMainBackupFolder = Path.Combine(bkpFolder, "Virtual Machines");
                     Utility.log("Creating backup configuration subdirectory: " + vhdCfgMainBackupFolder);
                     Directory.CreateDirectory(vhdCfgMainBackupFolder);
                     Utility.log("Subdirectory created successfully.");
@@ -596,7 +595,7 @@ namespace FenteVio
 
                             var copier = new CustomFileCopier(
                                 file,
-                                vhdCfgMainBackupFolder + @"\" + Path.GetFileName(file));
+                                Path.Combine(vhdCfgMainBackupFolder, Path.GetFileName(file)));
                             Task.Run(() => copier.Copy(abortTokenSource.Token), abortTokenSource.Token).Wait();
 
                             varglobal.ProcessedFiles++;
@@ -612,7 +611,7 @@ namespace FenteVio
                 }
                 else
                 {
-                    var vhdCfgMainBackupFolder = bkpFolder + @"\Virtual Machines";
+                    var vhdCfgMainBackupFolder = Path.Combine(bkpFolder, "Virtual Machines");
                     if (!Directory.Exists(vhdCfgMainBackupFolder))
                     {
                         Utility.log("Creating backup configuration subdirectory: " + vhdCfgMainBackupFolder);
@@ -631,7 +630,7 @@ namespace FenteVio
 
                             var copier = new CustomFileCopier(
                                 file,
-                                vhdCfgMainBackupFolder + @"\" + Path.GetFileName(file));
+                                Path.Combine(vhdCfgMainBackupFolder, Path.GetFileName(file)));
                             Task.Run(() => copier.CopyOverwrite(abortTokenSource.Token), abortTokenSource.Token).Wait();
 
                             varglobal.ProcessedFiles++;
@@ -707,7 +706,7 @@ namespace FenteVio
                 }
 
                 // Generate vhd main folder
-                var vhdMainBackupFolder = bkpFolder + @"\Virtual Hard Disks";
+                var vhdMainBackupFolder = Path.Combine(bkpFolder, "Virtual Hard Disks");
                 if (!Directory.Exists(vhdMainBackupFolder))
                 {
                     Utility.log("Creating backup disks subdirectory: " + vhdMainBackupFolder);
@@ -915,7 +914,7 @@ namespace FenteVio
                         Guid nondeletedSnapshotID;
                         backupComponent.DeleteSnapshots(guid, 2, true, out deleted, out nondeletedSnapshotID);
                         varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
-                        Marshal.ReleaseComObject(backupComponent);
+                        if (Marshal.IsComObject(backupComponent)) Marshal.ReleaseComObject(backupComponent);
                         Utility.log("Snapshots deleted successfully.");
                         varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
                     }
@@ -1046,7 +1045,7 @@ namespace FenteVio
                 Utility.log("Copying file: " + vhd + " - Destination: " + vhdMainBackupFolder + @"\" + Path.GetFileName(vhd));
                 var copier = new CustomFileCopier(
                     vhd,
-                    vhdMainBackupFolder + @"\" + Path.GetFileName(vhd));
+                    Path.Combine(vhdMainBackupFolder, Path.GetFileName(vhd)));
                 Task.Run(() => copier.CopyOverwrite(abortTokenSource.Token), abortTokenSource.Token).Wait();
                 varglobal.ProcessedFiles++;
                 varglobal.ProcessedFilesList.Add(vhdMainBackupFolder + @"\" + Path.GetFileName(vhd));
@@ -1060,7 +1059,7 @@ namespace FenteVio
                     Utility.log("Copying file: " + vhd + ".rct - Destination: " + vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".rct");
                     copier = new CustomFileCopier(
                         vhd + ".rct",
-                        vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".rct");
+                        Path.Combine(vhdMainBackupFolder, Path.GetFileName(vhd) + ".rct"));
                     Task.Run(() => copier.CopyOverwrite(abortTokenSource.Token), abortTokenSource.Token).Wait();
                     varglobal.ProcessedFiles++;
                     varglobal.ProcessedFilesList.Add(vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".rct");
@@ -1072,7 +1071,7 @@ namespace FenteVio
                     Utility.log("Copying file: " + vhd + ".mrt - Destination: " + vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".mrt");
                     copier = new CustomFileCopier(
                         vhd + ".mrt",
-                        vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".mrt");
+                        Path.Combine(vhdMainBackupFolder, Path.GetFileName(vhd) + ".mrt"));
                     copier.CopyOverwrite();
                     varglobal.ProcessedFiles++;
                     varglobal.ProcessedFilesList.Add(vhdMainBackupFolder + @"\" + Path.GetFileName(vhd) + ".mrt");
@@ -1095,7 +1094,7 @@ namespace FenteVio
             {
                 if (File.Exists(varglobal.vmVhdFiles[i] + ".rct"))
                 {
-                    var destPath = vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]) + ".rct";
+                    var destPath = Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i]) + ".rct");
                     Utility.log("Copying file: " + varglobal.vmVhdFiles[i] + ".rct - Destination: " + destPath);
                     var copier = new CustomFileCopier(
                         varglobal.vmVhdFiles[i] + ".rct",
@@ -1112,7 +1111,7 @@ namespace FenteVio
 
                 if (File.Exists(varglobal.vmVhdFiles[i] + ".mrt"))
                 {
-                    var destPath = vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]) + ".mrt";
+                    var destPath = Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i]) + ".mrt");
                     Utility.log("Copying file: " + varglobal.vmVhdFiles[i] + ".mrt - Destination: " + destPath);
                     var copier = new CustomFileCopier(
                         varglobal.vmVhdFiles[i] + ".mrt",
@@ -1148,7 +1147,7 @@ namespace FenteVio
 
                 // Write INI with Virtual Hard Disk Setting Data
                 IniFile idFile = new IniFile(
-                    vhdMainBackupFolder + @"\" + virtualDiskId + ".ictm", true);
+                    Path.Combine(vhdMainBackupFolder, virtualDiskId + ".ictm"), true);
                 idFile.IniWriteValue("DISK", "VirtualDiskId", vhdSetting.VirtualDiskId);
                 idFile.IniWriteValue("DISK", "MaxInternalSize", vhdSetting.MaxInternalSize.ToString());
                 idFile.IniWriteValue("DISK", "BlockSize", vhdSetting.BlockSize.ToString());
@@ -1183,7 +1182,7 @@ namespace FenteVio
                 if (Path.GetExtension(varglobal.vmVhdFiles[i]).ToUpper() == ".VHD")
                 {
                     using IperiusVDL.Vhd.Disk vhdOpen = new(varglobal.vmVhdFiles[i], FileAccess.Read);
-                    using FileStream fsCopying = new(vhdMainBackupFolder + @"\" + virtualDiskId + ".ibct", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                    using FileStream fsCopying = new(Path.Combine(vhdMainBackupFolder, virtualDiskId + ".ibct"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
 
                     varglobal.ini.IniWriteValue("BACKUP", "CurrentFile", vhdMainBackupFolder + @"\" + virtualDiskId + ".ibct");
 
@@ -1212,7 +1211,7 @@ namespace FenteVio
                             byte[] buffer = new byte[varglobal.DiffCopyBufferSize];
                             int byteGot = 0;
 
-                            int byteToGet = (int)Math.Min(buffer.Length, diffs.ChangedByteLengths[d] - partialCopied);
+                            int byteToGet = (int)Math.Min((ulong)buffer.Length, diffs.ChangedByteLengths[d] - partialCopied);
                             byteGot = vhdOpen.Content.Read(buffer, 0, byteToGet);
 
                             fsCopying.Write(buffer, 0, byteGot);
@@ -1231,7 +1230,7 @@ namespace FenteVio
                 else // Assume .VHDX
                 {
                     using IperiusVDL.Vhdx.Disk vhdOpen = new(varglobal.vmVhdFiles[i], FileAccess.Read);
-                    using FileStream fsCopying = new(vhdMainBackupFolder + @"\" + virtualDiskId + ".ibct", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                    using FileStream fsCopying = new(Path.Combine(vhdMainBackupFolder, virtualDiskId + ".ibct"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
 
                     varglobal.ini.IniWriteValue("BACKUP", "CurrentFile", vhdMainBackupFolder + @"\" + virtualDiskId + ".ibct");
 
@@ -1260,7 +1259,7 @@ namespace FenteVio
                             byte[] buffer = new byte[varglobal.DiffCopyBufferSize];
                             int byteGot = 0;
 
-                            int byteToGet = (int)Math.Min(buffer.Length, diffs.ChangedByteLengths[d] - partialCopied);
+                            int byteToGet = (int)Math.Min((ulong)buffer.Length, diffs.ChangedByteLengths[d] - partialCopied);
                             byteGot = vhdOpen.Content.Read(buffer, 0, byteToGet);
                             fsCopying.Write(buffer, 0, byteGot);
 
@@ -1302,7 +1301,7 @@ namespace FenteVio
                     // Copy changes file
                     if (File.Exists(varglobal.vmVhdFiles[i] + ".rct"))
                     {
-                        var destPath = vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]) + ".rct";
+                        var destPath = Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i]) + ".rct");
                         Utility.log("Copying file: " + varglobal.vmVhdFiles[i] + ".rct - Destination: " + destPath);
                         var copier = new CustomFileCopier(
                             varglobal.vmVhdFiles[i] + ".rct",
@@ -1316,7 +1315,7 @@ namespace FenteVio
                     // Copy mrt file for vhdx
                     if (File.Exists(varglobal.vmVhdFiles[i] + ".mrt"))
                     {
-                        var destPath = vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]) + ".mrt";
+                        var destPath = Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i]) + ".mrt");
                         Utility.log("Copying file: " + varglobal.vmVhdFiles[i] + ".mrt - Destination: " + destPath);
                         var copier = new CustomFileCopier(
                             varglobal.vmVhdFiles[i] + ".mrt",
@@ -1347,7 +1346,7 @@ namespace FenteVio
 
                     // Write INI with Virtual Hard Disk Setting Data
                     IniFile idFile = new IniFile(
-                        vhdMainBackupFolder + @"\" + virtualDiskId + ".ictm", true);
+                        Path.Combine(vhdMainBackupFolder, virtualDiskId + ".ictm"), true);
                     idFile.IniWriteValue("DISK", "VirtualDiskId", vhdSetting.VirtualDiskId);
                     idFile.IniWriteValue("DISK", "MaxInternalSize", vhdSetting.MaxInternalSize.ToString());
                     idFile.IniWriteValue("DISK", "BlockSize", vhdSetting.BlockSize.ToString());
@@ -1379,7 +1378,7 @@ namespace FenteVio
                     if (Path.GetExtension(varglobal.vmVhdFiles[i].ToUpper()) == ".VHD")
                     {
                         using IperiusVDL.Vhd.Disk vhdOpen = new(varglobal.vmVhdFiles[i], FileAccess.Read);
-                        using IperiusVDL.Vhd.Disk vhdCopying = new(vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]), FileAccess.ReadWrite);
+                        using IperiusVDL.Vhd.Disk vhdCopying = new(Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i])), FileAccess.ReadWrite);
 
                         Utility.log("Patching file: " + vhdMainBackupFolder + @"\" + virtualDiskId + ".vhdx");
                         varglobal.ini.IniWriteValue("BACKUP", "CurrentFile", vhdMainBackupFolder + @"\" + virtualDiskId + ".vhdx");
@@ -1409,7 +1408,7 @@ namespace FenteVio
                                 byte[] buffer = new byte[varglobal.DiffCopyBufferSize];
                                 int byteGot = 0;
 
-                                int byteToGet = (int)Math.Min(buffer.Length, diffs.ChangedByteLengths[d] - partialPatched);
+                                int byteToGet = (int)Math.Min((ulong)buffer.Length, diffs.ChangedByteLengths[d] - partialPatched);
                                 byteGot = vhdOpen.Content.Read(buffer, 0, byteToGet);
                                 vhdCopying.Content.Write(buffer, 0, byteGot);
 
@@ -1429,7 +1428,7 @@ namespace FenteVio
                     else
                     {
                         using IperiusVDL.Vhdx.Disk vhdOpen = new(varglobal.vmVhdFiles[i], FileAccess.Read);
-                        using IperiusVDL.Vhdx.Disk vhdCopying = new(vhdMainBackupFolder + @"\" + Path.GetFileName(varglobal.vmVhdFiles[i]), FileAccess.ReadWrite);
+                        using IperiusVDL.Vhdx.Disk vhdCopying = new(Path.Combine(vhdMainBackupFolder, Path.GetFileName(varglobal.vmVhdFiles[i])), FileAccess.ReadWrite);
 
                         Utility.log("Patching file: " + vhdMainBackupFolder + @"\" + virtualDiskId + ".vhdx");
                         varglobal.ini.IniWriteValue("BACKUP", "CurrentFile", vhdMainBackupFolder + @"\" + virtualDiskId + ".vhdx");
@@ -1459,7 +1458,7 @@ namespace FenteVio
                                 byte[] buffer = new byte[varglobal.DiffCopyBufferSize];
                                 int byteGot = 0;
 
-                                int byteToGet = (int)Math.Min(buffer.Length, diffs.ChangedByteLengths[d] - partialPatched);
+                                int byteToGet = (int)Math.Min((ulong)buffer.Length, diffs.ChangedByteLengths[d] - partialPatched);
                                 byteGot = vhdOpen.Content.Read(buffer, 0, byteToGet);
                                 vhdCopying.Content.Write(buffer, 0, byteGot);
 
@@ -1635,13 +1634,13 @@ namespace FenteVio
 
                         if (string.IsNullOrEmpty(defaultExternalDataRoot))
                         {
-                            var publicDocsFolder = varglobal.defaultPublicDocumentsFolder + @"\Hyper-V";
-                            destinationPath = publicDocsFolder + @"\" + replicaName;
+                            var publicDocsFolder = Path.Combine(varglobal.defaultPublicDocumentsFolder, "Hyper-V");
+                            destinationPath = Path.Combine(publicDocsFolder, replicaName);
                             Utility.log("Default restore folder: " + publicDocsFolder);
                         }
                         else
                         {
-                            destinationPath = defaultExternalDataRoot.TrimEnd(@"\".ToCharArray()) + @"\" + replicaName;
+                            destinationPath = Path.Combine(defaultExternalDataRoot, replicaName);
 
                             Win32_Process win32Process = new Win32_Process(ScopeCimV2);
                             win32Process.Create("cmd.exe /c md \"" + destinationPath.Replace("\"", "") + "\"", null, null);
@@ -1962,16 +1961,16 @@ namespace FenteVio
                     // Need to remove "\\"+"?\Volume{" from the path and then build JunctionPath for virtual hard disk file
                     var cleanPath = volSet[cnt].SnapshotProperties.OriginalVolumeName.Replace("\\\\?\\Volume{", "").TrimEnd('\\').TrimEnd('}');
 
-                    varglobal.mklinkPathList.Add(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath);
+                    varglobal.mklinkPathList.Add(Path.Combine(varglobal.tempFolder, cleanPath));
 
-                    if (Directory.Exists(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath))
+                    if (Directory.Exists(Path.Combine(varglobal.tempFolder, cleanPath)))
                     {
-                        Directory.Delete(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, true);
+                        Directory.Delete(Path.Combine(varglobal.tempFolder, cleanPath), true);
                     }
 
                     Utility.log(string.Format("Creating link for: {0} - {1}", varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, vol.SnapshotProperties.SnapshotDeviceObject));
-                    Utility.MKLink(varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath, volSet[cnt].SnapshotProperties.SnapshotDeviceObject, Utility.SYMBOLIC_LINK_FLAG.Directory);
-                    varglobal.VolumeVss.Add(volSet[cnt].Path, varglobal.tempFolder.TrimEnd(@"\".ToCharArray()) + @"\" + cleanPath);
+                    Utility.MKLink(Path.Combine(varglobal.tempFolder, cleanPath), volSet[cnt].SnapshotProperties.SnapshotDeviceObject, Utility.SYMBOLIC_LINK_FLAG.Directory);
+                    varglobal.VolumeVss.Add(volSet[cnt].Path, Path.Combine(varglobal.tempFolder, cleanPath));
                     cnt++;
                 }
 
@@ -1980,7 +1979,7 @@ namespace FenteVio
                 {
                     // For configuration it would be better to use overwrite copy. Because anyway the expected result is to keep and overwrite both in differential and incremental
                     var vol = Path.GetPathRoot(cfg);
-                    varglobal.vmConfig_vssPaths.Add(cfg.Replace(vol.TrimEnd(@"\".ToCharArray()), varglobal.VolumeVss[vol.ToUpper()]));
+                    varglobal.vmConfig_vssPaths.Add(Path.Join(varglobal.VolumeVss[vol.ToUpper()], cfg.Substring(vol.TrimEnd(@"\".ToCharArray()).Length)));
                 }
 
 
@@ -1988,7 +1987,7 @@ namespace FenteVio
                 {
                     #region Snapshot
                     // CONFIG INI - First of all copy initialization file (is small)
-                    var vhdCfgMainBackupFolder = bkpFolder + @"\Virtual Machines";
+                    var vhdCfgMainBackupFolder = Path.Combine(bkpFolder, "Virtual Machines");
                     Utility.log("Creating backup configuration subdirectory: " + vhdCfgMainBackupFolder);
 
                     if (!Directory.Exists(vhdCfgMainBackupFolder))
@@ -2009,7 +2008,7 @@ namespace FenteVio
 
                             var copier = new CustomFileCopier(
                                 file,
-                                vhdCfgMainBackupFolder + @"\" + Path.GetFileName(file));
+                                Path.Combine(vhdCfgMainBackupFolder, Path.GetFileName(file)));
                             Task.Run(() => copier.CopyOverwrite(abortTokenSource.Token), abortTokenSource.Token).Wait();
 
                             varglobal.ProcessedFiles++;
@@ -2026,7 +2025,7 @@ namespace FenteVio
                 }
                 else
                 {
-                    var vhdCfgMainBackupFolder = bkpFolder + @"\Virtual Machines";
+                    var vhdCfgMainBackupFolder = Path.Combine(bkpFolder, "Virtual Machines");
                     if (!Directory.Exists(vhdCfgMainBackupFolder))
                     {
                         Utility.log("Creating backup configuration subdirectory: " + vhdCfgMainBackupFolder);
@@ -2045,7 +2044,7 @@ namespace FenteVio
 
                             var copier = new CustomFileCopier(
                                 file,
-                                vhdCfgMainBackupFolder + @"\" + Path.GetFileName(file));
+                                Path.Combine(vhdCfgMainBackupFolder, Path.GetFileName(file)));
                             Task.Run(() => copier.CopyOverwrite(abortTokenSource.Token), abortTokenSource.Token).Wait();
 
                             varglobal.ProcessedFiles++;
@@ -2122,7 +2121,7 @@ namespace FenteVio
                 }
 
                 // Generate vhd main folder
-                var vhdMainBackupFolder = bkpFolder + @"\Virtual Hard Disks";
+                var vhdMainBackupFolder = Path.Combine(bkpFolder, "Virtual Hard Disks");
                 if (!Directory.Exists(vhdMainBackupFolder))
                 {
                     Utility.log("Creating backup disks subdirectory: " + vhdMainBackupFolder);
@@ -2401,7 +2400,7 @@ namespace FenteVio
                         Guid nondeletedSnapshotID;
                         backupComponent.DeleteSnapshots(guid, 2, true, out deleted, out nondeletedSnapshotID);
                         varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
-                        Marshal.ReleaseComObject(backupComponent);
+                        if (Marshal.IsComObject(backupComponent)) Marshal.ReleaseComObject(backupComponent);
                         Utility.log("Snapshots deleted successfully.");
                         varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
                     }

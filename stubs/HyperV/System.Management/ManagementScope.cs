@@ -1,0 +1,41 @@
+// Stand-in for System.Management's ConnectionOptions, ManagementScope and ManagementPath (the real package
+// throws PlatformNotSupportedException on Linux). A scope names a fake Hyper-V host by its server name.
+namespace System.Management
+{
+    public class ConnectionOptions
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string Authority { get; set; }
+    }
+
+    public class ManagementScope
+    {
+        public ManagementScope(string path) : this(path, null)
+        {
+        }
+
+        public ManagementScope(string path, ConnectionOptions options)
+        {
+            // \\server\root\namespace
+            var parts = path.TrimStart('\\').Split('\\', 2);
+            Server = parts[0];
+            NamespacePath = parts.Length > 1 ? parts[1] : "";
+            Options = options;
+        }
+
+        internal string Server { get; private set; }
+        internal string NamespacePath { get; private set; }
+        internal ConnectionOptions Options { get; private set; }
+    }
+
+    public class ManagementPath
+    {
+        public string Server { get; set; }
+        public string NamespacePath { get; set; }
+        public string ClassName { get; set; }
+
+        /// <summary>Object path: \\server\namespace:Class.Key="value" (Class alone for a class path).</summary>
+        public string Path { get; internal set; }
+    }
+}
