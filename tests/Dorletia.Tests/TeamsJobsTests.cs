@@ -1,7 +1,6 @@
 using Dorletia.OnedriveModule;
 using Dorletia.OnedriveModule.Registers;
 using Microsoft.Graph.Models;
-using System.Collections.Generic;
 using System;
 using System.IO;
 using System.Linq;
@@ -15,7 +14,7 @@ namespace Dorletia.Tests
 
         /// <summary>
         /// Two teams (Sales: General with a post, a reply and an attachment, and Deals; Support: General), their sites
-        /// with the channels' files, and two users with a chat each (and one together).
+        /// with the channels' files, and two users in a chat (Anna's message has a file of her OneDrive).
         /// </summary>
         static M365Lab TwoTeams()
         {
