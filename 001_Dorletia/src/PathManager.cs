@@ -157,7 +157,7 @@ namespace Dorletia.OnedriveModule
             {
                 if (results.Count() == 0)
                 {
-                    next = folder;
+                    next = path.StartsWith("/") ? "/" + folder : folder;
                 }
                 else
                 {

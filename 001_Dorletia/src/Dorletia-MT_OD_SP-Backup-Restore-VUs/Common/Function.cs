@@ -59,7 +59,7 @@ namespace Dorletia.OnedriveModule
             }
             settings = new JobIbiFileReader().Get_Backup_Settings();
 
-            string sqliteDB_full_path = projectFolder + "\\" + settings.BACKUP_idBackup + ".db";
+            string sqliteDB_full_path = PathManager.Combine(projectFolder, settings.BACKUP_idBackup + ".db");
 
             if (!destination.CreateFile(sqliteDB_full_path, FileFolderEntityType.FN_File, Array.Empty<byte>(), null))
             {

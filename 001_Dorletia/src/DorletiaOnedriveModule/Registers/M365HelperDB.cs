@@ -195,8 +195,8 @@ namespace Dorletia.OnedriveModule.Registers
         public ExchangeAccountType GetExchangeAccountType(string email)
         {
             long exchangeAccountType = ExecuteQuery($"SELECT exchangeAccountType FROM {USERS_TABLE} WHERE email={_Q(email)};",
-                                                    -1L, _MapScalarLong);
-            return (ExchangeAccountType)exchangeAccountType;
+                                                    -1L, reader => reader.Read() && !reader.IsDBNull(0) ? reader.GetInt64(0) : -1L);
+            return exchangeAccountType < 0 ? ExchangeAccountType.Unknown : (ExchangeAccountType)exchangeAccountType;
         }
 
         public string GetEmailForImpersonation(string email)
@@ -250,6 +250,7 @@ namespace Dorletia.OnedriveModule.Registers
             {
                 return null;
             }
+            Wait(); // the user has just been recorded asynchronously: read it back after the write
 
             return new Exchange365Pair(user.Id, email, GetEmailForImpersonation(email), GetExchangeAccountType(email));
         }

@@ -208,11 +208,11 @@ namespace Dorletia
                 Outputfile = outputFile,
                 TempFolder = tempFolder,
                 UseTracing = Parse(useTracing, false),
-                DestinationPath = command.ToUpper() == "BACKUP" ? folder.TrimStart('/').TrimEnd('/').TrimEnd('\\') : destinationPath.TrimStart('/').TrimEnd('/').TrimEnd('\\'),
+                DestinationPath = command.ToUpper() == "BACKUP" ? TrimPath(folder) : TrimPath(destinationPath),
                 AccountsFilePath = accountsFilePath.TrimEnd('|'),
                 OrgPath = orgPath.TrimEnd('\\'),
                 RestoreFolder = restoreFolder,
-                Folder = folder.TrimStart('/').TrimEnd('/').TrimEnd('\\'),
+                Folder = TrimPath(folder),
                 Accounts = accountsList,
                 Sites = Parse(sitesCollections, sitesCollectionsFilePath, '|'),
                 Teams = Parse(teams, teamsFilePath, '|'),
@@ -250,9 +250,15 @@ namespace Dorletia
                 IncludeSentItems = Parse(FindParameter("includesentitems"), true),
                 IncludeTasks = Parse(FindParameter("includetasks"), true),
                 ExchangeVersion = exchangeVersion,
-                ItemGuid = !itemGuid.IsNullOrEmpty() ? itemGuid : statusFilename.GetParent().Split('\\').Last()
+                ItemGuid = !itemGuid.IsNullOrEmpty() ? itemGuid : statusFilename.GetParent().Split('\\', '/').Last()
             };
             return new KeyValuePair<Command365, string>(command365, command);
+        }
+
+        /// <summary>A path without the separators at its ends; a leading '/' stays on Linux, where it is the root.</summary>
+        private static string TrimPath(string path)
+        {
+            return (OperatingSystem.IsWindows() ? path.TrimStart('/') : path).TrimEnd('/').TrimEnd('\\');
         }
 
         private static int Parse(string inputValue, int defaultValue)
