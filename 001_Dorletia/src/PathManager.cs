@@ -269,7 +269,7 @@ namespace Dorletia.OnedriveModule
 
         public static string GetEMLInnerParentPath(string emlPathFromDB, string email)
         {
-            return GetParent(emlPathFromDB.Split(new string[] { "\\" + email + "\\" }, StringSplitOptions.None)[1]);
+            return GetParent(emlPathFromDB.Split(new string[] { "\\" + email + "\\", "/" + email + "/" }, StringSplitOptions.None)[1]);
         }
 
         public static string GetShortPath(string longPath)

@@ -32,7 +32,7 @@ namespace Dorletia.OnedriveModule.Registers
                 if (!pst_path.IsNullOrEmpty())
                     return getPSTInnerPath(false);
                 else
-                    return eml_path.GetAfter(email + "\\");
+                    return eml_path.Replace('/', '\\').GetAfter(email + "\\");
             }
         }
 
@@ -371,7 +371,7 @@ namespace Dorletia.OnedriveModule.Registers
         public string GetCompleteExchangePath()
         {
             if (pst_path.IsNullOrEmpty())
-                return eml_path.GetAfter("\\" + email + "\\").GetBefore(".");
+                return eml_path.Replace('/', '\\').GetAfter("\\" + email + "\\").GetBefore(".");
             else
                 return pst_path.GetAfter(".pst|BACKUP\\");
         }
