@@ -52,10 +52,10 @@ namespace Dorletia.Tests
             AddUser("u-admin", Admin, "Admin");
         }
 
-        /// <summary>A user with a OneDrive (drive folder d-&lt;id&gt;); returns the drive's root folder.</summary>
+        /// <summary>A user with an Exchange plan and a OneDrive (drive folder d-&lt;id&gt;); returns the drive's root folder.</summary>
         public string AddUser(string id, string mail, string name)
         {
-            WriteJson($"users/{id}.json", $"{{\"id\":\"{id}\",\"displayName\":\"{name}\",\"mail\":\"{mail}\",\"userPrincipalName\":\"{mail}\",\"accountEnabled\":true,\"userType\":\"Member\"}}");
+            WriteJson($"users/{id}.json", $"{{\"id\":\"{id}\",\"displayName\":\"{name}\",\"mail\":\"{mail}\",\"userPrincipalName\":\"{mail}\",\"accountEnabled\":true,\"userType\":\"Member\",\"assignedPlans\":[{{\"service\":\"exchange\",\"capabilityStatus\":\"Enabled\"}}]}}");
             WriteJson($"drives/d-{id}/drive.json", $"{{\"id\":\"d-{id}\",\"name\":\"OneDrive\",\"driveType\":\"business\",\"userId\":\"{id}\"}}");
             string root = Path.Combine(Tenant, "drives", "d-" + id, "root");
             Directory.CreateDirectory(root);
@@ -110,6 +110,7 @@ namespace Dorletia.Tests
             foreach (string a in CommonArguments(command).Concat(arguments))
                 info.ArgumentList.Add(a);
             info.Environment["M365_TENANT_DIR"] = Tenant;
+            info.Environment["TMPDIR"] = Root; // the program's own temporary files (M365Helper.db) stay in this lab
             using (Process p = Process.Start(info))
             {
                 p.StandardOutput.ReadToEndAsync();
@@ -125,6 +126,7 @@ namespace Dorletia.Tests
         public ResultValue RunInProcess(Command365 command, CommandLineParameters parameters, Func<ResultValue> job)
         {
             nsoftware.CloudStorage.RuntimeLicensing.Licensed = true;
+            Environment.SetEnvironmentVariable("M365_TENANT_DIR", Tenant);
             parameters.Command = command.ToString();
             parameters.User = Admin;
             parameters.AppId = AppId;
