@@ -115,18 +115,23 @@ namespace Dorletia.Tests
         }
 
         [Fact]
-        public void BackupOnPremisesReadsTheMailboxesWithTheUsersPassword()
+        public void BackupOnPremisesReadsTheMailboxesWithTheUsersPasswordAndGoesOnPastFailures()
         {
             using (var lab = NewLab())
             {
+                lab.WriteFile("mailboxes/" + Anna + "/Calendar/broken.ics", "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nDTSTART:never\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
                 string dest = Path.Combine(lab.Root, "backup");
-                lab.RunDorletia("BACKUP", "/accounts:" + Anna + "," + Bob, "/folder:" + dest, "/isexchange365:no",
-                    "/servername:mail", "/password:secret");
+                lab.RunDorletia("BACKUP", "/accounts:" + Anna + ",ghost@" + M365Lab.Domain + "," + Bob, "/folder:" + dest,
+                    "/isexchange365:no", "/servername:mail", "/password:secret");
 
                 Assert.Equal("O", lab.Status("STATUS", "Result"));
                 Assert.Equal(7, Files(Path.Combine(Iteration(dest, "FULL"), Bob)).Length);
+                Assert.Equal(7, Files(Path.Combine(Iteration(dest, "FULL"), Anna)).Length);
                 Assert.Equal(14, Rows(dest).Count);
-                Assert.Equal("True|7", lab.Status("MAILBOXES", Anna));
+                Assert.Equal("True|7", lab.Status("MAILBOXES", Bob));
+                string status = File.ReadAllText(lab.StatusPath);
+                Assert.Contains("[MAILBOXES_ERRORS_REASONS_IN_DOWNLOAD]", status);
+                Assert.Contains(Anna + " - Calendar\\", status);
             }
         }
 
