@@ -99,8 +99,9 @@ namespace Dorletia.Tests
         {
             using (var lab = NewLab())
             {
-                string dest = Path.Combine(lab.Root, "backup");
-                lab.Start().RunDorletia("BACKUP", "/accounts:" + Anna, "/folder:" + dest, "/fileformat:PST",
+                string dest = Path.Combine(lab.Root, "backup"), accounts = Path.Combine(lab.Root, "accounts.ini");
+                File.WriteAllText(accounts, "[LIST]\r\nMailboxes=" + Anna + "\r\n", System.Text.Encoding.Unicode); // as the console writes it
+                lab.Start().RunDorletia("BACKUP", "/accounts:" + accounts, "/folder:" + dest, "/fileformat:PST",
                     "/includecalendar:no", "/includesentitems:no", "/includearchive:yes");
 
                 Assert.Equal("O", lab.Status("STATUS", "Result"));

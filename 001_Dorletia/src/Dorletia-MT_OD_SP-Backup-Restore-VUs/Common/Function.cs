@@ -260,7 +260,7 @@ namespace Dorletia.OnedriveModule
                 return new List<string>();
             }
 
-            if (!mailboxToBackup.Contains("\\"))
+            if (!mailboxToBackup.Contains("\\") && !mailboxToBackup.Contains("/"))
             {
                 return mailboxToBackup.Split(',').Select(m => m.Trim()).ToList();
             }
@@ -271,7 +271,7 @@ namespace Dorletia.OnedriveModule
             {
                 iniPath = reader.ReadToEnd();
             }
-            iniPath = iniPath.Replace("[LIST]" + Environment.NewLine + "Mailboxes=", "");
+            iniPath = iniPath.Replace("[LIST]" + "\r\n" + "Mailboxes=", "");
             var ini_lines = iniPath.Split('\n');
             string mailboxes;
             if (string.IsNullOrEmpty(ini_lines[0]) || ini_lines[0] == "\r")
