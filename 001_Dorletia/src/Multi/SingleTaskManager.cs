@@ -729,6 +729,7 @@ namespace Dorletia
             }
             // Scrive il file di IBI se necessario
             WriteIbi();
+            ibi?.Flush();
             if (ibiWriterTask != null)
             {
                 WriteLog(clientName: "SingleTaskManager", type: LogType.IMPORTANT, message: "I'm waiting ibiWriterTask");

@@ -92,7 +92,9 @@ namespace Dorletia.OnedriveModule
                 {
                     if (!e.Message.Contains("nameAlreadyExists"))
                         throw;
-                    parent = GetResource(path, FileFolderEntityType.OD_Folder);
+                    // The cache may know the parent without its children: read them from the server
+                    _ListResources(parent, null);
+                    parent = Utils.Get(path, FileFolderEntityType.OD_Folder);
                     return (parent != null, parent);
                 }
             }

@@ -453,7 +453,7 @@ namespace Dorletia.OnedriveModule
                 case Command365.BACKUPSHAREPOINT:
                 case Command365.RESTORESHAREPOINT:
                     iList = 0;
-                    foreach (Microsoft.Graph.Models.Site line in LIST_site)
+                    foreach (Microsoft.Graph.Models.Site line in LIST_tripletes.Select(t => t.site))
                     {
                         varglobal.ini.IniWriteValue("LIST", iList.ToString(), line.Id + "|" + line.Name + "|" + line.WebUrl);
                         iList += 1;

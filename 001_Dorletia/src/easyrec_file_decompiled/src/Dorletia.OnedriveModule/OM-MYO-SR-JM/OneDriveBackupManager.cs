@@ -43,7 +43,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 
 		protected override string _GetCurrentItemPath()
 		{
-			return this.settings.ITERATION_iterationFolderPath + "\\" + StatusIniFile.PROGRESS_CurrentAccount.Mail;
+			return PathManager.Combine(this.settings.ITERATION_iterationFolderPath, StatusIniFile.PROGRESS_CurrentAccount.Mail);
 		}
 
 		protected override string _GetFolderNameAfterIterationPath()
@@ -57,7 +57,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 			{
 				return null;
 			}
-			string resPath = System.IO.Path.Combine(this.settings.ITERATION_iterationFolderPath, this._GetFolderNameAfterIterationPath(), sourceRes.path).Replace("/", "\\");
+			string resPath = PathManager.Combine(this.settings.ITERATION_iterationFolderPath, this._GetFolderNameAfterIterationPath(), sourceRes.path);
 			FileFolderEntity local;
 			if (!sourceRes.IsAFile())
 			{

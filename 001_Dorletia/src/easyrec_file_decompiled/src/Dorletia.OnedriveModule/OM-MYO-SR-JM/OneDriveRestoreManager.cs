@@ -44,7 +44,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 
 		protected override string _GetCurrentItemPath()
 		{
-			return this.settings.ITERATION_iterationFolderPath + "\\" + this.user.Mail;
+			return PathManager.Combine(this.settings.ITERATION_iterationFolderPath, this.user.Mail);
 		}
 
 		private Microsoft.Graph.Models.User user;
