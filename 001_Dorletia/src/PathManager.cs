@@ -145,9 +145,11 @@ namespace Dorletia.OnedriveModule
         public static List<string> GetAllPaths(string path, PlatformType platformType)
         {
             var folders = GetFoldersNames(path);
-            if (folders.Count() == 1 && !path.StartsWith("/"))
+            // A rooted local path (Linux) keeps its leading "/"
+            var root = platformType == PlatformType.FileFolder && path.StartsWith("/") ? "/" : "";
+            if (folders.Count() == 1)
             {
-                return folders;
+                return folders.Select(f => root + f).ToList();
             }
             var results = new List<string>();
 
@@ -157,8 +159,7 @@ namespace Dorletia.OnedriveModule
             {
                 if (results.Count() == 0)
                 {
-                    // an absolute Linux path keeps its root
-                    next = path.StartsWith("/") ? "/" + folder : folder;
+                    next = root + folder;
                 }
                 else
                 {
