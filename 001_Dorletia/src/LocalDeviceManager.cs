@@ -33,6 +33,6 @@ namespace Dorletia.OnedriveModule
 
         protected override List<FileFolderEntity> _CollectResources(FileFolderEntity res, Action<FileFolderEntity> processFileFunc = null) => helper.CollectResources(res.path, processFileFunc);
 
-        protected override FileFolderEntity GetRoot(string path) => FileFolderEntity.GetLocalFolder(PathManager.GetFoldersNames(path)[0], DateTime.Now);
+        protected override FileFolderEntity GetRoot(string path) => FileFolderEntity.GetLocalFolder((path.StartsWith("/") ? "/" : "") + PathManager.GetFoldersNames(path)[0], DateTime.Now);
     }
 }

@@ -20,7 +20,7 @@ namespace Dorletia.OnedriveModule
 
         public static string GetIterationNameFromIterationPath(string path)
         {
-            var parts = path.Split('\\');
+            var parts = path.Split('\\', '/');
             return parts.Last();
         }
 
@@ -145,7 +145,7 @@ namespace Dorletia.OnedriveModule
         public static List<string> GetAllPaths(string path, PlatformType platformType)
         {
             var folders = GetFoldersNames(path);
-            if (folders.Count() == 1)
+            if (folders.Count() == 1 && !path.StartsWith("/"))
             {
                 return folders;
             }
@@ -157,7 +157,8 @@ namespace Dorletia.OnedriveModule
             {
                 if (results.Count() == 0)
                 {
-                    next = folder;
+                    // an absolute Linux path keeps its root
+                    next = path.StartsWith("/") ? "/" + folder : folder;
                 }
                 else
                 {

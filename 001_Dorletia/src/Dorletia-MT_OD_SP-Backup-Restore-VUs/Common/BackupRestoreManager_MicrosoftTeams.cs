@@ -303,7 +303,7 @@ namespace Dorletia.OnedriveModule
 
         private void _GetCompleteFolder()
         {
-            var dbItems = varglobal.dbManager.GetAll(settings.BACKUP_idBackup + "\\" + _GetFolderNameAfterIterationPath());
+            var dbItems = varglobal.dbManager.GetAll(settings.BACKUP_idBackup + PathManager.GetSeparator(iterationPath) + _GetFolderNameAfterIterationPath());
             if (!dbItems.Any())
             {
                 return;
@@ -493,7 +493,7 @@ namespace Dorletia.OnedriveModule
 
         protected FileFolderEntity _GetSourceRes()
         {
-            return FileFolderEntity.GetLocalFolder(iterationPath + "\\" + _GetFolderNameAfterIterationPath(), DateTime.Now);
+            return FileFolderEntity.GetLocalFolder(PathManager.Combine(iterationPath, _GetFolderNameAfterIterationPath()), DateTime.Now);
         }
     }
 }

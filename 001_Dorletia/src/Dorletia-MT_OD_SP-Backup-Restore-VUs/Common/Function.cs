@@ -59,7 +59,7 @@ namespace Dorletia.OnedriveModule
             }
             settings = new JobIbiFileReader().Get_Backup_Settings();
 
-            string sqliteDB_full_path = projectFolder + "\\" + settings.BACKUP_idBackup + ".db";
+            string sqliteDB_full_path = PathManager.Combine(projectFolder, settings.BACKUP_idBackup + ".db");
 
             if (!destination.CreateFile(sqliteDB_full_path, FileFolderEntityType.FN_File, Array.Empty<byte>(), null))
             {
@@ -221,7 +221,7 @@ namespace Dorletia.OnedriveModule
         protected (JobIbiFile?, OD_SP_MT_DBManager?) _GetRestoreSettings(string organizationPath)
         {
             JobIbiFile? settings = new JobIbiFileReader().Get_Restore_Settings_CommandLine();
-            var sqliteDB_full_path = organizationPath + "\\" + settings.BACKUP_idBackup + ".db";
+            var sqliteDB_full_path = PathManager.Combine(organizationPath, settings.BACKUP_idBackup + ".db");
             var dbManager = OD_SP_MT_DBManager.GetInstance(sqliteDB_full_path);
             settings.HEADER_lastStart = DateTime.Now;
             return (settings, dbManager);
