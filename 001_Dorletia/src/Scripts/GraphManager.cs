@@ -3,6 +3,7 @@ using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Sites.Item.Pages.Item.GraphSitePage.WebParts.Item;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Collections.Generic;
@@ -344,6 +345,8 @@ namespace Dorletia
                     if (page == null)
                         continue;
 
+                    _ReadWebPartTypes(page, json);
+
                     pages.Add((path, page));
                 }
                 catch (Exception)
@@ -373,6 +376,19 @@ namespace Dorletia
             }
 
             return target;
+        }
+
+        /// <summary>
+        /// The web parts of a saved page with their own type (text or standard web part, named by their OdataType):
+        /// a plain read gives base WebPart objects, without their content.
+        /// </summary>
+        private static void _ReadWebPartTypes(SitePage page, string json)
+        {
+            if (!(JObject.Parse(json)["WebParts"] is JArray parts))
+                return;
+            page.WebParts = parts.Select(p => (WebPart)p.ToObject(
+                (string)p["OdataType"] == "#microsoft.graph.textWebPart" ? typeof(TextWebPart) :
+                (string)p["OdataType"] == "#microsoft.graph.standardWebPart" ? typeof(StandardWebPart) : typeof(WebPart))).ToList();
         }
 
         private DateTimeOffset GetPageSortDate(SitePage page)

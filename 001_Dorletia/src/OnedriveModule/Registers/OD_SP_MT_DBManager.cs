@@ -139,6 +139,12 @@ namespace Dorletia.OnedriveModule
                     case FileFolderEntityType.SP_File:
                         sourceRes = FileFolderEntity.GetSharePointFile(splittedIds[0], splittedIds[1], splittedIds.Last(), sourcePath, "", size, dateTime);
                         break;
+                    case FileFolderEntityType.SP_List: // path is "<site>/<list>"
+                        sourceRes = FileFolderEntity.GetSPList(splittedIds[0], splittedIds.Last(), sourcePath.GetBefore("/"), sourcePath.GetAfter("/"), dateTime);
+                        break;
+                    case FileFolderEntityType.SP_Page: // path is "<site>/<page>"
+                        sourceRes = FileFolderEntity.GetSPPage(splittedIds[0], splittedIds.Last(), sourcePath.GetBefore("/"), sourcePath.GetAfter("/"), dateTime);
+                        break;
                     case FileFolderEntityType.MT_PostSection:
                         Team team = new Team { Id = splittedIds[0], DisplayName = sourcePath.Split(new[] { '/' })[0] };
                         Channel channel = new Channel { Id = splittedIds[1], DisplayName = sourcePath.Split(new[] { '/' })[1] };

@@ -36,7 +36,17 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 			List<FileFolderEntity> oneDriveSPFolders = this.sharepoint.GetChildren(currentSite, false, null);
 			SingleTaskManager.WriteLog(this.site.DisplayName + " client", LogType.INFO, string.Format("Il sito {0} ha {1} librerie", StatusIniFile.PROGRESS_CurrentSite.Name, oneDriveSPFolders.Count));
 			base.ExploreList(this.sharepoint, oneDriveSPFolders);
-			return ResultValue.OK;
+
+			// The lists and pages of the site, as the restore reads them (SP_List / SP_Page rows)
+			JsonSerializerSettings jsonSerializer = new JsonSerializerSettings
+			{
+				Formatting = Formatting.Indented,
+				ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+				NullValueHandling = NullValueHandling.Ignore
+			};
+			this.ProcessSiteLists(currentSiteLocalPath, jsonSerializer, ref results);
+			this.ProcessSitePages(currentSiteLocalPath, jsonSerializer, ref results);
+			return results.Any() ? Utils.GetAverageResult(results.ToArray()) : ResultValue.OK;
 		}
 
 		protected override string _GetCurrentItemPath()
@@ -59,7 +69,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 			{
 				return null;
 			}
-			string resPath = Path.Combine(this.settings.ITERATION_iterationFolderPath, sourceRes.path).Replace("/", "\\");
+			string resPath = PathManager.Combine(this.settings.ITERATION_iterationFolderPath, sourceRes.path);
 			FileFolderEntity local;
 			if (!sourceRes.IsAFile())
 			{
