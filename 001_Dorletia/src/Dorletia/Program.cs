@@ -84,10 +84,10 @@ namespace Dorletia
                             new SharePointSmokeTestStep().Run(graph, smokeSite.site.Id);
                         }
 
-                        string targetfolder = $@"E:\SharePoint Test 2026\";
+                        string targetfolder = Path.Combine(varglobal.tempFolder, "SharePoint Test 2026");
                         foreach (var triplet in StatusIniFile.LIST_tripletes)
                         {
-                            targetfolder = $@"E:\SharePoint Test 2026\{triplet.site.Name}";
+                            targetfolder = Path.Combine(varglobal.tempFolder, "SharePoint Test 2026", triplet.site.Name);
                             var sitePermissions = graph.GetSitePermissions(triplet.site.Id);
 
                             var lists = graph.GetSiteLists(triplet.site.Id);
