@@ -140,6 +140,7 @@ namespace Dorletia.Tests
             varglobal.M365HelperDBPath = Path.Combine(Root, "M365Helper.db");
             varglobal.loginManager = new LoginManager();
             VarglobalBuilder.From(command);
+            Utils.Clear();  // a new process starts with an empty resources cache
             ResultValue result = job();
             SingleTaskManager.WaitAllTasks();
             return result;

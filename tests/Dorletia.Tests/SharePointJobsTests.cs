@@ -11,8 +11,8 @@ namespace Dorletia.Tests
     public class SharePointJobsTests
     {
         /// <summary>
-        /// The site HR: a document library with a file and a file in a subfolder, a list with a column and an item, a page
-        /// with a text web part, and the group of the site.
+        /// The site HR: a document library with a file and a file in a subfolder, two lists with columns and an item, two
+        /// pages with a text web part, and the group of the site.
         /// </summary>
         static string AddHrSite(M365Lab lab)
         {
@@ -26,13 +26,19 @@ namespace Dorletia.Tests
             lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"2026-01-02T10:00:00Z\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Lead\"}}");
             lab.WriteJson("sites/s-hr/pages/p-home.json", "{\"id\":\"p-home\",\"name\":\"Home.aspx\",\"title\":\"Home\",\"lastModifiedDateTime\":\"2026-01-03T10:00:00Z\"," +
                 "\"webParts\":[{\"id\":\"w-1\",\"@odata.type\":\"#microsoft.graph.textWebPart\",\"innerHtml\":\"<p>Welcome</p>\"}]}");
+            lab.WriteJson("sites/s-hr/lists/l-rooms/list.json", "{\"id\":\"l-rooms\",\"name\":\"Rooms\",\"displayName\":\"Rooms\",\"list\":{\"template\":\"genericList\",\"hidden\":false}}");
+            lab.WriteJson("sites/s-hr/lists/l-rooms/columns/c-title.json", "{\"id\":\"c-title\",\"name\":\"Title\",\"displayName\":\"Title\",\"text\":{}}");
+            lab.WriteJson("sites/s-hr/lists/l-rooms/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"2026-01-02T10:00:00Z\",\"fields\":{\"Title\":\"Room 1\"}}");
+            lab.WriteJson("sites/s-hr/pages/p-about.json", "{\"id\":\"p-about\",\"name\":\"About.aspx\",\"title\":\"About\",\"lastModifiedDateTime\":\"2026-01-03T10:00:00Z\"," +
+                "\"webParts\":[{\"id\":\"w-2\",\"@odata.type\":\"#microsoft.graph.textWebPart\",\"innerHtml\":\"<p>About us</p>\"}]}");
             lab.WriteJson("groups/g-hr.json", "{\"id\":\"g-hr\",\"displayName\":\"HR\",\"description\":\"Human resources\",\"memberIds\":[\"u-admin\"]}");
             return Path.Combine(lab.Tenant, "drives", "d-hr", "root");
         }
 
-        static ResultValue Backup(M365Lab lab, string dest)
+        static ResultValue Backup(M365Lab lab, string dest, BackupType type = BackupType.F)
         {
-            return lab.RunInProcess(Command365.BACKUPSHAREPOINT, new CommandLineParameters { DestinationPath = dest, Sites = new[] { "s-hr" }, ItemGuid = "job1" },
+            return lab.RunInProcess(Command365.BACKUPSHAREPOINT,
+                new CommandLineParameters { DestinationPath = dest, Sites = new[] { "s-hr" }, ItemGuid = "job1", BackupType = type, NCopies = 3 },
                 () => new SharePointFunctions().Backup());
         }
 
@@ -62,7 +68,7 @@ namespace Dorletia.Tests
                         while (reader.Read())
                             rows.Add((FileFolderEntityType)reader.GetInt32(0) + " " + reader.GetString(1));
                 }
-                Assert.Equal(new[] { "SP_File HR/Documents/Forms/Leave.txt", "SP_File HR/Documents/Policy.txt", "SP_List HR/Staff", "SP_Page HR/Home.aspx" }, rows.OrderBy(r => r));
+                Assert.Equal(new[] { "SP_File HR/Documents/Forms/Leave.txt", "SP_File HR/Documents/Policy.txt", "SP_List HR/Rooms", "SP_List HR/Staff", "SP_Page HR/About.aspx", "SP_Page HR/Home.aspx" }, rows.OrderBy(r => r));
 
                 using (var ibi = new IniFile(Path.Combine(org, "job1.ibi")))
                 {
@@ -75,35 +81,46 @@ namespace Dorletia.Tests
         }
 
         [Fact]
-        public void RestoreSharePointPutsBackFilesListsAndPagesAndReportsAGoneSite()
+        public void RestoreSharePointRebuildsFromTheIterationsAndReportsAGoneSite()
         {
             using (var lab = new M365Lab())
             {
                 string docs = AddHrSite(lab);
-                string dest = Path.Combine(lab.Start().Root, "dest");
-                Assert.Equal(ResultValue.OK, Backup(lab, dest));
+                string dest = Path.Combine(lab.Start().Root, "dest"), org = Path.Combine(dest, M365Lab.Domain);
+                Assert.Equal(ResultValue.OK, Backup(lab, dest, BackupType.I));
+
+                // the incremental copy holds only what changed: the file and the list, not the other file and the page
+                File.WriteAllText(Path.Combine(docs, "Policy.txt"), "holidays: 30 days");
+                lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"" + System.DateTime.UtcNow.AddDays(1).ToString("o") + "\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Boss\"}}");
+                Assert.Equal(ResultValue.OK, Backup(lab, dest, BackupType.I));
+                Assert.Equal(new[] { "Documents/Policy.txt", "Lists/l-staff.json" },
+                    Directory.GetFiles(Path.Combine(org, "001_job1", "HR"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Path.Combine(org, "001_job1", "HR"), f)).OrderBy(f => f));
 
                 File.Delete(Path.Combine(docs, "Policy.txt"));
                 File.WriteAllText(Path.Combine(docs, "Forms", "Leave.txt"), "leave form v2");
                 lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Intern\"}}");
-                File.Delete(Path.Combine(lab.Tenant, "sites", "s-hr", "pages", "p-home.json"));
+                Directory.Delete(Path.Combine(lab.Tenant, "sites", "s-hr", "lists", "l-rooms"), true);
+                Directory.Delete(Path.Combine(lab.Tenant, "sites", "s-hr", "pages"), true);
 
                 var result = lab.RunInProcess(Command365.RESTORESHAREPOINT,
-                    new CommandLineParameters { OrgPath = Path.Combine(dest, M365Lab.Domain), Sites = new[] { "s-gone", "s-hr" }, RebuildFullCopy = true },
+                    new CommandLineParameters { OrgPath = org, Sites = new[] { "s-gone", "s-hr" }, RebuildFullCopy = true, NCopy = 1 },
                     () => new SharePointFunctions().Restore());
 
                 Assert.Equal(ResultValue.OK, result);
                 Assert.Contains("Site does not exist", varglobal.Error);
-                Assert.Equal("holidays: 25 days", File.ReadAllText(Path.Combine(docs, "Policy.txt")));
+                Assert.Equal("holidays: 30 days", File.ReadAllText(Path.Combine(docs, "Policy.txt")));
                 Assert.Equal("leave form v1", File.ReadAllText(Path.Combine(docs, "Forms", "Leave.txt")));
 
+                // Staff updated in place from the incremental copy, Rooms created again from the full one
                 string lists = Path.Combine(lab.Tenant, "sites", "s-hr", "lists");
-                Assert.Equal("l-staff", Path.GetFileName(Assert.Single(Directory.GetDirectories(lists))));
-                Assert.Equal("Lead", (string)JObject.Parse(File.ReadAllText(Path.Combine(lists, "l-staff", "items", "1.json")))["fields"]["Role"]);
+                Assert.Equal("Boss", (string)JObject.Parse(File.ReadAllText(Path.Combine(lists, "l-staff", "items", "1.json")))["fields"]["Role"]);
+                string rooms = Assert.Single(Directory.GetDirectories(lists), d => Path.GetFileName(d) != "l-staff");
+                Assert.Equal("Rooms", (string)JObject.Parse(File.ReadAllText(Path.Combine(rooms, "list.json")))["displayName"]);
+                Assert.Equal("Room 1", (string)JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(rooms, "items")))))["fields"]["Title"]);
 
-                JObject page = JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(lab.Tenant, "sites", "s-hr", "pages")))));
-                Assert.Equal("Home.aspx", (string)page["name"]);
-                Assert.Equal("<p>Welcome</p>", (string)Assert.Single(page["webParts"])["innerHtml"]);
+                var pages = Directory.GetFiles(Path.Combine(lab.Tenant, "sites", "s-hr", "pages")).Select(f => JObject.Parse(File.ReadAllText(f)))
+                    .ToDictionary(p => (string)p["name"], p => (string)Assert.Single(p["webParts"])["innerHtml"]);
+                Assert.Equal(new Dictionary<string, string> { { "About.aspx", "<p>About us</p>" }, { "Home.aspx", "<p>Welcome</p>" } }, pages);
             }
         }
 
@@ -118,7 +135,7 @@ namespace Dorletia.Tests
 
                 // the smoke test's list (column, item edited) and page (title edited), in the first site
                 string lists = Path.Combine(lab.Tenant, "sites", "s-hr", "lists");
-                string smokeList = Directory.GetDirectories(lists).Single(d => Path.GetFileName(d) != "l-staff");
+                string smokeList = Directory.GetDirectories(lists).Single(d => !Path.GetFileName(d).StartsWith("l-"));
                 Assert.Contains("\"Smoke item updated\"", File.ReadAllText(Directory.GetFiles(Path.Combine(smokeList, "items")).Single()));
                 Assert.Contains(Directory.GetFiles(Path.Combine(lab.Tenant, "sites", "s-hr", "pages")), p => File.ReadAllText(p).Contains("\"Test Page Updated\""));
 

@@ -734,6 +734,7 @@ namespace Dorletia
                 WriteLog(clientName: "SingleTaskManager", type: LogType.IMPORTANT, message: "I'm waiting ibiWriterTask");
                 ibiWriterTask.ConsumeWholeQueue();
             }
+            ibi?.Flush();   // its writes wait in memory: none may be lost when the program ends
 
             // Scrive il file di LOG se necessario
             WriteLog(clientName: "SingleTaskManager", type: LogType.IMPORTANT, message: "I'm waiting logWriterTask");

@@ -352,7 +352,8 @@ namespace Dorletia.OnedriveModule
                             break;
                     }
 
-                    dbItems.RemoveAll(item => ReferenceEquals(item.sourceRes, selected.sourceRes));
+                    // only the newest copy of an item is restored
+                    dbItems.RemoveAll(item => item.sourceRes.path == selected.sourceRes.path);
                 }
                 catch (Exception ex)
                 {
@@ -362,13 +363,14 @@ namespace Dorletia.OnedriveModule
 
             resources.RemoveAll(r => r == null);
 
-            if (listPaths.Any())
+            // each list and each page of the site on its own
+            foreach (var listPath in listPaths)
             {
-                graph.CreateOrEditSiteList(StatusIniFile.PROGRESS_CurrentSite.Id, listPaths, false);
+                graph.CreateOrEditSiteList(StatusIniFile.PROGRESS_CurrentSite.Id, new[] { listPath }, false);
             }
-            if (pagePaths.Any())
+            foreach (var pagePath in pagePaths)
             {
-                graph.CreateOrEditSitePage_fromPaths(StatusIniFile.PROGRESS_CurrentSite.Id, pagePaths);
+                graph.CreateOrEditSitePage_fromPaths(StatusIniFile.PROGRESS_CurrentSite.Id, new[] { pagePath });
             }
 
             ExploreList(null, resources);
