@@ -23,7 +23,7 @@ namespace Dorletia.Tests
             lab.WriteJson("sites/s-hr/lists/l-staff/list.json", "{\"id\":\"l-staff\",\"name\":\"Staff\",\"displayName\":\"Staff\",\"list\":{\"template\":\"genericList\",\"hidden\":false}}");
             lab.WriteJson("sites/s-hr/lists/l-staff/columns/c-title.json", "{\"id\":\"c-title\",\"name\":\"Title\",\"displayName\":\"Title\",\"text\":{}}");
             lab.WriteJson("sites/s-hr/lists/l-staff/columns/c-role.json", "{\"id\":\"c-role\",\"name\":\"Role\",\"displayName\":\"Role\",\"text\":{}}");
-            lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"2026-01-02T10:00:00Z\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Lead\"}}");
+            lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"2026-01-02T10:00:00Z\",\"fields\":{\"Title\":\"Niccolò\",\"Role\":\"Lead\"}}");
             lab.WriteJson("sites/s-hr/pages/p-home.json", "{\"id\":\"p-home\",\"name\":\"Home.aspx\",\"title\":\"Home\",\"lastModifiedDateTime\":\"2026-01-03T10:00:00Z\"," +
                 "\"webParts\":[{\"id\":\"w-1\",\"@odata.type\":\"#microsoft.graph.textWebPart\",\"innerHtml\":\"<p>Welcome</p>\"}]}");
             lab.WriteJson("sites/s-hr/lists/l-rooms/list.json", "{\"id\":\"l-rooms\",\"name\":\"Rooms\",\"displayName\":\"Rooms\",\"list\":{\"template\":\"genericList\",\"hidden\":false}}");
@@ -55,6 +55,7 @@ namespace Dorletia.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(docs, "Policy.txt")), File.ReadAllBytes(Path.Combine(site, "Documents", "Policy.txt")));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(docs, "Forms", "Leave.txt")), File.ReadAllBytes(Path.Combine(site, "Documents", "Forms", "Leave.txt")));
                 JObject list = JObject.Parse(File.ReadAllText(Path.Combine(site, "Lists", "l-staff.json")));
+                Assert.Equal("Niccolò", (string)list["Items"][0]["Fields"]["AdditionalData"]["Title"]);
                 Assert.Equal("Lead", (string)list["Items"][0]["Fields"]["AdditionalData"]["Role"]);
                 Assert.Contains(list["Columns"], c => (string)c["Name"] == "Role");
                 JObject page = JObject.Parse(File.ReadAllText(Path.Combine(site, "Pages", "p-home.json")));
@@ -91,14 +92,14 @@ namespace Dorletia.Tests
 
                 // the incremental copy holds only what changed: the file and the list, not the other file and the page
                 File.WriteAllText(Path.Combine(docs, "Policy.txt"), "holidays: 30 days");
-                lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"" + System.DateTime.UtcNow.AddDays(1).ToString("o") + "\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Boss\"}}");
+                lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"lastModifiedDateTime\":\"" + System.DateTime.UtcNow.AddDays(1).ToString("o") + "\",\"fields\":{\"Title\":\"Niccolò\",\"Role\":\"Boss\"}}");
                 Assert.Equal(ResultValue.OK, Backup(lab, dest, BackupType.I));
                 Assert.Equal(new[] { "Documents/Policy.txt", "Lists/l-staff.json" },
                     Directory.GetFiles(Path.Combine(org, "001_job1", "HR"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Path.Combine(org, "001_job1", "HR"), f)).OrderBy(f => f));
 
                 File.Delete(Path.Combine(docs, "Policy.txt"));
                 File.WriteAllText(Path.Combine(docs, "Forms", "Leave.txt"), "leave form v2");
-                lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"fields\":{\"Title\":\"Anna\",\"Role\":\"Intern\"}}");
+                lab.WriteJson("sites/s-hr/lists/l-staff/items/1.json", "{\"id\":\"1\",\"fields\":{\"Title\":\"Niccolò\",\"Role\":\"Intern\"}}");
                 Directory.Delete(Path.Combine(lab.Tenant, "sites", "s-hr", "lists", "l-rooms"), true);
                 Directory.Delete(Path.Combine(lab.Tenant, "sites", "s-hr", "pages"), true);
 

@@ -101,7 +101,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 					if (this.settings.dateToCompare == default(DateTime) || this.IsToLoad(new FileFolderPair(currentSPList, destinationFile)))
 					{
 						string json = JsonConvert.SerializeObject(list, jsonSerializer);
-						bool success = this.destination.CreateFile(destinationFilePath, FileFolderEntityType.SP_List, Encoding.ASCII.GetBytes(json), null);
+						bool success = this.destination.CreateFile(destinationFilePath, FileFolderEntityType.SP_List, Encoding.UTF8.GetBytes(json), null);
 						results.Add(success ? ResultValue.OK : ResultValue.Error);
 						if (success)
 						{
@@ -130,7 +130,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 					if (this.settings.dateToCompare == default(DateTime) || this.IsToLoad(new FileFolderPair(currentSPPage, destinationFile)))
 					{
 						string json = JsonConvert.SerializeObject(page, jsonSerializer);
-						bool success = this.destination.CreateFile(destinationFilePath, FileFolderEntityType.SP_Page, Encoding.ASCII.GetBytes(json), null);
+						bool success = this.destination.CreateFile(destinationFilePath, FileFolderEntityType.SP_Page, Encoding.UTF8.GetBytes(json), null);
 						results.Add(success ? ResultValue.OK : ResultValue.Error);
 						if (success)
 						{
