@@ -250,7 +250,7 @@ namespace Dorletia
                 IncludeSentItems = Parse(FindParameter("includesentitems"), true),
                 IncludeTasks = Parse(FindParameter("includetasks"), true),
                 ExchangeVersion = exchangeVersion,
-                ItemGuid = !itemGuid.IsNullOrEmpty() ? itemGuid : statusFilename.GetParent().Split('\\').Last()
+                ItemGuid = !itemGuid.IsNullOrEmpty() ? itemGuid : statusFilename.GetParent().Split('\\', '/').Last()
             };
             return new KeyValuePair<Command365, string>(command365, command);
         }
