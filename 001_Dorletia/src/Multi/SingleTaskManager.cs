@@ -729,12 +729,12 @@ namespace Dorletia
             }
             // Scrive il file di IBI se necessario
             WriteIbi();
+            ibi?.Flush();
             if (ibiWriterTask != null)
             {
                 WriteLog(clientName: "SingleTaskManager", type: LogType.IMPORTANT, message: "I'm waiting ibiWriterTask");
                 ibiWriterTask.ConsumeWholeQueue();
             }
-            ibi?.Flush();   // its writes wait in memory: none may be lost when the program ends
 
             // Scrive il file di LOG se necessario
             WriteLog(clientName: "SingleTaskManager", type: LogType.IMPORTANT, message: "I'm waiting logWriterTask");
