@@ -12,9 +12,11 @@ namespace Dorletia.Tests
             using (var lab = new M365Lab())
             {
                 lab.AddUser("u-anna", "anna@" + M365Lab.Domain, "Anna");
+                lab.WriteJson("groups/g-sales.json", "{\"id\":\"g-sales\",\"displayName\":\"Sales\",\"mail\":\"sales@contoso.onmicrosoft.com\",\"memberIds\":[\"u-anna\"]}");
                 lab.Start().RunDorletia("LIST");
                 Assert.Equal("O", lab.Status("STATUS", "Result"));
                 Assert.Equal("admin@contoso.onmicrosoft.com,anna@contoso.onmicrosoft.com", lab.Status("LIST", "Mailboxes"));
+                Assert.Equal("sales@contoso.onmicrosoft.com", lab.Status("LIST", "GroupMailboxes"));
             }
         }
 
