@@ -161,9 +161,7 @@ namespace Dorletia.OnedriveModule
                 return true;
             }
 
-            int dot = fileName.LastIndexOf('.');
-            string extension = dot < 0 ? "" : fileName.Substring(dot + 1).ToLowerInvariant();
-            bool listed = settings.SETTINGS_extensions.Any(e => e != null && e.TrimStart('.').ToLowerInvariant() == extension);
+            bool listed = PathManager.HasExtension(fileName, settings.SETTINGS_extensions);
 
             switch (settings.SETTINGS_extensionsFilterAction)
             {
