@@ -1,4 +1,5 @@
 using Dorletia.OnedriveModule;
+using System;
 using System.Linq;
 using Xunit;
 
@@ -15,6 +16,7 @@ namespace Dorletia.Tests
                 lab.WriteJson("groups/g-sales.json", "{\"id\":\"g-sales\",\"displayName\":\"Sales\",\"mail\":\"sales@contoso.onmicrosoft.com\",\"memberIds\":[\"u-anna\"]}");
                 lab.Start().RunDorletia("LIST");
                 Assert.Equal("O", lab.Status("STATUS", "Result"));
+                Assert.StartsWith(DateTime.Now.ToString("dd-MM-yyyy "), lab.Status("STATUS", "Start application"));
                 Assert.Equal("admin@contoso.onmicrosoft.com,anna@contoso.onmicrosoft.com", lab.Status("LIST", "Mailboxes"));
                 Assert.Equal("sales@contoso.onmicrosoft.com", lab.Status("LIST", "GroupMailboxes"));
             }

@@ -67,6 +67,7 @@ namespace Dorletia.Tests
             {
                 string dest = Path.Combine(lab.Root, "dest");
                 Assert.Equal(ResultValue.OK, Backup(lab, dest));
+                Assert.DoesNotContain("[FILE_ERRORS_", Read(lab.StatusPath));
 
                 string org = Path.Combine(dest, M365Lab.Domain), iteration = Path.Combine(org, "FULL_job1");
                 string sales = Path.Combine(iteration, "Teams", "Sales");

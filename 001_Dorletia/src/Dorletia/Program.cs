@@ -56,12 +56,15 @@ namespace Dorletia
 #pragma warning restore CS4014 // Poiché questa chiamata non viene attesa, l'esecuzione del metodo corrente continua prima che la chiamata sia stata completata
 
                 StatusIniFile.STATUS_Command = commandType.Key;
+                StatusIniFile.PROGRAM_Version = StatusIniFile.STATUS_ApplicationVersion = varglobal.program_version;
+                StatusIniFile.STATUS_StartApplication = DateTime.Now;
+                StatusIniFile.STATUS_Release = !varglobal.DEBUG_MODE;
 
                 SingleTaskManager.WriteLog(nameof(Program), LogType.INFO, "PROGRAM VERSION : " + varglobal.program_version);
 
                 StatusIniFile.WriteStatus("PROGRAM", "Version", varglobal.program_version,
                     "STATUS", "ApplicationVersion", varglobal.program_version,
-                    "STATUS", "Start application", DateTime.Now.ToString("dd-MM-yyyy HH:mm:sss.ffff"),
+                    "STATUS", "Start application", StatusIniFile.STATUS_StartApplication.ToString("dd-MM-yyyy HH:mm:sss.ffff"),
                     "STATUS", "Command", StatusIniFile.STATUS_Command.ToString(),
                     "STATUS", "Release", varglobal.DEBUG_MODE ? "NO" : "SI"
                 );

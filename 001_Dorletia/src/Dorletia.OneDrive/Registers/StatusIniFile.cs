@@ -39,7 +39,22 @@ namespace Dorletia.OnedriveModule
             status_section_key_value.TakeAll();
         }
 
-        public static void AddFailedFile(string path, string exceptionMessage) => AddFileError(path, exceptionMessage);
+        /// <summary>Files the path's error as <see cref="AddFileError"/> does; an empty reason clears the path's entry under the current account.</summary>
+        public static void AddFailedFile(string path, string exceptionMessage)
+        {
+            lock (resourceLock)
+            {
+                AddFileError(path, exceptionMessage);
+                if (exceptionMessage == "")
+                {
+                    foreach (Dictionary<string, string> errors in FILE_ERRORS.Values)
+                    {
+                        if (errors.TryGetValue(path, out string reason) && reason == "")
+                            errors.Remove(path);
+                    }
+                }
+            }
+        }
         public static string LISTDETAILS_Separator = "|";
         public static List<Microsoft.Graph.Models.User> LIST_accounts = new List<Microsoft.Graph.Models.User>();
         public static List<Microsoft.Graph.Models.Site> LIST_site = new List<Microsoft.Graph.Models.Site>();
