@@ -29,6 +29,12 @@ namespace Microsoft.Exchange.WebServices.Data
         Mailbox
     }
 
+    /// <summary>The well-known mailbox folders that Utility.GetExchangeFolderName names.</summary>
+    public enum WellKnownFolderName
+    {
+        Calendar, Contacts, Inbox, Drafts, SentItems, DeletedItems, Notes
+    }
+
     public class WebCredentials
     {
         internal readonly string user;

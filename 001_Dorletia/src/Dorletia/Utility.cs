@@ -144,6 +144,36 @@ namespace Dorletia
             }
         }
 
+        internal static string GetExchangeFolderName(Microsoft.Exchange.WebServices.Data.WellKnownFolderName _wellknownfoldername)
+        {
+            string resvalue = "";
+            switch (_wellknownfoldername)
+            {
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Calendar:
+                    resvalue = "Calendar";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Contacts:
+                    resvalue = "Contacts";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Inbox:
+                    resvalue = "Inbox";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Drafts:
+                    resvalue = "Drafts";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.SentItems:
+                    resvalue = "SentItems";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.DeletedItems:
+                    resvalue = "DeletedItems";
+                    break;
+                case Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Notes:
+                    resvalue = "Notes";
+                    break;
+            }
+            return resvalue;
+        }
+
         internal static IEnumerable<List<T>> splitList<T>(List<T> locations, int nSize = 30)
         {
             for (int i = 0; i < locations.Count; i += nSize)

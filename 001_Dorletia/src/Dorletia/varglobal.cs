@@ -42,6 +42,9 @@ namespace Dorletia
         // Error reporting
         public static string Error;
         public static string ErrorID;
+        public static bool IfErr;
+        public static string Risultato;
+        public static bool Sflag;
 
         // Tunables
         public static int maxAttempts = 3;
@@ -55,6 +58,7 @@ namespace Dorletia
         public static OD_SP_MT_DBManager dbManager;
         public static Exchange365DBManager exchange365DBManager;
         public static M365HelperDB m365HelperDB;
+        public static IniFile M365Helper;
 
         // Localised names of the well-known mailbox folders
         public static List<string> inbox_folderNames = new List<string> { "Inbox", "Posta in arrivo" };

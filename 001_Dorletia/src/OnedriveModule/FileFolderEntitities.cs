@@ -301,6 +301,10 @@ namespace Dorletia.OnedriveModule
         }
 
 
+        public Exchange365Pair(string email, string emailToImpersonate, ExchangeAccountType accountType) : this(null, email, emailToImpersonate, accountType)
+        {
+        }
+
         public Exchange365Pair(string userID, string email, string emailToImpersonate, ExchangeAccountType accountType, string sourcePath) : this(userID, email, emailToImpersonate,accountType)
         {
             this.sourcePath = sourcePath;

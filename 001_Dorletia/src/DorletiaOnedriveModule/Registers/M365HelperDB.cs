@@ -195,7 +195,7 @@ namespace Dorletia.OnedriveModule.Registers
         public ExchangeAccountType GetExchangeAccountType(string email)
         {
             long exchangeAccountType = ExecuteQuery($"SELECT exchangeAccountType FROM {USERS_TABLE} WHERE email={_Q(email)};",
-                                                    -1L, reader => reader.Read() && !reader.IsDBNull(0) ? reader.GetInt64(0) : -1L);
+                                                    -1L, _MapScalarLong);
             return exchangeAccountType < 0 ? ExchangeAccountType.Unknown : (ExchangeAccountType)exchangeAccountType;
         }
 
@@ -317,6 +317,16 @@ namespace Dorletia.OnedriveModule.Registers
                 return "";
             }
             return reader.GetString(0);
+        }
+
+        /// <summary>The scalar as a long, or -1 (the default that this class's lookups pass) when there is no row.</summary>
+        new static long _MapScalarLong(SQLiteDataReader reader)
+        {
+            if (!reader.Read() || reader.IsDBNull(0))
+            {
+                return -1L;
+            }
+            return reader.GetInt64(0);
         }
 
         static List<User> _MapUsers(SQLiteDataReader reader)

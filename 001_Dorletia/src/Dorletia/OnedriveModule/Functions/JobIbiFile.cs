@@ -21,6 +21,9 @@ namespace Dorletia.OnedriveModule
         public ResultValue HEADER_iterationResult = ResultValue.OK;
         public System.DateTime HEADER_lastStart = System.DateTime.MinValue;
         public System.DateTime HEADER_lastEnd = System.DateTime.MinValue;
+
+        /// <summary>The job's .ibi file: the one that <see cref="SingleTaskManager.ibi"/> holds.</summary>
+        public IniFile ibiFile => SingleTaskManager.ibi;
         #endregion
 
 

@@ -103,7 +103,7 @@ namespace Dorletia.OnedriveModule.Registers
                 {
                     ibiFile.IniWriteValue("SITES", site_user.site.Name, site_user.site.Id);
                     ibiFile.IniWriteValue("SITES", site_user.site.Id, site_user.site.Name + "|" + site_user.site.Id);
-                    GraphManager graphManager = GraphManager.GetInstance(LoginManager.GetTokenWithCertificate());
+                    GraphManager graphManager = GraphManager.GetInstance(varglobal.loginManager.GetTokenWithCertificate());
                     Site siteTest = graphManager.graph.Sites[site_user.site.Id].GetAsync().Result;
                     Group siteTestg =(graphManager.graph.Groups.GetAsync().Result.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name));
                     if(siteTestg != null){

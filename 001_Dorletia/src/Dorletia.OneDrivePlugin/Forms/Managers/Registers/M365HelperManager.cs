@@ -1,5 +1,4 @@
 using Dorletia.OnedriveModule;
-using Dorletia.OnedriveModule.Managers.GraphManagers;
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using Dorletia.OnedriveModule.Model;
 using Microsoft.Graph.Models;
