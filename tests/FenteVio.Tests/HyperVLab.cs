@@ -10,8 +10,9 @@ namespace FenteVio.Tests
     using Xunit;
 
     /// <summary>
-    /// A fake Hyper-V host (the stand-in's data folder) in a temporary folder, with one VM: a configuration file
-    /// and a 16 MiB dynamic VHD; and FenteVio started against it as its own process, as a backup console starts it.
+    /// A fake Hyper-V host (the stand-in's data folder) in a temporary folder, with one VM: a configuration file,
+    /// a 16 MiB dynamic VHD and, if asked for, a 4 MiB fixed VHD; and FenteVio started against it as its own
+    /// process, as a backup console starts it.
     /// </summary>
     internal sealed class HyperVLab : IDisposable
     {
@@ -21,11 +22,13 @@ namespace FenteVio.Tests
         internal readonly string Hosts;
         internal readonly string ConfigFile;
         internal readonly string DiskFile;
+        internal readonly string FixedDiskFile;
+        private readonly string[] _disks;
         internal readonly string ListIni;
         internal readonly string Destination;
         internal readonly string WorkFolder;
 
-        internal HyperVLab()
+        internal HyperVLab(bool withFixedDisk = false)
         {
             Root = Path.Combine(Path.GetTempPath(), "fentevio-" + Guid.NewGuid().ToString("N"));
             Hosts = Path.Combine(Root, "hosts");
@@ -35,6 +38,8 @@ namespace FenteVio.Tests
             var vmFolder = Path.Combine(Root, "vms", "vm1");
             ConfigFile = Path.Combine(vmFolder, "Virtual Machines", VmId + ".vmcx");
             DiskFile = Path.Combine(vmFolder, "Virtual Hard Disks", "disk0.vhd");
+            FixedDiskFile = Path.Combine(vmFolder, "Virtual Hard Disks", "disk1.vhd");
+            _disks = withFixedDisk ? new[] { DiskFile, FixedDiskFile } : new[] { DiskFile };
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
             Directory.CreateDirectory(Path.GetDirectoryName(DiskFile));
             Directory.CreateDirectory(Destination);
@@ -49,8 +54,13 @@ namespace FenteVio.Tests
                 new Random(1).NextBytes(data);
                 disk.Content.Write(data, 0, data.Length);
             }
+            if (withFixedDisk)
+            {
+                using var file = File.Create(FixedDiskFile);
+                using var disk = DiscUtils.Vhd.Disk.InitializeFixed(file, DiscUtils.Streams.Ownership.None, 4 << 20);
+            }
 
-            WriteHost("localhost", new { Vms = new[] { new { Id = VmId, Name = "vm1", ConfigFiles = new[] { ConfigFile }, Disks = new[] { DiskFile } } } });
+            WriteHost("localhost", new { Vms = new[] { new { Id = VmId, Name = "vm1", ConfigFiles = new[] { ConfigFile }, Disks = _disks } } });
             WriteListIni(0);
         }
 
@@ -68,15 +78,15 @@ namespace FenteVio.Tests
         /// <summary>The list ini of the VM (UTF-16, as the caller's list command writes it).</summary>
         internal void WriteListIni(int snapshots)
         {
-            File.WriteAllText(ListIni, "[VM1]\r\nFileConfig=" + ConfigFile + "|\r\nDiskNames=" + DiskFile + "|\r\nSnapshots=" + snapshots + "\r\n", Encoding.Unicode);
+            File.WriteAllText(ListIni, "[VM1]\r\nFileConfig=" + ConfigFile + "|\r\nDiskNames=" + string.Join("|", _disks) + "|\r\nSnapshots=" + snapshots + "\r\n", Encoding.Unicode);
         }
 
-        /// <summary>Writes new random bytes into the VM's disk at a virtual offset; returns them.</summary>
-        internal byte[] ChangeDisk(long offset, int length)
+        /// <summary>Writes new random bytes into the VM's disk (the dynamic one unless named) at a virtual offset; returns them.</summary>
+        internal byte[] ChangeDisk(long offset, int length, string path = null)
         {
             var data = new byte[length];
             new Random((int)(offset >> 10) + length).NextBytes(data);
-            using var disk = new DiscUtils.Vhd.Disk(DiskFile, FileAccess.ReadWrite);
+            using var disk = new DiscUtils.Vhd.Disk(path ?? DiskFile, FileAccess.ReadWrite);
             disk.Content.Position = offset;
             disk.Content.Write(data, 0, length);
             return data;

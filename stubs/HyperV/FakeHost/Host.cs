@@ -13,6 +13,7 @@ namespace HyperV.FakeHost
     using System.Security.Cryptography;
     using System.Text.Json;
     using System.Text.RegularExpressions;
+    using System.Xml.Linq;
     using RCTHyperV;
 
     internal class Host
@@ -26,6 +27,8 @@ namespace HyperV.FakeHost
         {
             ["Msvm_VirtualSystemSettingData"] = new[] { "InstanceID", "ElementName", "VirtualSystemIdentifier", "VirtualSystemType", "VirtualSystemSubtype", "ConfigurationDataRoot", "SnapshotDataRoot", "SwapFileDataRoot" },
             ["Msvm_StorageAllocationSettingData"] = new[] { "InstanceID", "ResourceSubType", "HostResource" },
+            ["Win32_ACE"] = new[] { "AccessMask", "AceType", "Trustee" },
+            ["Win32_Trustee"] = new[] { "Domain", "Name" },
         };
 
         private readonly string _server;
@@ -147,6 +150,12 @@ namespace HyperV.FakeHost
                         o["Type"] = 0u;
                     }
                     break;
+                case "win32_logicalsharesecuritysetting":
+                    foreach (var share in data.Shares)
+                    {
+                        Add("Win32_LogicalShareSecuritySetting", "Name")["Name"] = share.Name;
+                    }
+                    break;
             }
             return list;
         }
@@ -215,8 +224,24 @@ namespace HyperV.FakeHost
                         result["ResultingReferencePoint"] = ObjectPath.Format(_server, target.Scope.NamespacePath, "Msvm_VirtualSystemReferencePoint", "InstanceID", pointId);
                     }
                     break;
+                case "msvm_virtualsystemmanagementservice.definesystem":
+                    returnValue = DefineSystem((string)inParameters["SystemSettings"]);
+                    break;
+                case "win32_process.create":
+                    returnValue = CreateProcess((string)inParameters["CommandLine"]);
+                    break;
+                case "win32_share.create":
+                    returnValue = CreateShare((string)inParameters["Path"], (string)inParameters["Name"], (string)inParameters["Description"]);
+                    break;
                 case "win32_share.delete":
                     returnValue = DeleteShare((string)target["Name"]);
+                    break;
+                case "win32_logicalsharesecuritysetting.getsecuritydescriptor":
+                    result["Descriptor"] = GetShareDescriptor((string)target["Name"]);
+                    returnValue = 0;
+                    break;
+                case "win32_logicalsharesecuritysetting.setsecuritydescriptor":
+                    returnValue = SetShareDescriptor((string)target["Name"], (ManagementBaseObject)inParameters["Descriptor"]);
                     break;
                 default:
                     throw new NotSupportedException("Method not supported by the fake host: " + target.ClassName + "." + method);
@@ -276,11 +301,16 @@ namespace HyperV.FakeHost
             return snapshot.InstanceId;
         }
 
-        /// <summary>Defines a new VM from its settings; the VM keeps the given identifier unless the host has it already.</summary>
-        internal void DefineSystem(ManagementBaseObject settings)
+        /// <summary>
+        /// Defines a new VM from its settings, an embedded instance as text (INSTANCE / PROPERTY / VALUE); the VM
+        /// keeps the given identifier unless the host has it already.
+        /// </summary>
+        private uint DefineSystem(string systemSettings)
         {
+            var instance = XElement.Parse(systemSettings);
+            string Setting(string name) => (string)instance.Elements("PROPERTY").FirstOrDefault(p => (string)p.Attribute("NAME") == name)?.Element("VALUE");
             var data = Load();
-            var id = (string)settings["VirtualSystemIdentifier"];
+            var id = Setting("VirtualSystemIdentifier");
             if (string.IsNullOrEmpty(id) || data.Vms.Any(v => string.Equals(v.Id, id, StringComparison.OrdinalIgnoreCase)))
             {
                 id = Guid.NewGuid().ToString().ToUpperInvariant();
@@ -288,17 +318,18 @@ namespace HyperV.FakeHost
             data.Vms.Add(new VmData
             {
                 Id = id,
-                Name = (string)settings["ElementName"],
-                ConfigurationDataRoot = (string)settings["ConfigurationDataRoot"],
-                SnapshotDataRoot = (string)settings["SnapshotDataRoot"],
-                SwapFileDataRoot = (string)settings["SwapFileDataRoot"],
-                VirtualSystemSubtype = (string)settings["VirtualSystemSubtype"],
+                Name = Setting("ElementName"),
+                ConfigurationDataRoot = Setting("ConfigurationDataRoot"),
+                SnapshotDataRoot = Setting("SnapshotDataRoot"),
+                SwapFileDataRoot = Setting("SwapFileDataRoot"),
+                VirtualSystemSubtype = Setting("VirtualSystemSubtype"),
             });
             Save(data);
+            return 0;
         }
 
         /// <summary>Runs a command on the host: only "cmd.exe /c md path" (make a folder) is known.</summary>
-        internal uint CreateProcess(string commandLine)
+        private uint CreateProcess(string commandLine)
         {
             var m = Regex.Match(commandLine, @"^cmd(?:\.exe)?\s+/c\s+md\s+""?([^""]+)""?\s*$", RegexOptions.IgnoreCase);
             if (!m.Success)
@@ -313,7 +344,7 @@ namespace HyperV.FakeHost
         /// Shares a folder of the host. The share is reached as \\server\name: on Linux such a path is a relative
         /// file name, so the share is also a symbolic link of that name in the current directory.
         /// </summary>
-        internal uint CreateShare(string path, string name, string description)
+        private uint CreateShare(string path, string name, string description)
         {
             var data = Load();
             if (!Directory.Exists(path))
@@ -330,19 +361,43 @@ namespace HyperV.FakeHost
             return 0;
         }
 
-        internal string[] ShareAccess(string name)
+        /// <summary>The share's security descriptor: its access entries as the DACL, Win32_ACE objects with their Win32_Trustee.</summary>
+        private ManagementBaseObject GetShareDescriptor(string name)
         {
-            var share = Load().Shares.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-            return share == null ? new string[0] : share.AccessControlEntries.ToArray();
+            var descriptor = new ManagementBaseObject("Win32_SecurityDescriptor");
+            descriptor["DACL"] = Share(Load(), name).AccessControlEntries.Select(e =>
+            {
+                var trustee = new ManagementBaseObject("Win32_Trustee");
+                trustee["Domain"] = e.Domain;
+                trustee["Name"] = e.Name;
+                var ace = new ManagementBaseObject("Win32_ACE");
+                ace["AccessMask"] = e.AccessMask;
+                ace["AceType"] = e.AceType;
+                ace["Trustee"] = trustee;
+                return ace;
+            }).ToArray();
+            return descriptor;
         }
 
-        internal void AddShareAccess(string name, string entry)
+        /// <summary>Replaces the share's access entries with the DACL of the descriptor.</summary>
+        private uint SetShareDescriptor(string name, ManagementBaseObject descriptor)
         {
             var data = Load();
-            var share = data.Shares.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException("Share not found: " + name);
-            share.AccessControlEntries.Add(entry);
+            Share(data, name).AccessControlEntries = ((ManagementBaseObject[])descriptor["DACL"] ?? new ManagementBaseObject[0]).Select(ace => new AceData
+            {
+                AccessMask = Convert.ToUInt32(ace["AccessMask"]),
+                AceType = Convert.ToUInt32(ace["AceType"]),
+                Domain = (string)((ManagementBaseObject)ace["Trustee"])["Domain"],
+                Name = (string)((ManagementBaseObject)ace["Trustee"])["Name"],
+            }).ToList();
             Save(data);
+            return 0;
+        }
+
+        private static ShareData Share(HostData data, string name)
+        {
+            return data.Shares.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("Share not found: " + name);
         }
 
         private uint DeleteShare(string name)
@@ -393,7 +448,7 @@ namespace HyperV.FakeHost
                 Path = path,
                 VirtualDiskId = vhd.UniqueId.ToString().ToUpperInvariant(),
                 MaxInternalSize = (ulong)vhd.Information.CurrentSize,
-                BlockSize = (uint)vhd.Information.DynamicBlockSize,
+                BlockSize = vhd.Information.DiskType == DiscUtils.Vhd.FileType.Fixed ? 0 : (uint)vhd.Information.DynamicBlockSize,
                 DiskType = (VirtualHardDiskType)(int)vhd.Information.DiskType,
             };
         }

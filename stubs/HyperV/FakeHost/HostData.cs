@@ -51,6 +51,15 @@ namespace HyperV.FakeHost
         public string Name { get; set; }
         public string Path { get; set; }
         public string Description { get; set; }
-        public List<string> AccessControlEntries { get; set; } = new List<string>();
+        public List<AceData> AccessControlEntries { get; set; } = new List<AceData>();
+    }
+
+    /// <summary>An access entry of a share (Win32_ACE): allow or deny (AceType), the rights, the trustee.</summary>
+    internal class AceData
+    {
+        public uint AceType { get; set; }
+        public uint AccessMask { get; set; }
+        public string Domain { get; set; }
+        public string Name { get; set; }
     }
 }

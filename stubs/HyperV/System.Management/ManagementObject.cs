@@ -180,6 +180,10 @@ namespace System.Management
         {
         }
 
+        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(scope, path.ClassName, null)
+        {
+        }
+
         /// <summary>A new, unsaved instance of the class, with the class's properties set to null.</summary>
         public ManagementObject CreateInstance()
         {

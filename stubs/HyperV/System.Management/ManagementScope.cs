@@ -1,4 +1,4 @@
-// Stand-in for System.Management's ConnectionOptions, ManagementScope and ManagementPath (the real package
+// Stand-in for System.Management's ConnectionOptions, ManagementScope, ManagementPath and ObjectGetOptions (the real package
 // throws PlatformNotSupportedException on Linux). A scope names a fake Hyper-V host by its server name.
 namespace System.Management
 {
@@ -7,6 +7,10 @@ namespace System.Management
         public string Username { get; set; }
         public string Password { get; set; }
         public string Authority { get; set; }
+    }
+
+    public class ObjectGetOptions
+    {
     }
 
     public class ManagementScope
@@ -31,6 +35,16 @@ namespace System.Management
 
     public class ManagementPath
     {
+        public ManagementPath()
+        {
+        }
+
+        /// <summary>A class path: the class name alone, on the scope it is used with.</summary>
+        public ManagementPath(string path)
+        {
+            ClassName = path;
+        }
+
         public string Server { get; set; }
         public string NamespacePath { get; set; }
         public string ClassName { get; set; }

@@ -1,6 +1,7 @@
-// Stand-in for FenteVio.VSS (the Volume Shadow Copy Service through vssapi.dll COM interop) as FenteVio's
-// Backup.cs uses it. A "shadow copy" of a volume is the live volume itself: its snapshot device object is
-// the volume root, and its original volume name a \\?\Volume{GUID}\ derived from the root.
+// Stand-in for the Volume Shadow Copy Service's COM surface (vssapi.dll: IVssBackupComponents, IVssAsync,
+// CreateVssBackupComponents, the snapshot properties) as FenteVio's FenteVio.VSS.Functions and Backup.cs call it.
+// A "shadow copy" of a volume is the live volume itself: its snapshot device object is the volume root, and its
+// original volume name a \\?\Volume{GUID}\ derived from the root. Every asynchronous operation is done at once.
 namespace FenteVio.VSS
 {
     using System;
@@ -10,10 +11,19 @@ namespace FenteVio.VSS
 
     public interface IVssAsync
     {
+        void Wait(uint milliseconds);
     }
 
     public interface IVssBackupComponents
     {
+        void StartSnapshotSet(out Guid snapshotSetId);
+
+        void AddToSnapshotSet(string volumeName, Guid providerId, out Guid snapshotId);
+
+        void DoSnapshotSet(out IVssAsync async);
+
+        void GetSnapshotProperties(Guid snapshotId, out VssSnapshotProperties properties);
+
         void BackupComplete(out IVssAsync async);
 
         void DeleteSnapshots(Guid sourceObjectId, int sourceObjectType, bool forceDelete, out long deletedSnapshots, out Guid nonDeletedSnapshotId);
@@ -23,12 +33,6 @@ namespace FenteVio.VSS
     {
         public string OriginalVolumeName { get; set; }
         public string SnapshotDeviceObject { get; set; }
-    }
-
-    public class HVCloneVolume
-    {
-        public string Path { get; set; }
-        public VssSnapshotProperties SnapshotProperties { get; set; }
     }
 
     public static class NativeMethods
@@ -44,51 +48,56 @@ namespace FenteVio.VSS
         }
     }
 
-    public static class Functions
+    internal class Done : IVssAsync
     {
-        public enum VSS_BACKUP_TYPE
+        public void Wait(uint milliseconds)
         {
-            VSS_BT_COPY = 5,
-        }
-
-        public delegate void VssAsyncMethod(out IVssAsync async);
-
-        /// <summary>Takes a snapshot set of the volumes and fills in each volume's snapshot properties.</summary>
-        public static Guid CreateSnapshotSet(List<HVCloneVolume> volumes, IVssBackupComponents backupComponents, VSS_BACKUP_TYPE backupType)
-        {
-            var set = Guid.NewGuid();
-            foreach (var volume in volumes)
-            {
-                var volumeId = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(volume.Path)));
-                volume.SnapshotProperties = new VssSnapshotProperties
-                {
-                    OriginalVolumeName = @"\\?\Volume{" + volumeId + @"}\",
-                    SnapshotDeviceObject = volume.Path,
-                };
-            }
-            ((BackupComponents)backupComponents).SnapshotSets[set] = volumes.Count;
-            return set;
-        }
-
-        public static void CallAsyncMethod(VssAsyncMethod method)
-        {
-            method(out IVssAsync _);
         }
     }
 
     internal class BackupComponents : IVssBackupComponents
     {
-        internal readonly Dictionary<Guid, int> SnapshotSets = new Dictionary<Guid, int>();
+        private readonly Dictionary<Guid, int> _snapshotSets = new Dictionary<Guid, int>();
+        private readonly Dictionary<Guid, string> _volumes = new Dictionary<Guid, string>();
+        private Guid _snapshotSet;
+
+        public void StartSnapshotSet(out Guid snapshotSetId)
+        {
+            _snapshotSet = snapshotSetId = Guid.NewGuid();
+            _snapshotSets[_snapshotSet] = 0;
+        }
+
+        public void AddToSnapshotSet(string volumeName, Guid providerId, out Guid snapshotId)
+        {
+            snapshotId = Guid.NewGuid();
+            _volumes[snapshotId] = volumeName;
+            _snapshotSets[_snapshotSet]++;
+        }
+
+        public void DoSnapshotSet(out IVssAsync async)
+        {
+            async = new Done();
+        }
+
+        public void GetSnapshotProperties(Guid snapshotId, out VssSnapshotProperties properties)
+        {
+            var volume = _volumes[snapshotId];
+            properties = new VssSnapshotProperties
+            {
+                OriginalVolumeName = @"\\?\Volume{" + new Guid(MD5.HashData(Encoding.UTF8.GetBytes(volume))) + @"}\",
+                SnapshotDeviceObject = volume,
+            };
+        }
 
         public void BackupComplete(out IVssAsync async)
         {
-            async = null;
+            async = new Done();
         }
 
         public void DeleteSnapshots(Guid sourceObjectId, int sourceObjectType, bool forceDelete, out long deletedSnapshots, out Guid nonDeletedSnapshotId)
         {
-            deletedSnapshots = SnapshotSets.TryGetValue(sourceObjectId, out int count) ? count : 0;
-            SnapshotSets.Remove(sourceObjectId);
+            deletedSnapshots = _snapshotSets.TryGetValue(sourceObjectId, out int count) ? count : 0;
+            _snapshotSets.Remove(sourceObjectId);
             nonDeletedSnapshotId = Guid.Empty;
         }
     }
