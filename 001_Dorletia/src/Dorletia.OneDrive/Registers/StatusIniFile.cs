@@ -44,15 +44,10 @@ namespace Dorletia.OnedriveModule
         {
             lock (resourceLock)
             {
-                AddFileError(path, exceptionMessage);
-                if (exceptionMessage == "")
-                {
-                    foreach (Dictionary<string, string> errors in FILE_ERRORS.Values)
-                    {
-                        if (errors.TryGetValue(path, out string reason) && reason == "")
-                            errors.Remove(path);
-                    }
-                }
+                if (exceptionMessage != "")
+                    AddFileError(path, exceptionMessage);
+                else if (FILE_ERRORS.TryGetValue(_FileErrorsAccount(), out Dictionary<string, string> errors))
+                    errors.Remove(path);
             }
         }
         public static string LISTDETAILS_Separator = "|";
@@ -323,29 +318,7 @@ namespace Dorletia.OnedriveModule
         {
             lock (resourceLock)
             {
-                string account = "";
-                switch (STATUS_Command)
-                {
-                    case Command365.BACKUPONEDRIVE:
-                    case Command365.RESTOREONEDRIVE:
-                        account = PROGRESS_CurrentAccount.Mail;
-                        break;
-                    case Command365.BACKUPSHAREPOINT:
-                    case Command365.RESTORESHAREPOINT:
-                        account = PROGRESS_CurrentSite.Name;
-                        break;
-                    case Command365.BACKUPTEAMS:
-                    case Command365.RESTORETEAMS:
-                        if (PROGRESS_CurrentTeam != null)
-                        {
-                            account = PROGRESS_CurrentTeam.DisplayName + "/" + PROGRESS_CurrentChannel.DisplayName;
-                        }
-                        else
-                        {
-                            account = PROGRESS_CurrentAccount.Mail;
-                        }
-                        break;
-                }
+                string account = _FileErrorsAccount();
 
                 if (!FILE_ERRORS.ContainsKey(account))
                 {
@@ -353,6 +326,35 @@ namespace Dorletia.OnedriveModule
                 }
                 FILE_ERRORS[account][path] = exceptionMessage;
             }
+        }
+
+        /// <summary>The account, site or team/channel whose [FILE_ERRORS_] section a file error goes in.</summary>
+        private static string _FileErrorsAccount()
+        {
+            string account = "";
+            switch (STATUS_Command)
+            {
+                case Command365.BACKUPONEDRIVE:
+                case Command365.RESTOREONEDRIVE:
+                    account = PROGRESS_CurrentAccount.Mail;
+                    break;
+                case Command365.BACKUPSHAREPOINT:
+                case Command365.RESTORESHAREPOINT:
+                    account = PROGRESS_CurrentSite.Name;
+                    break;
+                case Command365.BACKUPTEAMS:
+                case Command365.RESTORETEAMS:
+                    if (PROGRESS_CurrentTeam != null)
+                    {
+                        account = PROGRESS_CurrentTeam.DisplayName + "/" + PROGRESS_CurrentChannel.DisplayName;
+                    }
+                    else
+                    {
+                        account = PROGRESS_CurrentAccount.Mail;
+                    }
+                    break;
+            }
+            return account;
         }
 
         private static bool IsAJob()
