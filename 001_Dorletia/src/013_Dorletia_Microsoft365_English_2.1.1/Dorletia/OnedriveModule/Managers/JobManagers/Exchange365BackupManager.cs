@@ -1141,7 +1141,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                             {
                                 return;
                             }
-                            announce--;
+                            if (!result) announce--;
                             result = true;
                         }
                     }
