@@ -58,7 +58,7 @@ namespace Dorletia.OnedriveModule.Registers
         public DateTime GetMinDateOf(int i)
         {
 
-            string query = $@"SELECT dateTime FROM {TABLE} WHERE i={i} ORDER BY dateTime DESC;";
+            string query = $@"SELECT dateTime FROM {TABLE} WHERE i={i} ORDER BY substr(dateTime,7,4)||substr(dateTime,4,2)||substr(dateTime,1,2)||substr(dateTime,12,8) ASC;";
 
             return ExecuteQuery(query, DateTime.MinValue, _MapScalarDateTime);
         }
@@ -285,7 +285,7 @@ namespace Dorletia.OnedriveModule.Registers
 
         public long GetNItems(int i, DateTime dateTime)
         {
-            var query = $@"SELECT COUNT(*) FROM {TABLE} WHERE i={i} AND dateTime >= '{dateTime}';";
+            var query = $@"SELECT COUNT(*) FROM {TABLE} WHERE i={i} AND substr(dateTime,7,4)||substr(dateTime,4,2)||substr(dateTime,1,2)||substr(dateTime,12,8) >= '{dateTime.ToString("yyyyMMddHH:mm:ss", CultureInfo.InvariantCulture)}';";
 
             return ExecuteQuery(query, 0L, _MapScalarLong);
         }
