@@ -354,7 +354,7 @@ namespace Dorletia.OnedriveModule
                     if (ex.HResult == -2147467261 || ex.singleLineMessage().Contains("Cannot open/write file"))
                         if (this._CheckDownloadedLongPath(destinationPath))
                             return true;
-                        else
+                        else if (!destinationPath.StartsWith(varglobal.tempFolder))
                             return this._DownloadTooLongPath(sourceRes, destinationPath);
                     continue;
                 }
