@@ -157,6 +157,8 @@ namespace Dorletia.OnedriveModule
                 {
                     try
                     {
+                        if (File.Exists(destinationPath))
+                            File.Delete(destinationPath);
                         onedrive.LocalFile = destinationPath;
                         SetIDs(sourceRes);
                         Utils.CreateWaitingTimer_void(() => onedrive.DownloadFile(), Utils.GetOrigin(), Messages.Step_Download(sourceRes.path), clientName, true);
