@@ -232,6 +232,8 @@ namespace Dorletia.OnedriveModule
                 {
                     try
                     {
+                        if (File.Exists(destinationPath))
+                            File.Delete(destinationPath);
                         sp.LocalFile = destinationPath;
                         SetIDs(sourceRes);
                         Utils.CreateWaitingTimer_void(() => sp.DownloadFile(), Utils.GetOrigin(), Messages.Step_Download(sourceRes.path), clientName,true);
