@@ -15,6 +15,7 @@ namespace Dorletia.OnedriveModule.Managers
         private readonly IConfidentialClientApplication _app;
         private readonly string[] _scopes;
         private string _token;
+        private DateTimeOffset _tokenExpiresOn;
 
         public GraphCertificateTokenProvider(string tenantId, string clientId, string certPath, string certPassword)
         {
@@ -36,13 +37,14 @@ namespace Dorletia.OnedriveModule.Managers
 
         public OAuthToken GetAccessToken(bool ignoreCache)
         {
-            if (!ignoreCache && _token != null)
+            if (!ignoreCache && _token != null && DateTimeOffset.UtcNow < _tokenExpiresOn)
             {
                 return new OAuthToken(_token);
             }
 
             var result = _app.AcquireTokenForClient(_scopes).ExecuteAsync().GetAwaiter().GetResult();
             _token = result.AccessToken;
+            _tokenExpiresOn = result.ExpiresOn;
             return new OAuthToken(_token);
         }
 
