@@ -121,6 +121,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             (bool success, string message) = uploadClient.Upload(ews_parentUri, ews_itemURI, mailMessage: MapiMessage.Load(fileStream));
             if (!success)
             {
+                fileStream.Seek(0, SeekOrigin.Begin);
                 (success, message) = uploadClient.Upload(ews_parentUri, ews_itemURI, mailTask: (MapiTask)MapiMessage.Load(fileStream).ToMapiMessageItem());
             }
             return (success, message);
