@@ -537,7 +537,10 @@ namespace Dorletia.OnedriveModule
             varglobal.ini.IniWriteValue("PROGRESS" + (nThread + 1).ToString(), "total_items", "0");
             varglobal.ini.IniWriteValue("PROGRESS" + (nThread + 1).ToString(), "progress", "0");
 
-            PROGRESS_EXCHANGE.Remove(nThread);
+            lock (resourceLock)
+            {
+                PROGRESS_EXCHANGE.Remove(nThread);
+            }
         }
 
         public static void Exchange_EndProgress(string email, long pstSize)
