@@ -369,7 +369,11 @@ namespace Dorletia.OnedriveModule
             string[] filePaths = Directory.GetFiles(CommandLine.Parameters.OrgPath, "*.ini", SearchOption.AllDirectories);
             string s = PathManager.GetSeparator(CommandLine.Parameters.OrgPath);
             filePaths = filePaths.Where(p => { Console.WriteLine(p); Console.WriteLine(p.Contains(s + "Teams" + s + teamName + s)); Console.WriteLine(p.Contains(s + "Posts.ini")); return p.Contains(s + "Teams" + s + teamName + s) && p.Contains(s + "Posts.ini"); }).ToArray();
-            string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).First();
+            string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).FirstOrDefault();
+            if (lastWrittenPath == null)
+            {
+                return null;
+            }
             IniFile iniFile = new IniFile(lastWrittenPath, loadFromPath: true);
 
             Team warehouseTeam = DataConverter.PostsIniFileSection_To_Team(iniFile);
@@ -394,7 +398,11 @@ namespace Dorletia.OnedriveModule
             string[] filePaths = Directory.GetFiles(CommandLine.Parameters.OrgPath, "*.ini", SearchOption.AllDirectories);
             string s = PathManager.GetSeparator(CommandLine.Parameters.OrgPath);
             filePaths = filePaths.Where(path => path.Contains(s + "Teams" + s + team.DisplayName + s + channelName + s + "Posts.ini")).ToArray();
-            string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).First();
+            string lastWrittenPath = filePaths.OrderByDescending(path => new FileInfo(path).LastWriteTime).FirstOrDefault();
+            if (lastWrittenPath == null)
+            {
+                return null;
+            }
             IniFile iniFile = new IniFile(lastWrittenPath, loadFromPath: true);
 
             Channel warehouseChannel = DataConverter.PostsIniFileSection_To_Channel(iniFile);
