@@ -148,7 +148,7 @@ namespace Dorletia
                 {
                     mboxesLine = allLines[0];
                 }
-                return mboxesLine.Split(',').ToList();
+                return mboxesLine.TrimEnd('\r').Split(',').ToList();
             }
             else
             {
@@ -297,6 +297,10 @@ namespace Dorletia
                 try
                 {
                     Task.WaitAll(task);
+                    if (CheckForAbort())
+                    {
+                        return;
+                    }
                 }
                 catch (AggregateException ex)
                 {
@@ -727,7 +731,7 @@ namespace Dorletia
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -829,7 +833,7 @@ namespace Dorletia
                             }
                             else
                             {
-                                break;
+                                throw;
                             }
                         }
                     }
@@ -1181,7 +1185,7 @@ namespace Dorletia
                     }
                     else
                     {
-                        task[i] = Task.Factory.StartNew(() => BackupMailboxListToEML(temp, mailboxListArray[temp], domain, serviceUrl, destpath, us, p, includeArchive, false));
+                        task[i] = Task.Factory.StartNew(() => BackupMailboxListToEML(temp, mailboxListArray[temp], domain, serviceUrl, destpath, username, password, includeArchive, false));
                     }
                 }
 
@@ -1190,6 +1194,10 @@ namespace Dorletia
                 try
                 {
                     Task.WaitAll(task);
+                    if (CheckForAbort())
+                    {
+                        return;
+                    }
                 }
                 catch (AggregateException ex)
                 {
@@ -1476,7 +1484,7 @@ namespace Dorletia
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -1542,7 +1550,7 @@ namespace Dorletia
                             }
                             else
                             {
-                                break;
+                                throw;
                             }
                         }
                     }
