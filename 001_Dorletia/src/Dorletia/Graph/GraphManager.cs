@@ -161,6 +161,7 @@ namespace Dorletia
                                 return (null, allGroups);
                             }
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, "Retrieving groups");
+                            groups.Clear();
 
                             // Retrieve the groups
                             GroupCollectionResponse blockedS4M = await graph.Groups.GetAsync(requestConfiguration =>
@@ -189,7 +190,7 @@ namespace Dorletia
                             }
                             catch (Exception ex)
                             {
-                                if (_stopToIterate(ex)) break;
+                                if (_stopToIterate(ex)) { allGroups = groups; return (null, groups); }
                             }
 
                             // Proceed the iterator
@@ -229,11 +230,10 @@ namespace Dorletia
 
                             if (groups.Any())
                             {
-                                if (allGroups == null)
+                                if (allGroups != null)
                                 {
-                                    allGroups = new List<Group>();
+                                    allGroups.Add(groups[0]);
                                 }
-                                allGroups.Add(groups[0]);
                                 return (groups[0], null);
                             }
                             return (null, null);
@@ -257,11 +257,10 @@ namespace Dorletia
 
                             if (groups.Any())
                             {
-                                if (allGroups == null)
+                                if (allGroups != null)
                                 {
-                                    allGroups = new List<Group>();
+                                    allGroups.Add(groups[0]);
                                 }
-                                allGroups.Add(groups[0]);
                                 return (groups[0], null);
                             }
                             return (null, null);
@@ -356,6 +355,7 @@ namespace Dorletia
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, "Retrieving of teams to which the user with the id '" + userID + "' belongs");
 
                             singleItem = false;
+                            teams.Clear();
 
                             // Retrieve all the teams
                             TeamCollectionResponse blockedS4M = await graph.Users[userID].JoinedTeams.GetAsync(requestConfiguration =>
@@ -381,7 +381,7 @@ namespace Dorletia
                             }
                             catch (Exception ex)
                             {
-                                if (_stopToIterate(ex)) break;
+                                if (_stopToIterate(ex)) return teams;
                             }
 
                             // Proceed the iterator
