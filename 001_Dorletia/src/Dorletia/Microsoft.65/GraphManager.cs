@@ -116,7 +116,9 @@ namespace Dorletia
 
             if (logMessage.Contains("permissions"))
             {
-                varglobal.Error = ((ODataError)ex).Error.Message;
+                ODataError odataError = ex as ODataError ?? ex.InnerException as ODataError;
+                if (odataError?.Error != null)
+                    varglobal.Error = odataError.Error.Message;
             }
 
             if (logMessage.Contains("Content type text/html does not have a factory registered to be parsed"))
