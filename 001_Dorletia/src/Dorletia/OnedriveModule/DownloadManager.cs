@@ -163,6 +163,8 @@ namespace Dorletia.OnedriveModule
                             }
 
                             Utils.WriteLog(LogType.ERROR, "Ixlebex Backup", ex.Message + "\n" + ex.StackTrace);
+                            if (a == varglobal.maxAttempts)
+                                settings.jobResult = ResultValue.Error;
                         }
                     }
                 }
