@@ -639,7 +639,7 @@ namespace Dorletia.OnedriveModule.Managers
                 // 1. Refresh WebclientClient
                 if (_RefreshEWSClient(ref graph))
                 {
-                    a = 0;
+                    // Keep counting attempts with the refreshed client
                 }
                 else
                 {
