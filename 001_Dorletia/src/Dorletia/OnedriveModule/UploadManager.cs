@@ -51,6 +51,10 @@ namespace Dorletia.OnedriveModule
                     if (ex.Message.Contains("ABORT")) {
                         settings.jobResult = ResultValue.Aborted;
                     }
+                    else
+                    {
+                        Utils.WriteLog(LogType.ERROR, "Ixlebex Backup", ex.Message + "\n" + ex.StackTrace);
+                    }
                 }
             });
         }
@@ -84,6 +88,8 @@ namespace Dorletia.OnedriveModule
                 catch (Exception ex)
                 {
                     Utils.WriteLog(LogType.ERROR, "Restore", ex.Message + "\n" + ex.Message);
+                    string failedPath = dbItems.First().destinationPath;
+                    dbItems.RemoveAll(item => item.destinationPath == failedPath);
                 }
             }
             results.RemoveAll(r => r == null);
