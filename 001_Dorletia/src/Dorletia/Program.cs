@@ -51,8 +51,12 @@ namespace Dorletia
 
                 SingleTaskManager.WriteLog(nameof(Program), LogType.IMPORTANT, "START #######################################################################");
 
+                string commandLineToLog = Environment.CommandLine;
+                foreach (string secret in new[] { CommandLine.Parameters.Password, CommandLine.Parameters.CertPassword, CommandLine.Parameters.NETpassword, CommandLine.Parameters.IMPpassword })
+                    if (!string.IsNullOrEmpty(secret))
+                        commandLineToLog = commandLineToLog.Replace(secret, "****");
 #pragma warning disable CS4014 // Poiché questa chiamata non viene attesa, l'esecuzione del metodo corrente continua prima che la chiamata sia stata completata
-                Task.Run(() => SingleTaskManager.WriteLog(nameof(Program), LogType.IMPORTANT, EncryptHashClass.AES128_Encrypt(Environment.CommandLine, "<log-encryption-key>")));
+                Task.Run(() => SingleTaskManager.WriteLog(nameof(Program), LogType.IMPORTANT, EncryptHashClass.AES128_Encrypt(commandLineToLog, "<log-encryption-key>")));
 #pragma warning restore CS4014 // Poiché questa chiamata non viene attesa, l'esecuzione del metodo corrente continua prima che la chiamata sia stata completata
 
                 StatusIniFile.STATUS_Command = commandType.Key;
@@ -235,7 +239,7 @@ namespace Dorletia
 
         private static void configureServicePointManager()
         {
-            ServicePointManager.SecurityProtocol |= (OperatingSystem.IsWindows() ? SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 : 0) | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
             {
                 return sslPolicyErrors == SslPolicyErrors.None;
