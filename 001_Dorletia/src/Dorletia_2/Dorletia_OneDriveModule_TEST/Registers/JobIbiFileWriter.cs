@@ -105,9 +105,21 @@ namespace Dorletia.OnedriveModule.Registers
                     ibiFile.IniWriteValue("SITES", site_user.site.Id, site_user.site.Name + "|" + site_user.site.Id);
                     GraphManager graphManager = GraphManager.GetInstance(varglobal.loginManager.GetTokenWithCertificate());
                     Site siteTest = graphManager.graph.Sites[site_user.site.Id].GetAsync().Result;
-                    Group siteTestg =(graphManager.graph.Groups.GetAsync().Result.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name));
+                    var groupsPage = graphManager.graph.Groups.GetAsync().Result;
+                    Group siteTestg =(groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name));
+                    while (siteTestg == null && groupsPage.OdataNextLink != null)
+                    {
+                        groupsPage = graphManager.graph.Groups.WithUrl(groupsPage.OdataNextLink).GetAsync().Result;
+                        siteTestg = groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name);
+                    }
                     if(siteTestg != null){
-                        List<DirectoryObject> membersTest = graphManager.graph.Groups[siteTestg.Id].Members.GetAsync().Result.Value;
+                        var membersPage = graphManager.graph.Groups[siteTestg.Id].Members.GetAsync().Result;
+                        List<DirectoryObject> membersTest = membersPage.Value;
+                        while (membersPage.OdataNextLink != null)
+                        {
+                            membersPage = graphManager.graph.Groups[siteTestg.Id].Members.WithUrl(membersPage.OdataNextLink).GetAsync().Result;
+                            membersTest.AddRange(membersPage.Value);
+                        }
                            
                 ibiFile.IniWriteValue(site_user.site.Id, "ID", site_user.site.Id);
                 ibiFile.IniWriteValue(site_user.site.Id, "Name", site_user.site.Name);
