@@ -51,7 +51,7 @@ namespace Dorletia
 
         public override bool Write(string destinationPath)
         {
-            Aspose.Email.Mapi.MapiMessage.Load(this.msgStream).Save(destinationPath);
+            (mapiMessage ?? Aspose.Email.Mapi.MapiMessage.Load(this.msgStream)).Save(destinationPath);
 
             return true;
         }
