@@ -9,6 +9,7 @@ namespace Dorletia.OnedriveModule.Model
         private Func<bool> timerFunction;
         private string label;
         private bool consumeWholeQueue;
+        private volatile bool stopRequested;
 
         public M365Timer(Func<bool> action, string label)
         {
@@ -19,6 +20,7 @@ namespace Dorletia.OnedriveModule.Model
 
         public void Start()
         {
+            stopRequested = false;
             if(!IsReady())
             {
                 return;
@@ -32,7 +34,7 @@ namespace Dorletia.OnedriveModule.Model
                         try
                         {
                             bool bIsWorking = timerFunction.Invoke();
-                            if (SingleTaskManager.STOP)
+                            if (SingleTaskManager.STOP || stopRequested)
                             {
                                 consumeWholeQueue = false;
                                 break;
@@ -95,7 +97,7 @@ namespace Dorletia.OnedriveModule.Model
             }
             try
             {
-                task = null;
+                stopRequested = true;
             }
             catch (Exception ex)
             {
