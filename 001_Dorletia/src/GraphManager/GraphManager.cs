@@ -196,6 +196,7 @@ namespace Dorletia
                     {
                         case "GETBYTEAMID":
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, $"Retrieving members of team '{teamID}'");
+                            members.Clear();
                             var page = await graph.Teams[teamID].Members.GetAsync();
 
                             var iterator = PageIterator<ConversationMember, ConversationMemberCollectionResponse>.CreatePageIterator(
@@ -235,6 +236,7 @@ namespace Dorletia
 
                         case "GETBYCHANNELID":
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, $"Retrieving members of channel '{channelID}' of team '{teamID}'");
+                            members.Clear();
                             page = await graph.Teams[teamID].Channels[channelID].Members.GetAsync();
 
                             iterator = PageIterator<ConversationMember, ConversationMemberCollectionResponse>.CreatePageIterator(
@@ -274,6 +276,7 @@ namespace Dorletia
 
                         case "GETBYCHATID":
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, $"Retrieving members of chat '{chatID}'");
+                            members.Clear();
                             page = await graph.Chats[chatID].Members.GetAsync();
 
                             iterator = PageIterator<ConversationMember, ConversationMemberCollectionResponse>.CreatePageIterator(
@@ -364,7 +367,7 @@ namespace Dorletia
 
                         case "GETBYUSERID":
                             singleItem = true;
-                            members = graph.Teams[teamID].Channels[channelID].Members.GetAsync(r => r.QueryParameters.Filter = $"userId eq {chatID}").Result.Value;
+                            members = graph.Teams[teamID].Channels[channelID].Members.GetAsync(r => r.QueryParameters.Filter = $"userId eq '{chatID}'").Result.Value;
 
                             if (!members.Any())
                             {
