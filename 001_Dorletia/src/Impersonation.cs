@@ -12,6 +12,12 @@ namespace Dorletia
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool LogonUser(string user, string domain, string password, int logonType, int logonProvider, out IntPtr token);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool ImpersonateLoggedOnUser(IntPtr token);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool RevertToSelf();
+
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr handle);
 
@@ -25,12 +31,22 @@ namespace Dorletia
             if (OperatingSystem.IsWindows()
                 && !LogonUser(user, domain, password, LOGON32_LOGON_NEW_CREDENTIALS, LOGON32_PROVIDER_WINNT50, out token))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (token != IntPtr.Zero && !ImpersonateLoggedOnUser(token))
+            {
+                int error = Marshal.GetLastWin32Error();
+                CloseHandle(token);
+                token = IntPtr.Zero;
+                throw new Win32Exception(error);
+            }
         }
 
         public void Dispose()
         {
             if (token != IntPtr.Zero)
+            {
+                RevertToSelf();
                 CloseHandle(token);
+            }
             token = IntPtr.Zero;
         }
     }
