@@ -66,7 +66,7 @@ namespace Dorletia.OnedriveModule.Registers
             {
                 path = ibiFile.IniReadValue(nIteration.ToString(), "Path", ""),
                 dateTime = Utils.ParseDate(ibiFile, nIteration.ToString(), "DateTime"),
-                backupType = (Dorletia.OnedriveModule.BackupType)Enum.Parse(typeof(Dorletia.OnedriveModule.BackupType), ibiFile.IniReadValue("BACKUP", "BackupType", "")),
+                backupType = (Dorletia.OnedriveModule.BackupType)Enum.Parse(typeof(Dorletia.OnedriveModule.BackupType), ibiFile.IniReadValue(nIteration.ToString(), "BackupType", "")),
 
                 nFiles_Done_iteration = long.Parse(ibiFile.IniReadValue(nIteration.ToString(), "LastBackupItems", "0")),
                 nBytes_Done_iteration = long.Parse(ibiFile.IniReadValue(nIteration.ToString(), "LastBackupSize", "0")),
@@ -96,7 +96,9 @@ namespace Dorletia.OnedriveModule.Registers
             settingsFromCommandLine.BACKUP_orgName = CommandLine.Parameters.Domain;
             _FilterAndExtensions_Commandline(ref settingsFromCommandLine);
             settingsFromCommandLine.RESTORE_rebuildFullCopy = CommandLine.Parameters.RebuildFullCopy;
-            settingsFromCommandLine.RESTORE_overwritePolicy = CommandLine.Parameters.OverwritePolicy;
+            settingsFromCommandLine.RESTORE_overwritePolicy = CommandLine.Parameters.OverwritePolicy != OverwritePolicy.NotSpecified
+                                                                ? CommandLine.Parameters.OverwritePolicy
+                                                                : CommandLine.Parameters.Overwrite;
 
             PathManager.GetIbiPath(out var iterationIbiFile, out var ibi_temp_path, out bool ibiExists);
             SingleTaskManager.ibi = new IniFile(ibi_temp_path, true);
