@@ -380,9 +380,10 @@ namespace Dorletia.OnedriveModule.Managers.PlatformManagers
                     return;
 
                 List<string> words = e.Message.Split('"').ToList();
-                string num = words[words.IndexOf("retryAfterSeconds") + 1].Replace(":", "").Replace(",", "").Replace(" ", "");
+                string num = new string(e.Message.Substring(e.Message.IndexOf("retryAfterSeconds") + "retryAfterSeconds".Length).SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
 
-                this.retryAfterSeconds = Int32.Parse(num);
+                if (Int32.TryParse(num, out int seconds))
+                    this.retryAfterSeconds = seconds;
             };
         }
         #endregion
