@@ -146,6 +146,8 @@ namespace Dorletia
                     return false;
 
                 LogObj log;
+                if (PathManager.GetParent(logFilePath) != "")
+                    Directory.CreateDirectory(PathManager.GetParent(logFilePath));
                 StreamWriter streamWriterForLogFile = new StreamWriter(logFilePath, true, Encoding.UTF8);
                 string[] section_key_value;
                 int messagesCount = 0;
@@ -653,7 +655,7 @@ namespace Dorletia
                     WriteIbi("SITES", siteTriplet.site.Name, siteTriplet.site.Id);
                     WriteIbi("SITES", siteTriplet.site.Id, $"{siteTriplet.site.Name}|{siteTriplet.site.Id}");
 
-                    if (ibi.IniReadValue(siteTriplet.site.Id, "MembersIDs", "") == "")
+                    if (graph != null && ibi.IniReadValue(siteTriplet.site.Id, "MembersIDs", "") == "")
                     {
                         (Microsoft.Graph.Models.Group, List<User>) groupResult = graph.GetGroupByName(siteTriplet.site.Name);
                         Microsoft.Graph.Models.Group group = groupResult.Item1;
