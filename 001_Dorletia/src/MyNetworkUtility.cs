@@ -122,8 +122,9 @@ namespace Dorletia {
                     SingleTaskManager.WriteLog(clientName, LogType.ERROR, ex.logMessage());
 
                     path = Path.GetDirectoryName(path);
+                    impDomain = path;
                 }
-            } while (path.LastIndexOf(@"\") != 2);
+            } while (path != null && path.LastIndexOf(@"\") != 2);
 
             return result;
         }
