@@ -212,7 +212,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                 }
                 else
                 {
-                    bool found = !_JustDownloaded(FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, chat_and_members.Key.Topic + ".ini"), 0, DateTime.Now));
+                    bool found = !_JustDownloaded(FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, _GetChatFileName(chat_and_members.Key) + ".ini"), 0, DateTime.Now));
                     if (found)
                     {
                         FileFolderEntity res2 = FileFolderEntity.GetUserChat(user.Id, user.DisplayName, chat_and_members.Key, messages, chat_and_members.Value, chat_and_members.Key.LastUpdatedDateTime.Value.DateTime);
@@ -266,7 +266,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                     }
                 case FileFolderEntityType.MT_UserChat:
                     {
-                        FileFolderEntity res_local_chat = FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, sourceRes.chat.Topic + ".ini"), 0, DateTime.Now);
+                        FileFolderEntity res_local_chat = FileFolderEntity.GetLocalFile(PathManager.Combine(userChatPath, _GetChatFileName(sourceRes.chat) + ".ini"), 0, DateTime.Now);
                         return new FileFolderPair(sourceRes, res_local_chat);
                     }
                 case FileFolderEntityType.SP_File:
@@ -286,6 +286,11 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                 default:
                     return null;
             }
+        }
+
+        private static string _GetChatFileName(Chat chat)
+        {
+            return chat.ChatType == ChatType.OneOnOne ? chat.Id.Replace(":", "_") : chat.Topic;
         }
 
         private KeyValuePair<string, FileFolderEntityType> _GetLibraryPath(Team team, Channel channel)
