@@ -364,7 +364,7 @@ namespace Dorletia
                                 return new List<Microsoft.Graph.Models.Chat> { null };// Error
                             return new List<Microsoft.Graph.Models.Chat> { chat };
                         case "CREATE":
-                            Microsoft.Graph.Models.Chat c = await graph.Users[userID].Chats.PostAsync(inputChat);
+                            Microsoft.Graph.Models.Chat c = await graph.Chats.PostAsync(inputChat);
                             chat = c;
                             if (chat == null)
                                 return new List<Microsoft.Graph.Models.Chat> { null };// Error
