@@ -101,7 +101,7 @@ namespace Dorletia.OnedriveModule
 
         public static FileFolderEntity GetRemoteFolder(List<string> ids, string path, long size, DateTime date)
         {
-            return new FileFolderEntity(ids, FileFolderEntityType.FN_File, date)
+            return new FileFolderEntity(ids, ids?.Count == 3 ? FileFolderEntityType.SP_Folder : FileFolderEntityType.OD_Folder, date)
             {
                 path = path,
                 size = size,
