@@ -13,6 +13,7 @@ namespace Dorletia.OnedriveModule
     {
         private const string PRIMARY_KEY = "sourcePath, destinationPath, i";
         private const string TABLE = "FileFolder";
+        private const string SORTABLE_DATETIME = "(substr(dateTime,7,4)||substr(dateTime,1,2)||substr(dateTime,4,2)||substr(dateTime,12,8))";
         private static readonly Dictionary<string, string> COLUMNS = new Dictionary<string, string>
         {
             { "ids", "TEXT" },
@@ -35,7 +36,7 @@ namespace Dorletia.OnedriveModule
         }
         public DateTime GetMinDateOf(int i)
         {
-            string query = $@"SELECT dateTime FROM {TABLE} WHERE i={i} ORDER BY dateTime DESC;";
+            string query = $@"SELECT dateTime FROM {TABLE} WHERE i={i} ORDER BY {SORTABLE_DATETIME} ASC;";
             return ExecuteQuery(query, DateTime.MinValue, DBManager._MapScalarDateTime);
         }
         public static OD_SP_MT_DBManager GetInstance(string dbPath)
@@ -89,7 +90,7 @@ namespace Dorletia.OnedriveModule
         }
         internal void DeleteInTable(string path)
         {
-            var query = $@"DELETE FROM FileFolder WHERE sourcePath = '{path}'";
+            var query = $@"DELETE FROM FileFolder WHERE sourcePath = '{DBManager.Normalize(path, true)}'";
             ProcessQueries_async(query);
         }
         public override void EmptyTable(int i)
@@ -99,13 +100,13 @@ namespace Dorletia.OnedriveModule
         }
         public long GetNFiles(int i, DateTime fromDate)
         {
-            string query = $"SELECT COUNT(*) FROM {TABLE} WHERE i={i} AND datetime >= '{fromDate}' AND type IN ({_GetTypesOfFilesString()});";
+            string query = $"SELECT COUNT(*) FROM {TABLE} WHERE i={i} AND {SORTABLE_DATETIME} >= '{fromDate.ToString("yyyyMMddHH:mm:ss", CultureInfo.InvariantCulture)}' AND type IN ({_GetTypesOfFilesString()});";
             return ExecuteQuery(query, 0, DBManager._MapScalarLong);
         }
 
         public long GetNBytes(int i, DateTime fromDate)
         {
-            string query = $"SELECT SUM(size) FROM {TABLE} WHERE i={i} AND datetime >= '{fromDate}' AND type IN ({_GetTypesOfFilesString()});";
+            string query = $"SELECT SUM(size) FROM {TABLE} WHERE i={i} AND {SORTABLE_DATETIME} >= '{fromDate.ToString("yyyyMMddHH:mm:ss", CultureInfo.InvariantCulture)}' AND type IN ({_GetTypesOfFilesString()});";
             return ExecuteQuery(query, 0L, DBManager._MapScalarLong);
         }
         #region _PRIVATE_METHODS
