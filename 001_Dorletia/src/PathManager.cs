@@ -14,7 +14,7 @@ namespace Dorletia.OnedriveModule
 
         public static string GetOrganizationNameFromIterationPath(string path)
         {
-            var parts = path.Split('\\');
+            var parts = path.Split('\\', '/');
             return parts[parts.Length - 2];
         }
 
