@@ -72,7 +72,7 @@ namespace Dorletia
             {
                 SingleTaskManager.logFilePath = (CommandLine.Parameters.Logfilename.IsNullOrEmpty() ? varglobal.default_log_filename : CommandLine.Parameters.Logfilename);
 
-                if (!CommandLine.Parameters.UseTracing)
+                if (CommandLine.Parameters.UseTracing)
                 {
                     varglobal.useTracing = true;
                     varglobal.tracingLogPath = SingleTaskManager.logFilePath.Replace(".log", "");
