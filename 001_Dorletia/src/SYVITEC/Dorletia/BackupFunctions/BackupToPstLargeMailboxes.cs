@@ -76,6 +76,7 @@ namespace Dorletia
 
                     varglobal.total_email_items = 0;
                     varglobal.total_items = 0;
+                    ResetItemCounter(nThread);
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "progress", "0");
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "current_mailbox", mailboxName);
 
@@ -344,7 +345,7 @@ namespace Dorletia
                 {
                     varglobal.processed_items = 0;
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "processed_items", varglobal.processed_items.ToString());
-                    ResetItemCounter(nThread);
+                    ResetProcessedItems(nThread);
                     int retryCount = 0;
                     while (true)
                     {
@@ -468,6 +469,7 @@ namespace Dorletia
                         Utility.log("T" + nThread + " - Item was successfully retrieved at second attempt.");
                         IncrementTotalItems(nThread);
                     }
+                    service = SaveItemThread.AssignEWSClientToThread(nThread);
                     UpdateThreadProgress(nThread, f_totalcount, messageInfo);
                     itemCount++;
                 }
@@ -592,6 +594,21 @@ namespace Dorletia
                     varglobal.T3_processed_items = 0;
                     varglobal.T3_total_items = 0;
                     varglobal.T3_current_mailbox_size = 0;
+                    break;
+            }
+        }
+        private static void ResetProcessedItems(int nThread)
+        {
+            switch (nThread)
+            {
+                case 1:
+                    varglobal.T1_processed_items = 0;
+                    break;
+                case 2:
+                    varglobal.T2_processed_items = 0;
+                    break;
+                case 3:
+                    varglobal.T3_processed_items = 0;
                     break;
             }
         }
