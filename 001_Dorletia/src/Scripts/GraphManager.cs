@@ -223,6 +223,7 @@ namespace Dorletia
                 {
                     var rawJson = System.IO.File.ReadAllText(sitePageJsonPath);
                     SitePage sitePage = JsonConvert.DeserializeObject<SitePage>(rawJson);
+                    _ReadWebPartTypes(sitePage, rawJson);
 
                     SitePage patchPage = new SitePage()
                     {
