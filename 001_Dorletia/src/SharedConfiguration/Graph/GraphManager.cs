@@ -50,7 +50,14 @@ namespace Dorletia
 
                     }).Result;
 
-                    var lists = page.Value.Where(l =>
+                    var allLists = new List<Microsoft.Graph.Models.List>(page.Value);
+                    while (!string.IsNullOrEmpty(page.OdataNextLink))
+                    {
+                        page = graph.Sites[siteID].Lists.WithUrl(page.OdataNextLink).GetAsync().Result;
+                        allLists.AddRange(page.Value);
+                    }
+
+                    var lists = allLists.Where(l =>
                         l.ListProp != null &&
                         l.ListProp.Template != "documentLibrary" &&
                         l.ListProp.Hidden.HasValue &&
