@@ -82,7 +82,7 @@ namespace Dorletia.OnedriveModule.Registers
 
             var from = iniFile.IniReadValue(sectionName, "From").Split('|');
             message.Id = iniFile.IniReadValue(sectionName, "ID");
-            message.From = new ChatMessageFromIdentitySet { User = new Identity { Id = from[0], DisplayName = from[1] } };
+            message.From = new ChatMessageFromIdentitySet { User = new Identity { Id = from[0], DisplayName = from.Length > 1 ? from[1] : "" } };
             message.Subject = iniFile.IniReadValue(sectionName, "Subject");
             message.Body = new ItemBody { Content = iniFile.IniReadValue(sectionName, "Body"), ContentType = BodyType.Html };
             message.CreatedDateTime = DateTimeOffset.ParseExact(iniFile.IniReadValue(sectionName, "CreatedAt", DateTimeOffset.MinValue.ToString("yyyyMMddHHmmss")), "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
@@ -541,7 +541,7 @@ namespace Dorletia.OnedriveModule.Registers
 
             foreach (var m in ibiFile.IniReadValue(userID, "MembersIDs").Split('|'))
             {
-                if (m == userID) continue;
+                if (m == userID || m.IsNullOrEmpty()) continue;
 
                 membersIDs.Add("https://graph.microsoft.com/v1.0/users/" + m);
             }
