@@ -300,6 +300,9 @@ namespace Dorletia.OnedriveModule
             if (results.Length == 1)
                 return results[0];
 
+            if (results.Length > 0 && results.All(r => r == ResultValue.Error))
+                return ResultValue.Error;
+
             var result = ResultValue.OK;
             foreach (var res in results)
             {
@@ -380,7 +383,8 @@ namespace Dorletia.OnedriveModule
                 || t.Status == TaskStatus.Canceled
                 || t.Status == TaskStatus.Faulted)
             {
-                t.Dispose();
+                if (t.Status != TaskStatus.Created)
+                    t.Dispose();
                 return true;
             }
 
