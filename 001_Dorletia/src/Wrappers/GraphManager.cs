@@ -202,11 +202,22 @@ namespace Dorletia
             {
                 try
                 {
-                    List<ListItem> items = graph.Sites[siteID].Lists[listID].Items
+                    var response = graph.Sites[siteID].Lists[listID].Items
                         .GetAsync(requestConfiguration =>
                         {
                             requestConfiguration.QueryParameters.Expand = new[] { "fields" };
-                        }).Result.Value;
+                        }).Result;
+
+                    List<ListItem> items = new List<ListItem>();
+                    while (response != null)
+                    {
+                        if (response.Value != null)
+                            items.AddRange(response.Value);
+                        if (String.IsNullOrEmpty(response.OdataNextLink))
+                            break;
+                        response = graph.Sites[siteID].Lists[listID].Items
+                            .WithUrl(response.OdataNextLink).GetAsync().Result;
+                    }
 
                     return items;
                 }
@@ -738,7 +749,7 @@ namespace Dorletia
                     }
                     catch (Exception ex)
                     {
-                        return result;
+                        throw;
                     }
                 }
                 catch (Exception ex)
