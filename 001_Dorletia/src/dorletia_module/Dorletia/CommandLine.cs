@@ -30,9 +30,13 @@ namespace Dorletia
                 return "";
 
             int pos = _commandLine_lowercase.LastIndexOf(startString);
+            while (startString == startString1 && pos > 0 && pos + startString.Length < _commandLine_lowercase.Length && char.IsLetterOrDigit(_commandLine_lowercase[pos + startString.Length]))
+                pos = _commandLine_lowercase.LastIndexOf(startString, pos - 1);
             if (pos <= 0)
                 return "";
             int valueStart = pos + 2 + parameterName.Length + 1;
+            if (valueStart >= _commandLine_lowercase.Length)
+                return "";
             int valueLenght;
             if (_commandLine_lowercase[valueStart] == '\"')
             {
