@@ -14,6 +14,12 @@ namespace Dorletia
     {
         private static string clientName = "PowershellFunctions";
 
+        private static ErrorRecord ToErrorRecord(object item)
+        {
+            PSObject wrapped = item as PSObject;
+            return (wrapped != null ? wrapped.BaseObject : item) as ErrorRecord;
+        }
+
         internal static Runspace ConnectToPS(string user, string pass, string nomeserver, string nomedominio, bool IsOutlook365, string regione)
         {
             string uri;
@@ -196,12 +202,12 @@ namespace Dorletia
                 if (errorCount == 1)
                 {
                     StatusIniFile.WriteStatus("PERMISSIONS", role.Replace(" ", ""), "False");
-                    cccc.Add(pipeline.Error.Read() as ErrorRecord);
+                    cccc.Add(ToErrorRecord(pipeline.Error.Read()));
                     throw cccc.First().Exception;
                 }
 
                 StatusIniFile.WriteStatus("PERMISSIONS", role.Replace(" ", ""), "False");
-                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().OfType<ErrorRecord>().ToList());
+                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
                 throw cccc.First().Exception;
             }
         }
@@ -264,7 +270,7 @@ namespace Dorletia
                 if (errorCount == 1)
                 {
                     StatusIniFile.WriteStatus("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    cccc.Add(pipeline.Error.Read() as ErrorRecord);
+                    cccc.Add(ToErrorRecord(pipeline.Error.Read()));
 
                     if (cccc.Count > 0)
                     {
@@ -279,7 +285,7 @@ namespace Dorletia
                 }
 
                 StatusIniFile.WriteStatus("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().OfType<ErrorRecord>().ToList());
+                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
 
                 if (cccc.Count > 0)
                 {
