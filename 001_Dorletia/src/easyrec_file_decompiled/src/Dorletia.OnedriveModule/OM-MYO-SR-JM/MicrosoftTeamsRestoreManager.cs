@@ -51,6 +51,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 			List<FileFolderPair> chatMessagesToRestorePairs = new List<FileFolderPair>();
 			while (cache.Any<IGrouping<string, DBItem>>())
 			{
+				IGrouping<string, DBItem> currentGroup = cache.First<IGrouping<string, DBItem>>();
 				try
 				{
 					FileFolderEntity local = null;
@@ -91,6 +92,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 						online = FileFolderEntity.GetSharePointFile(dbItem.sourceRes.ids[0], dbItem.sourceRes.ids[1], dbItem.sourceRes.ids.Last<string>(), this._GetDestinationPathForSPResource(dbItem.destinationPath), "", dbItem.sourceRes.size, dbItem.sourceRes.date);
 						break;
 					default:
+						cache.RemoveAt(0);
 						continue;
 					}
 					cache.RemoveAt(0);
@@ -108,6 +110,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 				catch (Exception x)
 				{
 					SingleTaskManager.WriteLog("", x);
+					cache.Remove(currentGroup);
 				}
 			}
 			StatusIniFile.StartProgress();
