@@ -54,7 +54,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
 			return PathManager.Combine(new string[]
 			{
 				this.settings.ITERATION_iterationFolderPath,
-				this.site.Name
+				StatusIniFile.PROGRESS_CurrentSite.DisplayName
 			});
 		}
 
