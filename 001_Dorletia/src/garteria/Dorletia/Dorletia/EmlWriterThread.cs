@@ -68,8 +68,9 @@ namespace Dorletia
                 if (_itemsQueue.IsEmpty || isWriting) return;
 
                 Console.WriteLine($"{_guid}: ci sono {_itemsQueue.Count} elementi nella lista. Estraggo il primo elemento.");
+                isWriting = true;
                 bool dequeueRes = _itemsQueue.TryDequeue(out QueueItem itemStream);
-                if (itemStream == null) return;
+                if (itemStream == null) { isWriting = false; return; }
                 int _maxRetryCountOnEmptyStream = 0;
 
                 
@@ -119,7 +120,7 @@ namespace Dorletia
         public void Consume()
         {
             Console.WriteLine("Consuming queue...");
-            while(!_itemsQueue.IsEmpty)
+            while(!_itemsQueue.IsEmpty || isWriting)
             {
                 if (!isWriting)
                 {
@@ -130,7 +131,7 @@ namespace Dorletia
             _checkTimer.Stop();
         }
 
-        private bool isWriting = false;
+        private volatile bool isWriting = false;
 
         public void Enqueue(QueueItem item)
         {
