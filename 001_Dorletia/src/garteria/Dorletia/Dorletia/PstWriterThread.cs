@@ -79,6 +79,7 @@ namespace Dorletia
                 if (_itemsQueue.IsEmpty || isWriting) return;
 
                 ConsoleLog($"{_guid}: ci sono {_itemsQueue.Count} elementi nella lista. Estraggo il primo elemento.");
+                isWriting = true;
                 bool dequeueRes = _itemsQueue.TryDequeue(out QueueItem itemStream);
                 int _maxRetryCountOnEmptyStream = 0;
 
@@ -127,7 +128,7 @@ namespace Dorletia
         public void Consume()
         {
             ConsoleLog("Consuming queue...");
-            while(!_itemsQueue.IsEmpty)
+            while(!_itemsQueue.IsEmpty || isWriting)
             {
                 if (!isWriting)
                 {
@@ -138,7 +139,7 @@ namespace Dorletia
             _checkTimer.Stop();
         }
 
-        private bool isWriting = false;
+        private volatile bool isWriting = false;
 
         public void Enqueue(QueueItem itemStream)
         {
