@@ -404,8 +404,8 @@ namespace Dorletia
         {
             lock (_fileLock)
             {
-                var writes = _writes.TakeAll();
                 var deletes = _deletes.TakeAll();
+                var writes = _writes.TakeAll();
                 _lastFlush = DateTime.UtcNow;
 
                 if (writes.Count == 0 && deletes.Count == 0) { return; }
@@ -469,7 +469,7 @@ namespace Dorletia
                 Interlocked.Increment(ref diagFailedRewrites);
                 _Log(string.Format("Scrittura non riuscita dopo {0} tentativi ({1}). Modifiche riaccodate.",
                      attempt, error));
-                foreach (var w in writes) { _writes.EnqueueIfAbsent(w); }
+                foreach (var w in writes) { if (!_deletes.Contains(w[0], w[1]) && !_deletes.Contains(w[0], null)) { _writes.EnqueueIfAbsent(w); } }
                 foreach (var d in deletes) { _deletes.EnqueueIfAbsent(d); }
                 return;
             }
