@@ -267,7 +267,7 @@ namespace Dorletia
                 }
                 else
                 {
-                    if (exceptionMessage.Contains("Windows") || exceptionMessage.Contains("WinRM"))
+                    if (!useHTTPs && (exceptionMessage.Contains("Windows") || exceptionMessage.Contains("WinRM")))
                     {
                         return ConnectToPS(user, pass, nomeserver, nomedominio, IsOutlook365, regione, true, authenticationMechanism);
                     }
