@@ -134,7 +134,7 @@ namespace Dorletia
         public OtherQueueItem(Stream messageStream, string pstDestFolder) : base()
         {
             this.PstDestinationFolderUri = pstDestFolder;
-            this.ItemType = ExchangeItemType.Contact;
+            this.ItemType = ExchangeItemType.Message;
             this.msgStream = messageStream;
         }
 
