@@ -126,6 +126,7 @@ namespace FenteVio
         {
             Guid guid = new();
             FenteVio.VSS.IVssBackupComponents backupComponent = null;
+            bool oldCopyMoved = false;
 
             CleanVarglobal();
             CleanStaticVars();
@@ -410,6 +411,7 @@ namespace FenteVio
                         }
 
                         Directory.Move(bkpFolder, Utility.GetTempBackupFolderName(mainBackupFolder, vmId, copyNumber));
+                        oldCopyMoved = true;
                         Directory.CreateDirectory(bkpFolder);
                     }
                     else
@@ -866,7 +868,7 @@ namespace FenteVio
                     SubFunctions.DeleteSnapshot(snapshotService, ref snap, vmId);
                 }
 
-                if (mainBackupFolderCreated)
+                if (mainBackupFolderCreated || oldCopyMoved)
                 {
                     DiscardBackup(mainBackupFolder, vmId, vmName, backupType, copyNumber, bkpFolder, ex.Message);
                 }
@@ -1732,7 +1734,9 @@ namespace FenteVio
                     {
                         numberOfCopiesFromConfigFile = 1;
                     }
-                    bool.TryParse(RCTini.IniReadValue("BACKUP", "ReplicaCreated"), out replicaCreation);
+                    // Configs written before ReplicaCreated was set hold false: a copy made since means the replica exists
+                    replicaCreation = bool.TryParse(RCTini.IniReadValue("BACKUP", "ReplicaCreated"), out bool replicaCreated) && !replicaCreated
+                        && string.IsNullOrEmpty(RCTini.IniReadValue("BACKUP", "LastCopy"));
 
                     // Number of Copies Changed in backup settings.
                     RCTini.IniWriteValue("BACKUP", "NumOfCopies", ReplicaMaxIncrementalNumber.ToString());
@@ -1816,7 +1820,7 @@ namespace FenteVio
                     // This isn't applied for the Full backups, because when Number of Copies is 1 the copyNumber
                     // will always be 0 and if this check is applied, it will always overwrite each backup.
 
-                    if (copyNumber > ReplicaMaxIncrementalNumber || lastRefPointId.Length < 32)
+                    if ((ReplicaMaxIncrementalNumber > 0 && copyNumber > ReplicaMaxIncrementalNumber) || lastRefPointId.Length < 32)
                     {
                         // When need to restart cycle we have to overwrite the old copies
                         copyNumber = 0;
@@ -2219,9 +2223,11 @@ namespace FenteVio
                             try
                             {
                                 vsms.CreateVm(remoteServer, vsd);
+                                RCTini.IniWriteValue("BACKUP", "ReplicaCreated", "true");
                             }
                             catch (Exception)
                             {
+                                throw;
                             }
                         }
                     }
