@@ -61,7 +61,7 @@ namespace FenteVio
                 }
                 snap = null;
 
-                ManagementObject refPoint = new((string)outParams["ResultingReferencePoint"]);
+                ManagementObject refPoint = GetResultingRefPoint(outParams);
                 string refPointId = (string)refPoint["InstanceID"];
                 rctIni.IniWriteValue(copyNumber.ToString(), "RefPointId", refPointId);
                 Utility.log(string.Format("Reference point {0} created for copy {1} (backup type {2}).", refPointId, copyNumber, backupType));
@@ -101,6 +101,23 @@ namespace FenteVio
                 Utility.log("Error in deleting snapshot of virtual machine " + vmId + ": " + ex.Message);
                 return false;
             }
+        }
+
+        /// <summary>The reference point from the output, or the one affected by the job when the method went on as one.</summary>
+        private static ManagementObject GetResultingRefPoint(ManagementBaseObject outParams)
+        {
+            string path = (string)outParams["ResultingReferencePoint"];
+            if (!string.IsNullOrEmpty(path))
+            {
+                return new ManagementObject(path);
+            }
+
+            ManagementObject job = new((string)outParams["Job"]);
+            foreach (ManagementObject related in job.GetRelated("Msvm_VirtualSystemReferencePoint", "Msvm_AffectedJobElement", null, null, null, null, false, null))
+            {
+                return related;
+            }
+            return null;
         }
 
         /// <summary>True if the method succeeded, after waiting for its job when it goes on as one.</summary>
