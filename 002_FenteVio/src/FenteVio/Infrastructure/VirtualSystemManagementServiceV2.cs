@@ -3,6 +3,7 @@ namespace FenteVio.Infrastructure
     using System;
     using System.Linq;
     using System.Management;
+    using System.Threading;
 
     /// <summary>The host's Msvm_VirtualSystemManagementService.</summary>
     public class VirtualSystemManagementServiceV2
@@ -32,6 +33,29 @@ namespace FenteVio.Infrastructure
             if (returnValue != 0 && returnValue != 4096)
             {
                 throw new InvalidOperationException("DefineSystem failed with return value " + returnValue);
+            }
+            if (returnValue == 4096)
+            {
+                WaitForJob((string)outParams["Job"]);
+            }
+        }
+
+        private void WaitForJob(string jobPath)
+        {
+            using ManagementObject job = new(_scope, new ManagementPath(jobPath), null);
+            job.Get();
+            ushort state = Convert.ToUInt16(job["JobState"]);
+            // 2: New, 3: Starting, 4: Running
+            while (state == 2 || state == 3 || state == 4)
+            {
+                Thread.Sleep(100);
+                job.Get();
+                state = Convert.ToUInt16(job["JobState"]);
+            }
+            // 7: Completed
+            if (state != 7)
+            {
+                throw new InvalidOperationException("DefineSystem job failed with state " + state + ": " + job["ErrorDescription"]);
             }
         }
 
