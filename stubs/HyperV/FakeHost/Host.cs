@@ -150,6 +150,15 @@ namespace HyperV.FakeHost
                         o["Type"] = 0u;
                     }
                     break;
+                case "msvm_concretejob":
+                    foreach (var job in data.Jobs)
+                    {
+                        var o = Add("Msvm_ConcreteJob", "InstanceID");
+                        o["InstanceID"] = job.InstanceId;
+                        o["JobState"] = (ushort)7;
+                        o["ErrorDescription"] = null;
+                    }
+                    break;
                 case "win32_logicalsharesecuritysetting":
                     foreach (var share in data.Shares)
                     {
@@ -193,6 +202,20 @@ namespace HyperV.FakeHost
                 ?? throw new InvalidOperationException("Not found: " + className + "." + keyName + "=" + keyValue);
         }
 
+        /// <summary>The elements of relatedClass that a job affected (Msvm_AffectedJobElement): the element its method made.</summary>
+        internal List<ManagementObject> GetRelated(ManagementObject source, string relatedClass, string relationshipClass)
+        {
+            if (!string.Equals(source.ClassName, "Msvm_ConcreteJob", StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(relationshipClass, "Msvm_AffectedJobElement", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new NotSupportedException("Association not supported by the fake host: " + source.ClassName + " " + relationshipClass);
+            }
+            var jobId = (string)source["InstanceID"];
+            return Load().Jobs.Where(j => j.InstanceId == jobId && string.Equals(ObjectPath.Parse(j.AffectedElement).ClassName, relatedClass, StringComparison.OrdinalIgnoreCase))
+                .Select(j => new ManagementObject(j.AffectedElement))
+                .ToList();
+        }
+
         internal ManagementObject CreateInstance(ManagementScope scope, string className)
         {
             var o = new ManagementObject(scope, className, "InstanceID");
@@ -211,21 +234,26 @@ namespace HyperV.FakeHost
         {
             var result = new ManagementBaseObject("__PARAMETERS");
             uint returnValue;
+            string job = null;
             switch (target.ClassName.ToLowerInvariant() + "." + method.ToLowerInvariant())
             {
                 case "msvm_virtualsystemsnapshotservice.destroysnapshot":
                     returnValue = DestroySnapshot(ObjectPath.Parse((string)inParameters["AffectedSnapshot"]).KeyValue);
                     break;
                 case "msvm_virtualsystemsnapshotservice.converttoreferencepoint":
+                    // As on a Hyper-V host, the conversion goes on as a job; the reference point is the job's affected element
                     var pointId = ConvertToReferencePoint(ObjectPath.Parse((string)inParameters["AffectedSnapshot"]).KeyValue);
-                    returnValue = pointId == null ? 32768u : 0u;
+                    returnValue = pointId == null ? 32768u : 4096u;
                     if (pointId != null)
                     {
-                        result["ResultingReferencePoint"] = ObjectPath.Format(_server, target.Scope.NamespacePath, "Msvm_VirtualSystemReferencePoint", "InstanceID", pointId);
+                        job = AddJob(target.Scope, ObjectPath.Format(_server, target.Scope.NamespacePath, "Msvm_VirtualSystemReferencePoint", "InstanceID", pointId));
                     }
                     break;
                 case "msvm_virtualsystemmanagementservice.definesystem":
-                    returnValue = DefineSystem((string)inParameters["SystemSettings"]);
+                    // The VM is defined by a job, as on a Hyper-V host
+                    var vmId = DefineSystem((string)inParameters["SystemSettings"]);
+                    job = AddJob(target.Scope, ObjectPath.Format(_server, target.Scope.NamespacePath, "Msvm_ComputerSystem", "Name", vmId));
+                    returnValue = 4096;
                     break;
                 case "win32_process.create":
                     returnValue = CreateProcess((string)inParameters["CommandLine"]);
@@ -247,8 +275,18 @@ namespace HyperV.FakeHost
                     throw new NotSupportedException("Method not supported by the fake host: " + target.ClassName + "." + method);
             }
             result["ReturnValue"] = returnValue;
-            result["Job"] = null;
+            result["Job"] = job;
             return result;
+        }
+
+        /// <summary>A completed job of a method that made the element at affectedElement; the job's object path.</summary>
+        private string AddJob(ManagementScope scope, string affectedElement)
+        {
+            var data = Load();
+            var job = new JobData { InstanceId = Guid.NewGuid().ToString().ToUpperInvariant(), AffectedElement = affectedElement };
+            data.Jobs.Add(job);
+            Save(data);
+            return ObjectPath.Format(_server, scope.NamespacePath, "Msvm_ConcreteJob", "InstanceID", job.InstanceId);
         }
 
         /// <summary>Takes a checkpoint of the VM: the instance id of its snapshot settings, or null if there is no such VM.</summary>
@@ -303,9 +341,9 @@ namespace HyperV.FakeHost
 
         /// <summary>
         /// Defines a new VM from its settings, an embedded instance as text (INSTANCE / PROPERTY / VALUE); the VM
-        /// keeps the given identifier unless the host has it already.
+        /// keeps the given identifier unless the host has it already. Returns the VM's identifier.
         /// </summary>
-        private uint DefineSystem(string systemSettings)
+        private string DefineSystem(string systemSettings)
         {
             var instance = XElement.Parse(systemSettings);
             string Setting(string name) => (string)instance.Elements("PROPERTY").FirstOrDefault(p => (string)p.Attribute("NAME") == name)?.Element("VALUE");
@@ -325,7 +363,7 @@ namespace HyperV.FakeHost
                 VirtualSystemSubtype = Setting("VirtualSystemSubtype"),
             });
             Save(data);
-            return 0;
+            return id;
         }
 
         /// <summary>Runs a command on the host: only "cmd.exe /c md path" (make a folder) is known.</summary>

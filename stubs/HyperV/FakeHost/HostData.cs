@@ -1,6 +1,6 @@
 // Part of the Hyper-V stand-in: what a fake host keeps in its host.json. The VMs (id, name, configuration
 // files, disks) and the host's default paths are written by whoever sets the host up; the stand-in adds
-// checkpoints, reference points (with each disk's block hashes), defined VMs and shares as they happen.
+// checkpoints, reference points (with each disk's block hashes), defined VMs, shares and jobs as they happen.
 namespace HyperV.FakeHost
 {
     using System.Collections.Generic;
@@ -13,6 +13,14 @@ namespace HyperV.FakeHost
         public List<CheckpointData> Snapshots { get; set; } = new List<CheckpointData>();
         public List<CheckpointData> ReferencePoints { get; set; } = new List<CheckpointData>();
         public List<ShareData> Shares { get; set; } = new List<ShareData>();
+        public List<JobData> Jobs { get; set; } = new List<JobData>();
+    }
+
+    /// <summary>A method's job (Msvm_ConcreteJob), completed, and the object path of the element it made (Msvm_AffectedJobElement).</summary>
+    internal class JobData
+    {
+        public string InstanceId { get; set; }
+        public string AffectedElement { get; set; }
     }
 
     internal class VmData

@@ -110,6 +110,12 @@ namespace System.Management
             KeyValue = parsed.KeyValue;
         }
 
+        /// <summary>Binds to the instance at an object path, on the scope's host.</summary>
+        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : this(path.Path)
+        {
+            Scope = scope;
+        }
+
         internal ManagementObject(ManagementScope scope, string className, string keyName) : base(className)
         {
             Scope = scope;
@@ -160,6 +166,13 @@ namespace System.Management
                 Values[value.Key] = value.Value;
             }
             _bound = true;
+        }
+
+        /// <summary>The instances of relatedClass associated with this one through relationshipClass (a job's Msvm_AffectedJobElement).</summary>
+        public ManagementObjectCollection GetRelated(string relatedClass, string relationshipClass, string relationshipQualifier, string relatedQualifier,
+            string relatedRole, string thisRole, bool classDefinitionsOnly, EnumerationOptions options)
+        {
+            return new ManagementObjectCollection(new Host(Scope.Server).GetRelated(this, relatedClass, relationshipClass));
         }
 
         public ManagementBaseObject GetMethodParameters(string methodName)

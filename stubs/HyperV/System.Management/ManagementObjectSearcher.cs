@@ -1,4 +1,4 @@
-// Stand-in for System.Management's ObjectQuery, ManagementObjectSearcher and ManagementObjectCollection:
+// Stand-in for System.Management's ObjectQuery, EnumerationOptions, ManagementObjectSearcher and ManagementObjectCollection:
 // a WQL subset (SELECT * FROM Class [WHERE Prop = 'value' [AND ...]]) answered by a fake Hyper-V host.
 namespace System.Management
 {
@@ -14,6 +14,10 @@ namespace System.Management
         }
 
         public string QueryString { get; private set; }
+    }
+
+    public class EnumerationOptions
+    {
     }
 
     public class ManagementObjectSearcher : IDisposable

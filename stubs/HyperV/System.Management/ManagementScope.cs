@@ -2,6 +2,8 @@
 // throws PlatformNotSupportedException on Linux). A scope names a fake Hyper-V host by its server name.
 namespace System.Management
 {
+    using HyperV.FakeHost;
+
     public class ConnectionOptions
     {
         public string Username { get; set; }
@@ -39,10 +41,11 @@ namespace System.Management
         {
         }
 
-        /// <summary>A class path: the class name alone, on the scope it is used with.</summary>
+        /// <summary>A class path (the class name alone, on the scope it is used with) or an object path.</summary>
         public ManagementPath(string path)
         {
-            ClassName = path;
+            ClassName = path.Contains(':') ? ObjectPath.Parse(path).ClassName : path;
+            Path = path;
         }
 
         public string Server { get; set; }
