@@ -103,6 +103,28 @@ namespace Dorletia.Tests
         }
 
         [Fact]
+        public void BackupTeamsKeepsEachOneOnOneChat()
+        {
+            using (var lab = TwoTeams())
+            {
+                lab.AddUser("u-carl", "carl@" + M365Lab.Domain, "Carl");
+                foreach (string other in new[] { "anna", "carl" })
+                {
+                    lab.WriteJson($"chats/c-{other}/chat.json", $"{{\"id\":\"c-{other}\",\"topic\":null,\"chatType\":\"oneOnOne\",\"lastUpdatedDateTime\":\"2024-03-04T12:00:00Z\"," +
+                        $"\"members\":[{{\"userId\":\"u-bob\"}},{{\"userId\":\"u-{other}\"}}]}}");
+                    lab.WriteJson($"chats/c-{other}/messages/m-{other}.json", Message("m-" + other, "u-" + other, other, null, $"<p>Hi from {other}</p>", "2024-03-04T12:00:00Z", "[]", ""));
+                }
+                lab.Start();
+                string dest = Path.Combine(lab.Root, "dest");
+                Assert.Equal(ResultValue.OK, Backup(lab, dest));
+
+                string chats = string.Concat(Directory.GetFiles(Path.Combine(dest, M365Lab.Domain, "FULL_job1", "Users", Bob), "*.ini").Select(Read));
+                Assert.Contains("<p>Hi from anna</p>", chats);
+                Assert.Contains("<p>Hi from carl</p>", chats);
+            }
+        }
+
+        [Fact]
         public void RestoreTeamsBringsBackPostsAndFilesAndRecreatesDeletedTeamAndChannel()
         {
             using (var lab = TwoTeams().Start())
