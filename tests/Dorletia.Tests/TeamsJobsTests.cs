@@ -164,6 +164,26 @@ namespace Dorletia.Tests
         }
 
         [Fact]
+        public void RestoreTeamsBringsBackAPostThatNoUserSent()
+        {
+            using (var lab = TwoTeams())
+            {
+                lab.WriteJson("teams/t-sales/channels/t-sales-gen/messages/m3.json", "{\"id\":\"m3\",\"from\":{\"application\":{\"id\":\"app1\",\"displayName\":\"Build bot\"}}," +
+                    "\"body\":{\"contentType\":\"html\",\"content\":\"<p>Build passed</p>\"},\"createdDateTime\":\"2024-03-01T12:00:00Z\",\"lastModifiedDateTime\":\"2024-03-01T12:00:00Z\",\"attachments\":[]}");
+                lab.Start();
+                string dest = Path.Combine(lab.Root, "dest");
+                Assert.Equal(ResultValue.OK, Backup(lab, dest));
+
+                Assert.Equal(ResultValue.OK, lab.RunInProcess(Command365.RESTORETEAMS, new CommandLineParameters
+                {
+                    OrgPath = Path.Combine(dest, M365Lab.Domain), Accounts = Anna, Teams = new[] { "t-sales?General" }
+                }, () => new MicrosoftTeamsFunctions().Restore()));
+                string page = Read(Directory.GetFiles(Path.Combine(lab.Tenant, "drives/b-sales/root/General"), "RESTORE Posts Sales - General *.html").Single());
+                Assert.Contains("Build passed", page);
+            }
+        }
+
+        [Fact]
         public void MessagesAreNormalizedForTheIniAndTheRestorePage()
         {
             ChatMessage Graph(string id, string body, params ChatMessageAttachment[] attachments)
