@@ -141,6 +141,7 @@ namespace Dorletia
                             return (null, users);
                         case "GETGROUPMEMBERS":
                             SingleTaskManager.WriteLog(clientName, LogType.STEP, "Retrieving group members with id '" + userID_or_userEmail + "'");
+                            users.Clear();
                             var results2 = await graph.Groups[userID_or_userEmail].Members.GetAsync();
 
                             var membersIterator = PageIterator<DirectoryObject, DirectoryObjectCollectionResponse>.CreatePageIterator(
