@@ -234,7 +234,8 @@ public abstract class APlatformManager
                         return true;
                     }
 
-                    return _DownloadTooLongPath(sourceRes, destinationPath);
+                    if (!destinationPath.StartsWith(varglobal.tempFolder))
+                        return _DownloadTooLongPath(sourceRes, destinationPath);
                 }
 
                 CatchError(e, ref attempt, MethodName.DownloadFile, sourceRes.path);
