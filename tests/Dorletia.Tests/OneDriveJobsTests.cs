@@ -43,6 +43,7 @@ namespace Dorletia.Tests
                 Assert.Equal(ResultValue.OK, _Backup(lab, full));
                 Assert.True(File.Exists(Path.Combine(org, "job1.ibi")));
                 Assert.Equal(4, varglobal.dbManager.GetNFiles(0, DateTime.MinValue));
+                Assert.Equal(4, varglobal.dbManager.GetNFiles(0, new DateTime(DateTime.Now.Year - 1, 12, 31)));
                 Assert.Equal("plan A", File.ReadAllText(Path.Combine(org, "FULL_job1", Anna, "Docs", "Plans", "a.txt")));
                 Assert.Equal(Song, File.ReadAllBytes(Path.Combine(org, "FULL_job1", Bob, "Music", "Live", "c.mp3")));
                 Assert.StartsWith("1|3|3|14|14|", lab.Status("PROCESSEDACCOUNTS", Anna));
