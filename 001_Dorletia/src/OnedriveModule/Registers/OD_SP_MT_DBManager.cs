@@ -74,7 +74,7 @@ namespace Dorletia.OnedriveModule
         internal List<DBItem> GetAll()
         {
             if (!table.IsNullOrEmpty()) return table;
-            string query = $"SELECT * FROM FileFolder ORDER BY dateTime DESC;";
+            string query = $"SELECT * FROM FileFolder ORDER BY {SORTABLE_DATETIME} DESC;";
             table = ExecuteQuery(query, new List<DBItem>(), _MapDBItems);
             return table;
         }
@@ -85,7 +85,7 @@ namespace Dorletia.OnedriveModule
         }
         internal List<DBItem> GetAllFromIteration(string iterationPath)
         {
-            string query = $"SELECT * FROM FileFolder WHERE destinationPath LIKE '{PathManager.Combine(iterationPath, "%")}' ORDER BY dateTime DESC;";
+            string query = $"SELECT * FROM FileFolder WHERE destinationPath LIKE '{PathManager.Combine(iterationPath, "%")}' ORDER BY {SORTABLE_DATETIME} DESC;";
             return ExecuteQuery(query, new List<DBItem>(), _MapDBItems);
         }
         internal void DeleteInTable(string path)
