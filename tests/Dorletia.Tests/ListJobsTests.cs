@@ -23,6 +23,17 @@ namespace Dorletia.Tests
         }
 
         [Fact]
+        public void ListRunsWhenTheLastArgumentHasAnEmptyValue()
+        {
+            using (var lab = new M365Lab())
+            {
+                lab.Start().RunDorletia("LIST", "/certpassword:");
+                Assert.Equal("O", lab.Status("STATUS", "Result"));
+                Assert.Equal("admin@contoso.onmicrosoft.com", lab.Status("LIST", "Mailboxes"));
+            }
+        }
+
+        [Fact]
         public void ListUsersWritesEachUserWithItsDrive()
         {
             using (var lab = new M365Lab())
