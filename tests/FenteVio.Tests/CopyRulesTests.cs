@@ -44,6 +44,20 @@ namespace FenteVio.Tests
         }
 
         [Fact]
+        public void FailedRunOverTheOldestCopyKeepsThatCopy()
+        {
+            using var lab = new HyperVLab();
+            lab.RunBackup("I", 1);
+            lab.RunBackup("I", 1);
+            lab.WriteListIni(1);
+
+            var third = lab.RunBackup("I", 1);
+
+            Assert.Equal("E", third["STATUS/Result"]);
+            Assert.Equal(File.ReadAllBytes(lab.DiskFile), File.ReadAllBytes(Path.Combine(lab.CopyFolder(0), "Virtual Hard Disks", "disk0.vhd")));
+        }
+
+        [Fact]
         public void VmWithSnapshotsEndsWithTheError()
         {
             using var lab = new HyperVLab();
