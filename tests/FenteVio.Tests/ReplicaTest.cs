@@ -35,5 +35,21 @@ namespace FenteVio.Tests
             Assert.Equal(HyperVLab.ReadDisk(lab.DiskFile), HyperVLab.ReadDisk(Path.Combine(replica, "Virtual Hard Disks", "disk0.vhd")));
             Assert.Empty(Directory.GetFileSystemEntries(lab.WorkFolder));
         }
+
+        [Fact]
+        public void ReplicaVmIsDefinedByTheRunAfterAFailedFirstRun()
+        {
+            using var lab = new HyperVLab();
+            lab.WriteHost("host2", new { DefaultExternalDataRoot = Path.Combine(lab.Hosts, "host2", "Hyper-V") });
+            lab.WriteListIni(1);
+            Assert.Equal("E", lab.RunReplica("host2", "vm1-replica", "2")["STATUS/Result"]);
+            lab.WriteListIni(0);
+
+            var second = lab.RunReplica("host2", "vm1-replica", "2");
+
+            Assert.Equal("O", second["STATUS/Result"]);
+            using var host = JsonDocument.Parse(File.ReadAllText(lab.HostFile("host2")));
+            Assert.Equal("vm1-replica", host.RootElement.GetProperty("Vms").EnumerateArray().Single().GetProperty("Name").GetString());
+        }
     }
 }
