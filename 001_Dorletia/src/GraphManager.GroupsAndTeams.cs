@@ -164,15 +164,14 @@ namespace Dorletia
                             groups.Clear();
 
                             // Retrieve the groups
-                            GroupCollectionResponse blockedS4M = await graph.Groups.GetAsync(requestConfiguration =>
+                            GroupCollectionResponse groupsPage = await graph.Groups.GetAsync(requestConfiguration =>
                             {
                                 requestConfiguration.QueryParameters.Select = groupProps;
                             });
-                            var groupsK = blockedS4M;
 
                             // Group CollectionResponse Iterator
                             var iterator = PageIterator<Group, GroupCollectionResponse>
-                                .CreatePageIterator(graph, groupsK, (g) =>
+                                .CreatePageIterator(graph, groupsPage, (g) =>
                                 {
                                     if (g.Mail.IsNullOrEmpty())
                                     {
@@ -358,11 +357,10 @@ namespace Dorletia
                             teams.Clear();
 
                             // Retrieve all the teams
-                            TeamCollectionResponse blockedS4M = await graph.Users[userID].JoinedTeams.GetAsync(requestConfiguration =>
+                            TeamCollectionResponse userJoinedTeams = await graph.Users[userID].JoinedTeams.GetAsync(requestConfiguration =>
                             {
                                 requestConfiguration.QueryParameters.Select = teamProps;
                             });
-                            var userJoinedTeams = blockedS4M;
 
                             // Team PageIterator
                             var iterator = PageIterator<Team, TeamCollectionResponse>

@@ -198,17 +198,17 @@ namespace Dorletia
             else
             {
 
-                Collection<ErrorRecord> cccc = new Collection<ErrorRecord>();
+                Collection<ErrorRecord> errorRecords = new Collection<ErrorRecord>();
                 if (errorCount == 1)
                 {
                     StatusIniFile.WriteStatus("PERMISSIONS", role.Replace(" ", ""), "False");
-                    cccc.Add(ToErrorRecord(pipeline.Error.Read()));
-                    throw cccc.First().Exception;
+                    errorRecords.Add(ToErrorRecord(pipeline.Error.Read()));
+                    throw errorRecords.First().Exception;
                 }
 
                 StatusIniFile.WriteStatus("PERMISSIONS", role.Replace(" ", ""), "False");
-                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
-                throw cccc.First().Exception;
+                errorRecords = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
+                throw errorRecords.First().Exception;
             }
         }
 
@@ -266,30 +266,30 @@ namespace Dorletia
             }
             else
             {
-                Collection<ErrorRecord> cccc = new Collection<ErrorRecord>();
+                Collection<ErrorRecord> errorRecords = new Collection<ErrorRecord>();
                 if (errorCount == 1)
                 {
                     StatusIniFile.WriteStatus("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                    cccc.Add(ToErrorRecord(pipeline.Error.Read()));
+                    errorRecords.Add(ToErrorRecord(pipeline.Error.Read()));
 
-                    if (cccc.Count > 0)
+                    if (errorRecords.Count > 0)
                     {
-                        if (cccc[0].CategoryInfo != null)
+                        if (errorRecords[0].CategoryInfo != null)
                         {
-                            if (cccc[0].CategoryInfo.Reason == "MemberAlreadyExistsException")
+                            if (errorRecords[0].CategoryInfo.Reason == "MemberAlreadyExistsException")
                                 return true;
                         }
                     }
 
-                    throw cccc.First().Exception;
+                    throw errorRecords.First().Exception;
                 }
 
                 StatusIniFile.WriteStatus("PERMISSIONS", rolegroup.Replace(" ", ""), "False");
-                cccc = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
+                errorRecords = new Collection<ErrorRecord>(pipeline.Error.ReadToEnd().Select(ToErrorRecord).Where(e => e != null).ToList());
 
-                if (cccc.Count > 0)
+                if (errorRecords.Count > 0)
                 {
-                    foreach (ErrorRecord error in cccc)
+                    foreach (ErrorRecord error in errorRecords)
                     {
                         if (error.CategoryInfo != null)
                         {
@@ -299,7 +299,7 @@ namespace Dorletia
                     }
                 }
 
-                throw cccc.First().Exception;
+                throw errorRecords.First().Exception;
             }
         }
     }

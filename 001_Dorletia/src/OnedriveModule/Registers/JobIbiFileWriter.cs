@@ -104,27 +104,27 @@ namespace Dorletia.OnedriveModule.Registers
                     ibiFile.IniWriteValue("SITES", site_user.site.Name, site_user.site.Id);
                     ibiFile.IniWriteValue("SITES", site_user.site.Id, site_user.site.Name + "|" + site_user.site.Id);
                     GraphManager graphManager = GraphManager.GetInstance(varglobal.loginManager.GetTokenWithCertificate());
-                    Site siteTest = graphManager.graph.Sites[site_user.site.Id].GetAsync().Result;
+                    Site site = graphManager.graph.Sites[site_user.site.Id].GetAsync().Result;
                     var groupsPage = graphManager.graph.Groups.GetAsync().Result;
-                    Group siteTestg =(groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name));
-                    while (siteTestg == null && groupsPage.OdataNextLink != null)
+                    Group siteGroup =(groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name));
+                    while (siteGroup == null && groupsPage.OdataNextLink != null)
                     {
                         groupsPage = graphManager.graph.Groups.WithUrl(groupsPage.OdataNextLink).GetAsync().Result;
-                        siteTestg = groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name);
+                        siteGroup = groupsPage.Value.FirstOrDefault(g => g.DisplayName == site_user.site.Name);
                     }
-                    if(siteTestg != null){
-                        var membersPage = graphManager.graph.Groups[siteTestg.Id].Members.GetAsync().Result;
-                        List<DirectoryObject> membersTest = membersPage.Value;
+                    if(siteGroup != null){
+                        var membersPage = graphManager.graph.Groups[siteGroup.Id].Members.GetAsync().Result;
+                        List<DirectoryObject> members = membersPage.Value;
                         while (membersPage.OdataNextLink != null)
                         {
-                            membersPage = graphManager.graph.Groups[siteTestg.Id].Members.WithUrl(membersPage.OdataNextLink).GetAsync().Result;
-                            membersTest.AddRange(membersPage.Value);
+                            membersPage = graphManager.graph.Groups[siteGroup.Id].Members.WithUrl(membersPage.OdataNextLink).GetAsync().Result;
+                            members.AddRange(membersPage.Value);
                         }
                            
                 ibiFile.IniWriteValue(site_user.site.Id, "ID", site_user.site.Id);
                 ibiFile.IniWriteValue(site_user.site.Id, "Name", site_user.site.Name);
-                ibiFile.IniWriteValue(site_user.site.Id, "Description", siteTestg.Description);
-                ibiFile.IniWriteValue(site_user.site.Id, "MembersIDs", string.Join("|", membersTest.Select(m => m.Id)));
+                ibiFile.IniWriteValue(site_user.site.Id, "Description", siteGroup.Description);
+                ibiFile.IniWriteValue(site_user.site.Id, "MembersIDs", string.Join("|", members.Select(m => m.Id)));
                     }
              
                 }

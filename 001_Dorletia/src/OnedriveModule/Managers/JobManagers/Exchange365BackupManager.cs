@@ -1060,7 +1060,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
             DateTime start = DateTime.Now;
             try
             {
-                for (int announce = 1; announce < varglobal.maxAttempts; announce++)
+                for (int attempt = 1; attempt < varglobal.maxAttempts; attempt++)
                 {
                     try
                     {
@@ -1128,7 +1128,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                         failedMsg = _e.singleLineMessage();
 
                         SingleTaskManager.WriteLog(this.clientName, LogType.ERROR, Messages.Step_CreateFile(ews_item.eml_path,
-                            ResultValue.Error, null, null, announce, msg));
+                            ResultValue.Error, null, null, attempt, msg));
 
                         if (_e.logMessage().Contains("not valid for this"))
                         {
@@ -1141,7 +1141,7 @@ namespace Dorletia.OnedriveModule.Managers.JobManagers
                             {
                                 return;
                             }
-                            if (!result) announce--;
+                            if (!result) attempt--;
                             result = true;
                         }
                     }
