@@ -358,6 +358,8 @@ namespace Dorletia.OnedriveModule
                 catch (Exception ex)
                 {
                     SingleTaskManager.WriteLog(clientName, ex);
+                    string failedPath = dbItems.First().sourceRes.path;
+                    dbItems.RemoveAll(item => item.sourceRes.path == failedPath);
                 }
             }
 
