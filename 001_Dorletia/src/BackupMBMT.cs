@@ -21,7 +21,7 @@ namespace Dorletia
 {
     public class BackupMBMT
     {
-        public static bool SaveMailbox(int nThread, IEWSClient service, string destPath, List<string> mailboxList, bool includeArchive)
+        public static bool SaveMailbox(int nThread, ref IEWSClient service, string destPath, List<string> mailboxList, bool includeArchive)
         {
             varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
             ResetItemCounter(nThread);
@@ -44,6 +44,7 @@ namespace Dorletia
                     Utility.log("Thread " + nThread.ToString() + " - Impersonation done successfully.");
                     varglobal.total_email_items = 0;
                     varglobal.total_items = 0;
+                    ResetItemCounter(nThread);
 
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "progress", "0");
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "current_mailbox", mailbox_name);
@@ -70,7 +71,7 @@ namespace Dorletia
                         FolderInfo backupPstFolder = outputStorage.RootFolder.AddSubFolder("Backup" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
                         string mailboxUniqueUri = service.GetMailboxInfo().RootUri;
 
-                        BackupFolderToPst(service, outputStorage, nThread, backupPstFolder.EntryIdString, mailboxUniqueUri, mailbox_name, true);
+                        BackupFolderToPst(ref service, outputStorage, nThread, backupPstFolder.EntryIdString, mailboxUniqueUri, mailbox_name, true);
 
                         //archive mailbox backup part
                         if (includeArchive)
@@ -86,7 +87,7 @@ namespace Dorletia
                                 FolderInfo selectedFolderArchive = outputStorage.RootFolder.AddSubFolder("ArchiveMailbox");
 
 
-                                BackupFolderToPst(service, outputStorage, nThread, selectedFolderArchive.EntryIdString, archiveMailbox.Uri, mailbox_name, true);
+                                BackupFolderToPst(ref service, outputStorage, nThread, selectedFolderArchive.EntryIdString, archiveMailbox.Uri, mailbox_name, true);
                             }
                         }
                     }
@@ -146,7 +147,7 @@ namespace Dorletia
             return true;
         }
 
-        private static void BackupFolderToPst(IEWSClient service, PersonalStorage pstFile, int nThread, string pstFolderEntryId, string folder_id, string MboxName, bool create_empty_folders)
+        private static void BackupFolderToPst(ref IEWSClient service, PersonalStorage pstFile, int nThread, string pstFolderEntryId, string folder_id, string MboxName, bool create_empty_folders)
         {
             varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
 
@@ -204,7 +205,7 @@ namespace Dorletia
                     varglobal.ini.IniWriteValue("PROGRESS" + nThread.ToString(), "total_items", items_count.ToString());
 
                     Utility.log("T" + nThread.ToString() + " - Checking for further folders inside folder " + subFolderInfo.DisplayName);
-                    BackupFolderToPst(service, pstFile, nThread, entryId, subFolderInfo.Uri, MboxName, create_empty_folders);
+                    BackupFolderToPst(ref service, pstFile, nThread, entryId, subFolderInfo.Uri, MboxName, create_empty_folders);
                     continue;
                 }
                 else
@@ -216,7 +217,7 @@ namespace Dorletia
                     if (!int.TryParse(varglobal.buffersize, out bufferSize))
                         bufferSize = 100;
 
-                    ResetItemCounter(nThread);
+                    BackupToPst.ResetProcessedItems(nThread);
 
                     ExchangeMessagePageInfo infos = null;
 
@@ -238,7 +239,7 @@ namespace Dorletia
                                 hasNextPage = infos.NextPage != null ? true : false;
                                 processedItems += infos.Items.Count;
 
-                                SaveItemsToPst(nThread, service, infos.Items.ToList(), currentFolder, pstFile, MboxName, items_count);
+                                SaveItemsToPst(nThread, ref service, infos.Items.ToList(), currentFolder, pstFile, MboxName, items_count);
 
                                 getItemUrisSuccess = true;
                             }
@@ -246,7 +247,7 @@ namespace Dorletia
                             {
                                 //Fallback in case of error with paged items - 01/10/2020
                                 var listFolder = service.ListItems(subFolderInfo.Uri).ToList();
-                                SaveMapiItemsToPst(nThread, service, listFolder, currentFolder, pstFile, MboxName, items_count);
+                                SaveMapiItemsToPst(nThread, ref service, listFolder, currentFolder, pstFile, MboxName, items_count);
                                 getItemUrisSuccess = true;
                             }
                             break;
@@ -283,12 +284,12 @@ namespace Dorletia
                         {
                             while (hasNextPage)
                             {
-                                session_retry_times = 0;
                                 infos = service.ListMessagesByPage(subFolderInfo.Uri, bufferSize, infos.PageOffset + 1);
                                 processedItems += infos.Items.Count;
 
-                                SaveItemsToPst(nThread, service, infos.Items.ToList(), currentFolder, pstFile, MboxName, items_count);
+                                SaveItemsToPst(nThread, ref service, infos.Items.ToList(), currentFolder, pstFile, MboxName, items_count);
                                 hasNextPage = infos.NextPage != null ? true : false;
+                                session_retry_times = 0;
                             }
                             break;
                         }
@@ -323,7 +324,7 @@ namespace Dorletia
                     }
 
                     varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
-                    BackupFolderToPst(service, pstFile, nThread, entryId, subFolderInfo.Uri, MboxName, create_empty_folders);
+                    BackupFolderToPst(ref service, pstFile, nThread, entryId, subFolderInfo.Uri, MboxName, create_empty_folders);
                 }
             }
 
@@ -332,7 +333,7 @@ namespace Dorletia
             varglobal.ini.IniWriteValue("STATUS", "LastWrite", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
         }
 
-        public static bool SaveItemsToPst(int nThread, IEWSClient service, List<ExchangeMessageInfo> messageInfoList, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount)
+        public static bool SaveItemsToPst(int nThread, ref IEWSClient service, List<ExchangeMessageInfo> messageInfoList, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount)
         {
             string currentFolderEntryId = currentFolder.EntryIdString;
 
@@ -382,7 +383,7 @@ namespace Dorletia
                     Utility.log("T" + nThread.ToString() + " - ErrorCode: " + exMsg.HResult.ToString());
                     Utility.log("T" + nThread.ToString() + " - HexErrorCode:0x" + exMsg.HResult.ToString("X"));
 
-                    if (!RetrySingleItemToPst(nThread, service, msgInfo, currentFolder, pst, mailboxName, f_totalcount, exMsg.HResult))
+                    if (!RetrySingleItemToPst(nThread, ref service, msgInfo, currentFolder, pst, mailboxName, f_totalcount, exMsg.HResult))
                     {
                         Utility.log("T" + nThread.ToString() + " - Item skipped due to error. Item Uri: " + msgInfo.UniqueUri);
 
@@ -408,7 +409,7 @@ namespace Dorletia
             return true;
         }
 
-        public static bool RetrySingleItemToPst(int nThread, IEWSClient service, ExchangeMessageInfo msgInfo, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount, int errorCode)
+        public static bool RetrySingleItemToPst(int nThread, ref IEWSClient service, ExchangeMessageInfo msgInfo, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount, int errorCode)
         {
             if (!varglobal.noRefreshErrorList.Contains(errorCode))
             {
@@ -565,7 +566,7 @@ namespace Dorletia
 
         //Save items without using a paged EWS call - used as alternative method if EWS call fails
         //Call this method for any item, only using the Uri as parameter, and get a MapiMessage instead of MessageInfo
-        public static bool SaveMapiItemsToPst(int nThread, IEWSClient service, List<string> mapiMessageList, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount)
+        public static bool SaveMapiItemsToPst(int nThread, ref IEWSClient service, List<string> mapiMessageList, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount)
         {
             string currentFolderEntryId = currentFolder.EntryIdString;
 
@@ -591,7 +592,7 @@ namespace Dorletia
                     Utility.log("T" + nThread.ToString() + " - ErrorCode: " + exMsg.HResult.ToString());
                     Utility.log("T" + nThread.ToString() + " - HexErrorCode:0x" + exMsg.HResult.ToString("X"));
 
-                    if (!RetrySingleMapiToPst(nThread, service, msgUri, currentFolder, pst, mailboxName, f_totalcount, exMsg.HResult))
+                    if (!RetrySingleMapiToPst(nThread, ref service, msgUri, currentFolder, pst, mailboxName, f_totalcount, exMsg.HResult))
                     {
                         Utility.log("T" + nThread.ToString() + " - Item skipped due to error. Item Uri: " + msgUri);
 
@@ -618,7 +619,7 @@ namespace Dorletia
         }
 
         //Retry saving item using the FetchItem method, much slower - used if EWS paged call fails
-        public static bool RetrySingleMapiToPst(int nThread, IEWSClient service, string msgUri, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount, int errorCode)
+        public static bool RetrySingleMapiToPst(int nThread, ref IEWSClient service, string msgUri, FolderInfo currentFolder, PersonalStorage pst, string mailboxName, int f_totalcount, int errorCode)
         {
             Utility.log("T" + nThread.ToString() + " - Session will be refreshed now for thread no." + nThread.ToString());
             if (!varglobal.noRefreshErrorList.Contains(errorCode))

@@ -597,7 +597,7 @@ namespace Dorletia
                     break;
             }
         }
-        private static void ResetProcessedItems(int nThread)
+        internal static void ResetProcessedItems(int nThread)
         {
             switch (nThread)
             {
