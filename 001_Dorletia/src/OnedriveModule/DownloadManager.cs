@@ -210,8 +210,7 @@ namespace Dorletia.OnedriveModule
         public bool IsToLoad(FileFolderEntity resource)
         {
             //backup type F = Full, never applied!!
-            bool dataMaggioreDataCopiaPrecedente = (!resource.isFile && new DirectoryInfo(resource.path).CreationTime > settings.dateToCompare) ||
-                                                   (resource.isFile && new FileInfo(resource.path).LastWriteTime > settings.dateToCompare);
+            bool dataMaggioreDataCopiaPrecedente = resource.date > settings.dateToCompare;
             bool isFirstCopyAndNotExismsInDB = settings.currentIndex == 0 && settings.indexToCompare == 0 && !(db.ExistsInTable(PlatformType.LocalDevice, settings.indexToCompare, resource.path));
             bool notExistsInDBToIndexToCompareOfPlatform = !db.ExistsInTable(PlatformType.LocalDevice, settings.indexToCompare, resource.path);
             bool notExistsInAllDB = !db.ExistsInAllTable(PlatformType.LocalDevice, resource.path); //Serve solo per la prima esecuzione, quando currentIndex e indexToCompare devono essere zero
