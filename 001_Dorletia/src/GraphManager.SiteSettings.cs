@@ -61,10 +61,9 @@ namespace Dorletia
                 {
                     if (newPermission.Id == null)
                     {
-                        graph.Sites[siteID].Permissions.PostAsync(newPermission).Wait();
                         var requestInfo = new Microsoft.Kiota.Abstractions.RequestInformation
                         {
-                            HttpMethod = Microsoft.Kiota.Abstractions.Method.GET,
+                            HttpMethod = Microsoft.Kiota.Abstractions.Method.POST,
                             UrlTemplate = "{+baseurl}/sites/{siteId}/permissions",
                             PathParameters = new Dictionary<string, object>
                             {
@@ -77,10 +76,9 @@ namespace Dorletia
                     }
                     else
                     {
-                        graph.Sites[siteID].Permissions[newPermission.Id].PatchAsync(newPermission).Wait();
                         var requestInfo = new Microsoft.Kiota.Abstractions.RequestInformation
                         {
-                            HttpMethod = Microsoft.Kiota.Abstractions.Method.POST,
+                            HttpMethod = Microsoft.Kiota.Abstractions.Method.PATCH,
                             UrlTemplate = "{+baseurl}/sites/{siteId}/permissions/{permissionId}",
                             PathParameters = new Dictionary<string, object>
                             {
