@@ -54,6 +54,7 @@ namespace Dorletia.OnedriveModule
                     else
                     {
                         Utils.WriteLog(LogType.ERROR, "Ixlebex Backup", ex.Message + "\n" + ex.StackTrace);
+                        settings.jobResult = ResultValue.Error;
                     }
                 }
             });
