@@ -1,4 +1,5 @@
 using Dorletia;
+using Dorletia.OnedriveModule;
 using System.IO;
 using Xunit;
 
@@ -26,6 +27,26 @@ namespace Dorletia.Tests
             }
             using (var ini = new IniFile(path, loadFromPath: false))
                 Assert.Equal("", ini.IniReadValue("STATUS", "Result", ""));
+        }
+
+        [Fact]
+        public void StatusFileDropsAFileErrorOnceItIsCleared()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".ini");
+            StatusIniFile.status = new IniFile_wMap(path, 5, null);
+            StatusIniFile.STATUS_Command = Command365.BACKUPONEDRIVE;
+            StatusIniFile.PROGRESS_CurrentAccount = new Microsoft.Graph.Models.User { Mail = "errors@contoso.onmicrosoft.com" };
+            StatusIniFile.AddFailedFile("/a.txt", "locked");
+            StatusIniFile.AddFailedFile("/b.txt", "locked");
+            StatusIniFile.WriteFile();
+            StatusIniFile.AddFailedFile("/a.txt", "");   // the retry went through
+            StatusIniFile.WriteFile();
+            StatusIniFile.status.Flush();
+            using (var ini = new IniFile(path))
+            {
+                Assert.Equal("/b.txt|locked", ini.IniReadValue("FILE_ERRORS_errors@contoso.onmicrosoft.com", "0", ""));
+                Assert.Equal("none", ini.IniReadValue("FILE_ERRORS_errors@contoso.onmicrosoft.com", "1", "none"));
+            }
         }
     }
 }
