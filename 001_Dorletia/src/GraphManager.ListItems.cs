@@ -227,7 +227,7 @@ namespace Dorletia
                 }
             }
 
-            return new List<ListItem>();
+            return null;
         }
 
         public bool CreateOrEditListItem(string siteID, string listID, ListItem newItem)
@@ -265,6 +265,8 @@ namespace Dorletia
             // Leggo gli item SharePoint attuali per fare merge/update sugli item esistenti.
             // Se un item era stato cancellato online, qui viene ricreato con una nuova ID SharePoint.
             List<ListItem> remoteItems = GetSiteListItems(siteID, listID);
+            if (remoteItems == null)
+                return ResultValue.Error;
 
             foreach (ListItem mergedItem in items)
             {
