@@ -165,7 +165,7 @@ namespace Dorletia.OnedriveModule.Managers
                 }
             }
 
-            return (folderInfo, itemsQueue);
+            return (null, null);
         }
         /// <summary>
         /// Download Item
