@@ -47,6 +47,9 @@ namespace Dorletia.Tests
                 Assert.Equal("/b.txt|locked", ini.IniReadValue("FILE_ERRORS_errors@contoso.onmicrosoft.com", "0", ""));
                 Assert.Equal("none", ini.IniReadValue("FILE_ERRORS_errors@contoso.onmicrosoft.com", "1", "none"));
             }
+            StatusIniFile.AddFailedFile("/b.txt", "");   // no error of this test in the next jobs' status files
+            StatusIniFile.status.Dispose();
+            StatusIniFile.status = null;
         }
     }
 }

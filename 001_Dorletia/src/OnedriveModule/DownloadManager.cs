@@ -1,7 +1,6 @@
 using Dorletia.OnedriveModule.Managers.PlatformManagers;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

@@ -279,7 +279,7 @@ namespace Dorletia.OnedriveModule
                 {
                     KeyValuePair<string, Dictionary<string, string>> user = listFILE_ERRORS[i];
                     List<KeyValuePair<string, string>> userFilesErrors = user.Value.ToList();
-                    varglobal.ini.IniWriteValue("FILE_ERRORS_" + user.Key, null, null);
+                    varglobal.ini.RemoveIniSection("FILE_ERRORS_" + user.Key);
                     for (int fileIndex = 0; fileIndex < userFilesErrors.Count; fileIndex++)
                     {
                         KeyValuePair<string, string> error = userFilesErrors[fileIndex];
